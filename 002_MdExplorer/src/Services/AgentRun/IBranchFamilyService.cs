@@ -1,0 +1,7 @@
+namespace MdExplorer.Services.AgentRun
+{
+    public interface IBranchFamilyService
+    {
+        BranchFamilyView List(string projectPath);
+    }
+}

@@ -1,0 +1,6 @@
+namespace MdExplorer.Features.ProjectBody
+{
+    internal class ProjectBodyManager
+    {
+    }
+}
