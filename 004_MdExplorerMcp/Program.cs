@@ -1,0 +1,2 @@
+// The MCP server's start: completed by [mcp].
+return 0;
