@@ -1,5 +1,51 @@
+using Ad.Tools.Dal.Abstractions.Interfaces;
+using MdExplorer.Abstractions.DB;
+using MdExplorer.Features.Services;
+using MdExplorer.Features.Services.KnowledgeGraph;
+using MdExplorer.Hubs;
+using MdExplorer.Services;
+using MdExplorer.Services.Diagnostics;
+using MdExplorer.Services.Git;
+using MdExplorer.Services.Security;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+
 var builder = WebApplication.CreateBuilder(args);
-builder.Services.AddControllers();
+var services = builder.Services;
+
+// Only [Required] makes a request field required, as the request types are written.
+services.AddControllers(o => o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
+services.AddSignalR();
+services.AddDataProtection();
+services.AddHttpClient();
+
+// The user settings DB: one SQLite file in the program's data folder, its schema made here.
+services.AddSingleton(_ => new UserSettingsDatabase(Path.Combine(CrossPlatformPath.GetAppDataPath(), "UserSettings.db")));
+services.AddSingleton<IDALFactory<IUserSettingsDB>>(sp => sp.GetRequiredService<UserSettingsDatabase>());
+services.AddScoped(sp => sp.GetRequiredService<IDALFactory<IUserSettingsDB>>().OpenSession());
+
+services.AddSingleton<IUiLanguage, UserSettingsUiLanguage>();
+services.AddSingleton<IPasswordProtector, DataProtectionPasswordProtector>();
+services.AddSingleton<INativeGitRunner, NativeGitRunner>();
+
+services.AddSingleton<ResourceMonitor>();
+services.AddHostedService(sp => sp.GetRequiredService<ResourceMonitor>());
+
 var app = builder.Build();
+app.Services.GetRequiredService<UserSettingsDatabase>();
+UiText.Language = app.Services.GetRequiredService<IUiLanguage>();
+
 app.MapControllers();
+app.MapHub<MonitorMDHub>("/monitormdhub");
+
+// The MCP server and the other programs started from here find the service through this port.
+app.Lifetime.ApplicationStarted.Register(() =>
+{
+    var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault();
+    if (address != null)
+        Environment.SetEnvironmentVariable("MDEXPLORER_PORT", new Uri(address.Replace("*", "localhost").Replace("+", "localhost")).Port.ToString());
+});
+
 app.Run();
+
+public partial class Program;
