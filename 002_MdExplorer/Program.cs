@@ -2,10 +2,14 @@ using Ad.Tools.Dal.Abstractions.Interfaces;
 using MdExplorer.Abstractions.DB;
 using MdExplorer.Features.Services;
 using MdExplorer.Features.Services.KnowledgeGraph;
+using MdExplorer.Features.Services.RootChanges;
 using MdExplorer.Hubs;
 using MdExplorer.Services;
+using MdExplorer.Services.CodeGraph;
 using MdExplorer.Services.Diagnostics;
 using MdExplorer.Services.Git;
+using MdExplorer.Services.RemoteFolders;
+using MdExplorer.Services.RootChanges;
 using MdExplorer.Services.Security;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -30,6 +34,20 @@ services.AddSingleton<INativeGitRunner, NativeGitRunner>();
 
 services.AddSingleton<ResourceMonitor>();
 services.AddHostedService(sp => sp.GetRequiredService<ResourceMonitor>());
+
+// [coderoots] Code roots, local and over ssh, the review of what agents changed in them, and the
+// auto-commit of the repository files MDE writes.
+services.AddSingleton<INativeGitTransport, NativeGitTransport>();
+services.AddSingleton<ICodeRootBindingStore, UserDbCodeRootBindingStore>();
+services.AddSingleton<ICodeRootService, CodeRootService>();
+services.AddSingleton<IRemoteServerSettings, UserDbRemoteServerSettings>();
+services.AddSingleton<IRemoteSessions, RemoteSessions>();
+services.AddSingleton<RemoteCodeRootFiles>();
+services.AddSingleton(_ => new RootChangeStore(Path.Combine(CrossPlatformPath.GetAppDataPath(), "root-changes")));
+services.AddSingleton<RootChangeGate>();
+services.AddSingleton<RootChangeReview>();
+services.AddSingleton<MdeAutoCommit>();
+services.AddHostedService(sp => sp.GetRequiredService<MdeAutoCommit>());
 
 var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();

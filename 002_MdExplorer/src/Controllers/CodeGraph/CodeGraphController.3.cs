@@ -80,7 +80,7 @@ namespace MdExplorer.Controllers.CodeGraph
                     var root = roots.FirstOrDefault(r => r.Alias == alias);
                     // Alias matching uses ==, so it is ordinal and case-sensitive. A root that is
                     // listed but not Attached is treated like a missing one.
-                    if (root == null || root.Status != CodeRootStatus.Attached)
+                    if (root == null || root.Status != CodeRootStatus.Ok)
                     {
                         problems.Add(UiText.Say(
                             $"{seed}: la radice @{alias} non è collegata",

@@ -151,7 +151,7 @@ public sealed class CodeSeedService
         var root = (await _roots.ListAsync(projectPath, ct)).FirstOrDefault(r => r.Alias == alias)
             ?? throw new InvalidOperationException(UiText.Say("La radice «@" + alias + "» non è dichiarata nel .development.yml.", "The root «@" + alias + "» is not declared in .development.yml."));
         // Only a linked root can be read; otherwise the error reports its reason.
-        if (root.Status != CodeRootStatus.Linked)
+        if (root.Status != CodeRootStatus.Ok)
         {
             throw new InvalidOperationException(
                 UiText.Say($"@{alias}: la radice non è collegata ({root.Reason}).", $"@{alias}: the root is not linked ({root.Reason})."));

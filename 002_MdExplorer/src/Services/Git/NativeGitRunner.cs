@@ -4,7 +4,7 @@ using System.Text;
 namespace MdExplorer.Services.Git;
 
 /// One run of the git program.
-public sealed record GitRunResult(int ExitCode, string Stdout, string Stderr, bool TimedOut = false)
+public sealed record GitResult(int ExitCode, string Stdout, string Stderr, bool TimedOut = false)
 {
     public bool Ok => ExitCode == 0 && !TimedOut;
 
@@ -12,17 +12,20 @@ public sealed record GitRunResult(int ExitCode, string Stdout, string Stderr, bo
     public string Describe() => TimedOut ? "git timed out"
         : !string.IsNullOrWhiteSpace(Stderr) ? Stderr.Trim()
         : $"git exited with {ExitCode}";
+
+    /// The same line, under the name the transport's callers read.
+    public string Error => Describe();
 }
 
 /// Runs the git program installed on this machine in a folder.
 public interface INativeGitRunner
 {
-    Task<GitRunResult> RunAsync(string workingDirectory, IEnumerable<string> args, CancellationToken ct = default, int timeoutMs = 120_000);
+    Task<GitResult> RunAsync(string workingDirectory, IEnumerable<string> args, CancellationToken ct = default, int timeoutMs = 120_000);
 }
 
 public sealed class NativeGitRunner : INativeGitRunner
 {
-    public async Task<GitRunResult> RunAsync(string workingDirectory, IEnumerable<string> args, CancellationToken ct = default, int timeoutMs = 120_000)
+    public async Task<GitResult> RunAsync(string workingDirectory, IEnumerable<string> args, CancellationToken ct = default, int timeoutMs = 120_000)
     {
         var psi = new ProcessStartInfo("git")
         {
@@ -47,8 +50,8 @@ public sealed class NativeGitRunner : INativeGitRunner
         {
             try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
             ct.ThrowIfCancellationRequested();
-            return new GitRunResult(-1, "", "", TimedOut: true);
+            return new GitResult(-1, "", "", TimedOut: true);
         }
-        return new GitRunResult(process.ExitCode, await stdout, await stderr);
+        return new GitResult(process.ExitCode, await stdout, await stderr);
     }
 }

@@ -33,6 +33,10 @@ public enum RemoteGate
     /// </summary>
     AgentFolder,
 
+    /// <summary>The channel to a running MDE Remote answered something unreadable, another
+    /// protocol, or broke off.</summary>
+    Channel,
+
     /// <summary>MDE Remote did not start, with an exit code that tells nothing more.</summary>
     Unexpected = 6,
 }

@@ -49,7 +49,7 @@ public sealed class RootChangeReview
                    ?? throw new InvalidOperationException(UiText.Say(
                        $"La radice «@{alias}» non è più nel progetto.",
                        $"The root «@{alias}» is no longer in the project."));
-        if (root.Status != CodeRootStatus.Accessible)
+        if (root.Status != CodeRootStatus.Ok)
             throw new InvalidOperationException(UiText.Say(
                 $"La radice «@{alias}» non è utilizzabile su questa macchina: {root.Reason}",
                 $"The root «@{alias}» cannot be used on this machine: {root.Reason}"));

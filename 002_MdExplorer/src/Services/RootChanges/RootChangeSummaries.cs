@@ -16,11 +16,11 @@ public sealed class RootChangeSummary
     /// and the hunks come from the same change.
     /// </summary>
     public required string Status { get; init; }
-    public required int Added { get; init; }
-    public required int Removed { get; init; }
-    public required int Hunks { get; init; }
+    public int Added { get; init; }
+    public int Removed { get; init; }
+    public int Hunks { get; init; }
 
-    public required bool ChangedOutside { get; init; }
+    public bool ChangedOutside { get; init; }
     public required DateTime UpdatedAt { get; init; }
 }
 

@@ -101,19 +101,6 @@ namespace MdExplorer.Features.Services.CodeGraph
     }
 
     /// <summary>
-    /// Linked is 0, so a default value reports the root as linked.
-    /// </summary>
-    public enum CodeRootStatus
-    {
-        Linked = 0,
-        NotLinked = 1,
-        NotFound = 2,
-        Mismatch = 3,
-        Unreachable = 4,
-        ConsentRequired = 5
-    }
-
-    /// <summary>
     /// The JSON form comes from the converter. Renaming a member can change serialized rules even
     /// though its number stays the same, and this holds for every enum marked this way.
     /// </summary>

@@ -9,26 +9,8 @@ using System.Text.RegularExpressions;
 /// path, so outline and view can track the original file. Without any language
 /// declaring an inline part the pass is a no-op.
 /// </summary>
-public static class CodeInlinePages
+public static partial class CodeInlinePages
 {
-    /// <summary>Appended to the host's logical path to name the inline page.</summary>
-    public const string Suffix = "#template";
-
-    /// <summary>
-    /// A null path is simply not inline, and the suffix must end the path exactly.
-    /// </summary>
-    public static bool IsInline(string logicalPath)
-        => logicalPath != null && logicalPath.EndsWith(Suffix, StringComparison.Ordinal);
-
-    /// <summary>
-    /// "a.x#template" gives "a.x". A path without the suffix comes back unchanged.
-    /// </summary>
-    public static string HostOf(string path) => IsInline(path)
-        ? path[..^Suffix.Length]
-        : path;
-
-    public static string PathOf(string hostLogicalPath) => hostLogicalPath + Suffix;
-
     /// <summary>
     /// Appends an inline-page entry next to each file whose extension maps to a
     /// language declaring one — but only when that language's inline match

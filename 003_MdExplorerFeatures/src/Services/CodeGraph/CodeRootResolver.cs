@@ -45,7 +45,7 @@ public sealed class CodeRootResolver
         // root therefore reports its Reason, not the remote message.
         if (!_byAlias.TryGetValue(alias, out CodeRootState? root))
             throw new InvalidOperationException(UiText.Say($"La radice «@{alias}» non è dichiarata nel .development.yml di questo progetto.", $"The root «@{alias}» is not declared in this project's .development.yml."));
-        if (root.Status != RootStatus.Ok)
+        if (root.Status != CodeRootStatus.Ok)
             throw new InvalidOperationException(UiText.Say($"La radice «@{alias}» non è utilizzabile su questa macchina: {root.Reason}", $"The root «@{alias}» cannot be used on this machine: {root.Reason}"));
         if (root.IsRemote)
             throw new InvalidOperationException(UiText.Say($"La radice «@{alias}» è remota ({root.Remote}): i suoi file stanno sul server, non su questo disco.", $"The root «@{alias}» is remote ({root.Remote}): its files are on the server, not on this disk."));
@@ -61,7 +61,7 @@ public sealed class CodeRootResolver
     }
 
     /// <summary>Se il percorso è logico e la sua radice è remota, restituisce la radice dichiarata e il percorso relativo a essa sul server; altrimenti null. Se la radice è remota ma non utilizzabile, lancia.</summary>
-    public (CodeRootState Root, string RemoteRelative)? RemoteOf(string path)
+    public (CodeRootState Root, string SubPath)? RemoteOf(string path)
     {
         if (string.IsNullOrWhiteSpace(path) || !CodeRootPaths.IsLogical(path))
             return null;
@@ -71,7 +71,7 @@ public sealed class CodeRootResolver
             return null;
         // Status is checked only after the root is known to be remote. Unknown or local aliases
         // return null without throwing.
-        if (root.Status != RootStatus.Ok)
+        if (root.Status != CodeRootStatus.Ok)
             throw new InvalidOperationException(UiText.Say($"La radice «@{alias}» non è utilizzabile su questa macchina: {root.Reason}", $"The root «@{alias}» cannot be used on this machine: {root.Reason}"));
         return (root, root.Remote!.Combine(rel).RelativeTo(root.Remote!));
     }
@@ -88,7 +88,7 @@ public sealed class CodeRootResolver
     }
 
     /// <summary>Se il percorso è logico ed è in una radice su disco, la sua radice e il percorso relativo a essa. Null se non è logico, se l'alias è ignoto o se la sua radice è remota. Una radice non utilizzabile su questa macchina, invece, lancia: lo spiega Resolve.</summary>
-    public (CodeRootState Root, string RelativePath)? LocalOf(string path)
+    public (CodeRootState Root, string SubPath)? LocalOf(string path)
     {
         if (string.IsNullOrWhiteSpace(path) || !CodeRootPaths.IsLogical(path))
             return null;
@@ -125,6 +125,6 @@ public sealed class CodeRootResolver
         return null;
     }
 
-    public IEnumerable<CodeRootState> Linked => Roots.Where(r => r.Status == RootStatus.Ok && !r.IsRemote);
-    public IEnumerable<CodeRootState> LinkedRemote => Roots.Where(r => r.Status == RootStatus.Ok && r.IsRemote);
+    public IEnumerable<CodeRootState> Linked => Roots.Where(r => r.Status == CodeRootStatus.Ok && !r.IsRemote);
+    public IEnumerable<CodeRootState> LinkedRemote => Roots.Where(r => r.Status == CodeRootStatus.Ok && r.IsRemote);
 }

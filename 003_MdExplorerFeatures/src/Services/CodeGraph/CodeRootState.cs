@@ -4,6 +4,19 @@ using MdExplorer.Features.Services.RemoteFolders;
 
 namespace MdExplorer.Features.Services.CodeGraph;
 
+/// <summary>
+/// Ok is 0, so a default value reports the root as linked.
+/// </summary>
+public enum CodeRootStatus
+{
+    Ok = 0,
+    Unlinked = 1,
+    Missing = 2,
+    WrongRepository = 3,
+    Unreachable = 4,
+    UploadNeeded = 5
+}
+
 /// <summary>Un pezzo di programma dentro una radice esterna.</summary>
 public sealed class CodeRootContext
 {
