@@ -1,12 +1,19 @@
 using Ad.Tools.Dal.Abstractions.Interfaces;
 using MdExplorer.Abstractions.DB;
+using MdExplorer.Abstractions.Services;
 using MdExplorer.Features.Services;
+using MdExplorer.Features.Services.AI.AgenticEnvironments;
+using MdExplorer.Features.Services.AI.Codex;
+using MdExplorer.Features.Services.SetupGuide;
 using MdExplorer.Features.Services.KnowledgeGraph;
+using MdExplorer.Features.Utilities;
 using MdExplorer.Hubs;
 using MdExplorer.Services;
 using MdExplorer.Services.Diagnostics;
 using MdExplorer.Services.Git;
+using MdExplorer.Services.Java;
 using MdExplorer.Services.Security;
+using MdExplorer.Utilities;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 
@@ -31,6 +38,19 @@ services.AddSingleton<INativeGitRunner, NativeGitRunner>();
 services.AddSingleton<ResourceMonitor>();
 services.AddHostedService(sp => sp.GetRequiredService<ResourceMonitor>());
 
+// [codex-setup] Codex status and models, the setup guide, the Java check at start.
+services.AddSingleton<CodexModelSource>();
+services.AddSingleton<IAiProvider, CodexProvider>();
+services.AddSingleton<IModelDiscoveryProvider, CodexModelDiscovery>();
+services.AddSingleton<IAgenticEnvironmentCheck, CodexEnvironmentCheck>();
+services.AddSingleton<IAgenticEnvironmentCheck, CopilotEnvironmentCheck>();
+services.AddSingleton<IAgenticEnvironmentProbe, AgenticEnvironmentProbe>();
+services.AddSingleton<WingetInstaller>();
+services.AddSingleton<IJavaLocator, JavaLocator>();
+services.AddSingleton<StartupNotices>();
+services.AddSingleton<JavaHealthService>();
+services.AddHostedService(sp => sp.GetRequiredService<JavaHealthService>());
+
 var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();
 UiText.Language = app.Services.GetRequiredService<IUiLanguage>();
@@ -45,6 +65,9 @@ app.Lifetime.ApplicationStarted.Register(() =>
     if (address != null)
         Environment.SetEnvironmentVariable("MDEXPLORER_PORT", new Uri(address.Replace("*", "localhost").Replace("+", "localhost")).Port.ToString());
 });
+
+// [codex-setup] The MCP server in the user's Codex configuration, for the terminals the program embeds.
+CodexMcp.RegisterInstallationForUser(string.Empty);
 
 app.Run();
 

@@ -14,6 +14,7 @@ namespace Ad.Tools.Dal.Abstractions.Interfaces
         void Commit();
         void Rollback();
         void Clear();
+        void Flush();
         void Evict(object entity);
         ISQLQuery CreateSQLQuery(string sql);
     }
@@ -58,6 +59,7 @@ namespace Ad.Tools.Dal
         }
 
         public void Clear() => Session.Clear();
+        public void Flush() => Session.Flush();
         public void Evict(object entity) => Session.Evict(entity);
         public ISQLQuery CreateSQLQuery(string sql) => Session.CreateSQLQuery(sql);
         public void Dispose() => Session.Dispose();

@@ -21,14 +21,19 @@ public interface IJavaSettingsStore
 }
 
 /// <summary>
-/// Ok is 0, so an unset outcome reads as Ok.
+/// Ok is 0, so an unset outcome reads as Ok. The service names the same outcomes from its own side:
+/// a replaced path healed itself and leaves a Java that opens, though not the default one.
 /// </summary>
 public enum JavaHealthOutcome
 {
     Ok = 0,
     Replaced = 1,
     UserPathNotSuitable = 2,
-    NoSuitableJava = 3
+    NoSuitableJava = 3,
+    SelfHealed = Replaced,
+    WrongDefault = Replaced,
+    UserConfigured = UserPathNotSuitable,
+    Missing = NoSuitableJava
 }
 
 public static class JavaPathSources

@@ -25,7 +25,7 @@ public sealed class SessionJavaSettingsStore : IJavaSettingsStore
                    ?? throw new ArgumentNullException(nameof(session));
     }
 
-    public (string path, string source) Read()
+    public (string Path, string Source) Read()
     {
         // All settings are loaded and filtered in memory. If a name appears twice, Read uses the
         // first one.
