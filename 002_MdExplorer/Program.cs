@@ -66,7 +66,10 @@ app.Lifetime.ApplicationStarted.Register(() =>
         Environment.SetEnvironmentVariable("MDEXPLORER_PORT", new Uri(address.Replace("*", "localhost").Replace("+", "localhost")).Port.ToString());
 });
 
-// [codex-setup] The MCP server in the user's Codex configuration, for the terminals the program embeds.
+// [codex-setup] The UI language, kept after its first read, is read before the Java check opens its
+// transaction: read from inside it, a second session would wait on the first until SQLite gives up.
+_ = UiText.Language.Current;
+// The MCP server in the user's Codex configuration, for the terminals the program embeds.
 CodexMcp.RegisterInstallationForUser(string.Empty);
 
 app.Run();
