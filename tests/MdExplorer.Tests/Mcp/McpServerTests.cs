@@ -1,0 +1,36 @@
+using MdExplorer.Tests.Service;
+using ModelContextProtocol.Client;
+using ModelContextProtocol.Protocol;
+
+namespace MdExplorer.Tests.Mcp;
+
+/// J28: the built MCP server, started over stdio by the SDK's client, lists its tools and answers from the service.
+[Collection("service")]
+public class McpServerTests(ServiceFixture service)
+{
+    static string Executable => Path.Combine(ServiceFixture.RepoRoot, "002_MdExplorer", "bin", ServiceFixture.Configuration, "net10.0", "mcp", "MdExplorer.Mcp");
+
+    static string Text(CallToolResult result) => Assert.IsType<TextContentBlock>(Assert.Single(result.Content)).Text;
+
+    [Fact]
+    public async Task ListsItsToolsAndAnswersFromTheService()
+    {
+        var project = await service.NewProjectAsync();
+        var name = Path.GetFileName(project.Path);
+        await using var client = await McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
+        {
+            Command = Executable,
+            Arguments = ["--groups", "remote"],
+            EnvironmentVariables = new Dictionary<string, string?> { ["MDEXPLORER_PORT"] = new Uri(service.BaseUrl).Port.ToString() },
+        }));
+
+        var tools = (await client.ListToolsAsync()).Select(t => t.Name).ToList();
+        Assert.Contains("GetProjects", tools);
+        Assert.Contains("remote_read", tools);
+        Assert.DoesNotContain("code_describe", tools);
+
+        Assert.Contains(name + ": " + project.Path, Text(await client.CallToolAsync("GetProjects")));
+        Assert.Equal("Project 'no-such-project' not found. Use GetProjects to list the available names.",
+            Text(await client.CallToolAsync("remote_list", new Dictionary<string, object?> { ["project"] = "no-such-project", ["path"] = "@src" })));
+    }
+}
