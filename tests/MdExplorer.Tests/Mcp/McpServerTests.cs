@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using MdExplorer.Tests.Service;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
@@ -17,6 +18,9 @@ public class McpServerTests(ServiceFixture service)
     {
         var project = await service.NewProjectAsync();
         var name = Path.GetFileName(project.Path);
+        var code = Directory.CreateTempSubdirectory("mde-code").FullName;
+        File.WriteAllText(Path.Combine(code, "a.txt"), "hello\nworld\n");
+        (await service.Http.PostAsJsonAsync("/api/coderoots/link", new { projectPath = project.Path, alias = "src", localPath = code })).EnsureSuccessStatusCode();
         await using var client = await McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
         {
             Command = Executable,
@@ -30,6 +34,9 @@ public class McpServerTests(ServiceFixture service)
         Assert.DoesNotContain("code_describe", tools);
 
         Assert.Contains(name + ": " + project.Path, Text(await client.CallToolAsync("GetProjects")));
+        Assert.Contains("@src/a.txt", Text(await client.CallToolAsync("remote_list", new Dictionary<string, object?> { ["project"] = name, ["path"] = "@src" })));
+        Assert.Equal("@src/a.txt (2 lines)\n    1| hello\n    2| world\n",
+            Text(await client.CallToolAsync("remote_read", new Dictionary<string, object?> { ["project"] = name, ["path"] = "@src/a.txt" })));
         Assert.Equal("Project 'no-such-project' not found. Use GetProjects to list the available names.",
             Text(await client.CallToolAsync("remote_list", new Dictionary<string, object?> { ["project"] = "no-such-project", ["path"] = "@src" })));
     }
