@@ -2,7 +2,9 @@ using Ad.Tools.Dal.Abstractions.Interfaces;
 using MdExplorer.Abstractions.DB;
 using MdExplorer.Features.Services;
 using MdExplorer.Features.Services.KnowledgeGraph;
+using MdExplorer.Features.Services.Ocr;
 using MdExplorer.Hubs;
+using MdExplorer.Service.Services.Ocr;
 using MdExplorer.Services;
 using MdExplorer.Services.Diagnostics;
 using MdExplorer.Services.Git;
@@ -31,6 +33,14 @@ services.AddSingleton<INativeGitRunner, NativeGitRunner>();
 services.AddSingleton<ResourceMonitor>();
 services.AddHostedService(sp => sp.GetRequiredService<ResourceMonitor>());
 
+// [conversion] Document conversion: the OCR engine and models, pdf, Word and Excel into markdown.
+services.Configure<LocalModelOptions>(builder.Configuration.GetSection(LocalModelOptions.Section));
+services.AddSingleton<IModelDownloadService, ModelDownloadService>();
+services.AddSingleton<ILlamaBackendService, LlamaBackendService>();
+services.AddSingleton<IOcrEngine, OcrEngine>();
+services.AddSingleton<IPdfOcrService, PdfOcrService>();
+services.AddSingleton<IDocumentConversionJobs, DocumentConversionJobs>();
+
 var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();
 UiText.Language = app.Services.GetRequiredService<IUiLanguage>();
@@ -45,6 +55,9 @@ app.Lifetime.ApplicationStarted.Register(() =>
     if (address != null)
         Environment.SetEnvironmentVariable("MDEXPLORER_PORT", new Uri(address.Replace("*", "localhost").Replace("+", "localhost")).Port.ToString());
 });
+
+// [conversion] A llama-server left by a session that was not closed goes.
+app.Services.GetRequiredService<IOcrEngine>().KillOrphan();
 
 app.Run();
 
