@@ -82,6 +82,8 @@ static async Task<(string Text, string? Error)> Tesseract(byte[] image, string l
     try
     {
         var start = new ProcessStartInfo("tesseract") { RedirectStandardOutput = true, RedirectStandardError = true };
+        // One page at a time: tesseract's own threads only slow it down on a busy machine.
+        start.Environment["OMP_THREAD_LIMIT"] = "1";
         foreach (var arg in new[] { file, "stdout", "-l", language }) start.ArgumentList.Add(arg);
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
