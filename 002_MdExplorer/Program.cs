@@ -1,8 +1,13 @@
 using Ad.Tools.Dal.Abstractions.Interfaces;
 using MdExplorer.Abstractions.DB;
+using MdExplorer.Abstractions.Services;
 using MdExplorer.Features.Services;
+using MdExplorer.Features.Services.AI.AgenticEnvironments;
+using MdExplorer.Features.Services.AI.Codex;
+using MdExplorer.Features.Services.SetupGuide;
 using MdExplorer.Features.Services.KnowledgeGraph;
 using MdExplorer.Features.Services.RootChanges;
+using MdExplorer.Features.Utilities;
 using MdExplorer.Features.Services.Ocr;
 using MdExplorer.Hubs;
 using MdExplorer.Service.Services.Ocr;
@@ -12,7 +17,9 @@ using MdExplorer.Services.Diagnostics;
 using MdExplorer.Services.Git;
 using MdExplorer.Services.RemoteFolders;
 using MdExplorer.Services.RootChanges;
+using MdExplorer.Services.Java;
 using MdExplorer.Services.Security;
+using MdExplorer.Utilities;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 
@@ -51,6 +58,19 @@ services.AddSingleton<RootChangeReview>();
 services.AddSingleton<MdeAutoCommit>();
 services.AddHostedService(sp => sp.GetRequiredService<MdeAutoCommit>());
 
+// [codex-setup] Codex status and models, the setup guide, the Java check at start.
+services.AddSingleton<CodexModelSource>();
+services.AddSingleton<IAiProvider, CodexProvider>();
+services.AddSingleton<IModelDiscoveryProvider, CodexModelDiscovery>();
+services.AddSingleton<IAgenticEnvironmentCheck, CodexEnvironmentCheck>();
+services.AddSingleton<IAgenticEnvironmentCheck, CopilotEnvironmentCheck>();
+services.AddSingleton<IAgenticEnvironmentProbe, AgenticEnvironmentProbe>();
+services.AddSingleton<WingetInstaller>();
+services.AddSingleton<IJavaLocator, JavaLocator>();
+services.AddSingleton<StartupNotices>();
+services.AddSingleton<JavaHealthService>();
+services.AddHostedService(sp => sp.GetRequiredService<JavaHealthService>());
+
 // [conversion] Document conversion: the OCR engine and models, pdf, Word and Excel into markdown.
 services.Configure<LocalModelOptions>(builder.Configuration.GetSection(LocalModelOptions.Section));
 services.AddSingleton<IModelDownloadService, ModelDownloadService>();
@@ -73,6 +93,12 @@ app.Lifetime.ApplicationStarted.Register(() =>
     if (address != null)
         Environment.SetEnvironmentVariable("MDEXPLORER_PORT", new Uri(address.Replace("*", "localhost").Replace("+", "localhost")).Port.ToString());
 });
+
+// [codex-setup] The UI language, kept after its first read, is read before the Java check opens its
+// transaction: read from inside it, a second session would wait on the first until SQLite gives up.
+_ = UiText.Language.Current;
+// The MCP server in the user's Codex configuration, for the terminals the program embeds.
+CodexMcp.RegisterInstallationForUser(string.Empty);
 
 // [conversion] A llama-server left by a session that was not closed goes.
 app.Services.GetRequiredService<IOcrEngine>().KillOrphan();
