@@ -8,7 +8,9 @@ using MdExplorer.Features.Services.SetupGuide;
 using MdExplorer.Features.Services.KnowledgeGraph;
 using MdExplorer.Features.Services.RootChanges;
 using MdExplorer.Features.Utilities;
+using MdExplorer.Features.Services.Ocr;
 using MdExplorer.Hubs;
+using MdExplorer.Service.Services.Ocr;
 using MdExplorer.Services;
 using MdExplorer.Services.CodeGraph;
 using MdExplorer.Services.Diagnostics;
@@ -69,6 +71,14 @@ services.AddSingleton<StartupNotices>();
 services.AddSingleton<JavaHealthService>();
 services.AddHostedService(sp => sp.GetRequiredService<JavaHealthService>());
 
+// [conversion] Document conversion: the OCR engine and models, pdf, Word and Excel into markdown.
+services.Configure<LocalModelOptions>(builder.Configuration.GetSection(LocalModelOptions.Section));
+services.AddSingleton<IModelDownloadService, ModelDownloadService>();
+services.AddSingleton<ILlamaBackendService, LlamaBackendService>();
+services.AddSingleton<IOcrEngine, OcrEngine>();
+services.AddSingleton<IPdfOcrService, PdfOcrService>();
+services.AddSingleton<IDocumentConversionJobs, DocumentConversionJobs>();
+
 var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();
 UiText.Language = app.Services.GetRequiredService<IUiLanguage>();
@@ -89,6 +99,9 @@ app.Lifetime.ApplicationStarted.Register(() =>
 _ = UiText.Language.Current;
 // The MCP server in the user's Codex configuration, for the terminals the program embeds.
 CodexMcp.RegisterInstallationForUser(string.Empty);
+
+// [conversion] A llama-server left by a session that was not closed goes.
+app.Services.GetRequiredService<IOcrEngine>().KillOrphan();
 
 app.Run();
 
