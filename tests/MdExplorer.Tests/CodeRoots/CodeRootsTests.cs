@@ -6,7 +6,7 @@ using MdExplorer.Tests.Service;
 
 namespace MdExplorer.Tests.CodeRoots;
 
-/// J4, J5 and J27 through the running service: code roots on this disk, their files and the review
+/// J4 (roots, program marks, changes, reminder), J5 and J27 through the running service: code roots on this disk, their files and the review
 /// of an agent's edits, and the commit of the .development.yml the service writes.
 [Collection("service")]
 public class CodeRootsTests(ServiceFixture service)
@@ -64,9 +64,16 @@ public class CodeRootsTests(ServiceFixture service)
         Assert.Equal([".cbl", ".cpy"], encodings.GetProperty("encodings")[0].GetProperty("extensions").EnumerateArray().Select(e => e.GetString()));
         Assert.Contains("ibm850", File.ReadAllText(Path.Combine(project, ".development.yml")));
 
+        var marked = await Ok("/api/coderoots/program", new { projectPath = project, folder = "@plain/", marked = false });
+        Assert.Empty(marked.GetProperty("tags").EnumerateArray());
+        var changes = await Ok($"/api/coderoots/changes?projectPath={project}&alias=lib");
+        Assert.Equal(("??", "b.cs"), (changes.GetProperty("files")[0].GetProperty("status").GetString(), changes.GetProperty("files")[0].GetProperty("path").GetString()));
+
         await Ok("/api/coderoots/unlink", new { projectPath = project, alias = "plain" });
-        var after = await Ok($"/api/coderoots?projectPath={project}");
-        Assert.Equal("Unlinked", after[0].GetProperty("status").GetString());
+        var reminder = await Ok($"/api/coderoots/reminder?projectPath={project}");
+        Assert.Equal("Unlinked", Assert.Single(reminder.EnumerateArray()).GetProperty("status").GetString());
+        await Ok("/api/coderoots/reminder/dismiss", new { projectPath = project, aliases = new[] { "plain" } });
+        Assert.Empty((await Ok($"/api/coderoots/reminder?projectPath={project}")).EnumerateArray());
 
         var (status, _) = await Send(service.Http, "/api/coderoots/link", new { projectPath = project, alias = "gone", localPath = plain + "-missing" });
         Assert.Equal(HttpStatusCode.BadRequest, status);
