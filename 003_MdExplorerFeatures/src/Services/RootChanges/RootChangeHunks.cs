@@ -69,36 +69,56 @@ public static class RootChangeHunks
         return lines;
     }
 
-    /// <summary>The pairs of equal lines of a shortest edit script, in order.</summary>
+    /// <summary>Beyond this many edits the middle of a rewritten file is one hunk: the trace of
+    /// the diff grows with the square of the edits.</summary>
+    private const int MaxEdits = 4000;
+
+    /// <summary>The pairs of equal lines of a shortest edit script, in order: the common head and
+    /// tail, and between them Myers' greedy walk.</summary>
     private static List<(int, int)> Matches(List<string> a, List<string> b)
+    {
+        var head = 0;
+        while (head < a.Count && head < b.Count && a[head] == b[head]) head++;
+        var tail = 0;
+        while (tail < a.Count - head && tail < b.Count - head && a[^(tail + 1)] == b[^(tail + 1)]) tail++;
+        var pairs = Enumerable.Range(0, head).Select(i => (i, i)).ToList();
+        pairs.AddRange(Middle(a.GetRange(head, a.Count - head - tail), b.GetRange(head, b.Count - head - tail))
+            .Select(p => (p.Item1 + head, p.Item2 + head)));
+        pairs.AddRange(Enumerable.Range(0, tail).Select(i => (a.Count - tail + i, b.Count - tail + i)));
+        return pairs;
+    }
+
+    private static List<(int, int)> Middle(List<string> a, List<string> b)
     {
         int n = a.Count, m = b.Count, off = n + m + 1;
         var v = new int[2 * off + 1];
+        // Before each round d, the diagonals -d-1 .. d+1 that the round reads.
         var trace = new List<int[]>();
-        for (var d = 0; d <= n + m; d++)
+        for (var d = 0; d <= Math.Min(n + m, MaxEdits); d++)
         {
-            trace.Add((int[])v.Clone());
+            trace.Add(v[(off - d - 1)..(off + d + 2)]);
             for (var k = -d; k <= d; k += 2)
             {
                 var x = k == -d || (k != d && v[off + k - 1] < v[off + k + 1]) ? v[off + k + 1] : v[off + k - 1] + 1;
                 var y = x - k;
                 while (x < n && y < m && a[x] == b[y]) { x++; y++; }
                 v[off + k] = x;
-                if (x >= n && y >= m) return Backtrack(trace, n, m, off);
+                if (x >= n && y >= m) return Backtrack(trace, n, m);
             }
         }
         return [];
     }
 
-    private static List<(int, int)> Backtrack(List<int[]> trace, int x, int y, int off)
+    private static List<(int, int)> Backtrack(List<int[]> trace, int x, int y)
     {
         var pairs = new List<(int, int)>();
         for (var d = trace.Count - 1; d >= 0; d--)
         {
             var v = trace[d];
+            int At(int k) => v[k + d + 1];
             var k = x - y;
-            var previous = k == -d || (k != d && v[off + k - 1] < v[off + k + 1]) ? k + 1 : k - 1;
-            var px = v[off + previous];
+            var previous = k == -d || (k != d && At(k - 1) < At(k + 1)) ? k + 1 : k - 1;
+            var px = At(previous);
             var py = px - previous;
             while (x > px && y > py) { x--; y--; pairs.Add((x, y)); }
             x = px;
