@@ -1,7 +1,7 @@
 using Ad.Tools.Dal.Extensions;
 using MdExplorer.Abstractions.DB;
 using MdExplorer.Abstractions.Entities.UserDB;
-using MdExplorer.Features.Services;
+using MdExplorer.Utilities;
 
 namespace MdExplorer.Service;
 
@@ -45,11 +45,9 @@ public static class ProjectsManager
         }
     }
 
-    /// <summary>Writes the MCP server with the project's groups into the agents' configuration.</summary>
+    /// <summary>Writes the MCP server with the project's groups into the user's Codex configuration.</summary>
     public static void RefreshMcpRegistration(string projectPath, string mcpGroupsArgument)
-        => throw new InvalidOperationException(UiText.Say(
-            $"Registrazione MCP di {projectPath} ({mcpGroupsArgument}) non disponibile: manca la configurazione di Codex.",
-            $"MCP registration of {projectPath} ({mcpGroupsArgument}) is not available: the Codex setup is missing."));
+        => CodexMcp.RegisterInstallationForUser(mcpGroupsArgument);
 
     private static string GroupsName(string projectPath)
         => McpGroupsSetting + ":" + Path.GetFullPath(projectPath).TrimEnd(Path.DirectorySeparatorChar);

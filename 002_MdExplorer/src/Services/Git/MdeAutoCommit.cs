@@ -11,6 +11,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using MdExplorer.Abstractions.Services;
 using MdExplorer.Hubs;
 using MdExplorer.Services.Git;
 using MdExplorer.Features.Services;
