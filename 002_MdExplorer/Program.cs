@@ -31,6 +31,16 @@ services.AddSingleton<INativeGitRunner, NativeGitRunner>();
 services.AddSingleton<ResourceMonitor>();
 services.AddHostedService(sp => sp.GetRequiredService<ResourceMonitor>());
 
+// [chat] Chat history (api/chats, recorded through the hub), skill learning (api/skills/learn), agent activity (api/A2A/activity).
+services.AddSingleton<MdExplorer.Features.Services.AI.ChatHistory.IChatFileStore>(_ =>
+    new MdExplorer.Features.Services.AI.ChatHistory.ChatFileStore(Path.Combine(CrossPlatformPath.GetAppDataPath(), "chats")));
+services.AddSingleton<MdExplorer.Services.Git.Interfaces.IModernGitService, ModernGitService>();
+services.AddSingleton<MdExplorer.Services.ChatHistory.ChatHistoryRecorder>();
+services.AddSingleton<MdExplorer.Services.AgentRun.AgentTurnDiary>();
+services.AddSingleton<MdExplorer.Services.AgentRun.IAgentTurnDiary>(sp => sp.GetRequiredService<MdExplorer.Services.AgentRun.AgentTurnDiary>());
+services.AddSingleton<MdExplorer.Services.AgentRun.IAgentActivityBoard>(sp => sp.GetRequiredService<MdExplorer.Services.AgentRun.AgentTurnDiary>());
+services.AddHostedService<MdExplorer.Services.AgentRun.AgentTurnDiaryBroadcaster>();
+
 var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();
 UiText.Language = app.Services.GetRequiredService<IUiLanguage>();

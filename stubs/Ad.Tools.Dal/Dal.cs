@@ -100,3 +100,9 @@ namespace Ad.Tools.Dal.Extensions
             => new DAL<T>(((SessionDB)db).Session);
     }
 }
+
+namespace Ad.Tools.Dal.Abstractions.Entities
+{
+    /// The library's entity namespace, which the program imports; its entities are its own.
+    static class EntitiesNamespace;
+}
