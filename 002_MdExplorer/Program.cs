@@ -54,6 +54,7 @@ services.AddSingleton<MdExplorer.Features.Services.AI.ChatHistory.IChatFileStore
     new MdExplorer.Features.Services.AI.ChatHistory.ChatFileStore(Path.Combine(CrossPlatformPath.GetAppDataPath(), "chats")));
 services.AddSingleton<MdExplorer.Services.Git.Interfaces.IModernGitService, ModernGitService>();
 services.AddSingleton<MdExplorer.Services.ChatHistory.ChatHistoryRecorder>();
+services.AddSingleton<MdExplorer.Services.SkillLearning.SkillLearningService>();
 services.AddSingleton<MdExplorer.Services.AgentRun.AgentTurnDiary>();
 services.AddSingleton<MdExplorer.Services.AgentRun.IAgentTurnDiary>(sp => sp.GetRequiredService<MdExplorer.Services.AgentRun.AgentTurnDiary>());
 services.AddSingleton<MdExplorer.Services.AgentRun.IAgentActivityBoard>(sp => sp.GetRequiredService<MdExplorer.Services.AgentRun.AgentTurnDiary>());

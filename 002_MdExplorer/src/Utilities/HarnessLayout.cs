@@ -1,19 +1,17 @@
-using YamlDotNet.RepresentationModel;
-
 namespace MdExplorer.Utilities;
 
 /// The agent engine a project works with (.development.yml harness.target); None = no engine chosen.
 public enum HarnessTarget { None, Claude, Codex, Copilot, OpenCode }
 
-/// Where an engine keeps its files in a project: its root folder and its skills folder ('/' separated).
-public sealed record HarnessLayout(string Id, string RootFolder, string SkillsFolder)
+/// Where an engine keeps its skills in a project ('/' separated).
+public sealed record HarnessLayout(string Id, string SkillsFolder)
 {
     public static readonly IReadOnlyList<HarnessLayout> All =
     [
-        new("claude", ".claude", ".claude/skills"),
-        new("codex", ".codex", ".codex/skills"),
-        new("copilot", ".github", ".github/skills"),
-        new("opencode", ".opencode", ".opencode/skills"),
+        new("claude", ".claude/skills"),
+        new("codex", ".agents/skills"),
+        new("copilot", ".github/skills"),
+        new("opencode", ".opencode/skills"),
     ];
 
     public static HarnessLayout For(HarnessTarget target) => All.Single(l => l.Id == HarnessSettings.IdOf(target));
@@ -27,14 +25,8 @@ public static class HarnessSettings
     /// Null when the file or the setting is missing or names no known engine.
     public static HarnessTarget? Read(string projectPath)
     {
-        var file = Path.Combine(projectPath, ".development.yml");
+        var file = DevelopmentConfigFile.PathIn(projectPath);
         if (!File.Exists(file)) return null;
-        var yaml = new YamlStream();
-        using (var reader = new StreamReader(file)) yaml.Load(reader);
-        if (yaml.Documents.Count == 0 || yaml.Documents[0].RootNode is not YamlMappingNode root
-            || !root.Children.TryGetValue("harness", out var harness) || harness is not YamlMappingNode section
-            || !section.Children.TryGetValue("target", out var value) || value is not YamlScalarNode scalar)
-            return null;
-        return Enum.TryParse<HarnessTarget>(scalar.Value, true, out var target) ? target : null;
+        return Enum.TryParse<HarnessTarget>(DevelopmentConfigFile.Config(file).Harness?.Target, true, out var target) ? target : null;
     }
 }
