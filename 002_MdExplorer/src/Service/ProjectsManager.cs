@@ -59,4 +59,26 @@ public static class ProjectsManager
         var name = GroupsName(projectPath);
         return db.GetDal<Setting>().GetList().Where(s => s.Name == name).ToList().FirstOrDefault();
     }
+
+    private static string McpExecutableName => OperatingSystem.IsWindows() ? "MdExplorer.Mcp.exe" : "MdExplorer.Mcp";
+
+    /// <summary>
+    /// The MCP server's executable: in the <c>mcp</c> folder of an installation, else in the build
+    /// output of the MCP project beside the service's own (…/002_MdExplorer/bin/&lt;configuration&gt;/&lt;framework&gt;
+    /// gives …/004_MdExplorerMcp/bin/&lt;configuration&gt;/&lt;framework&gt;). Null when neither holds it.
+    /// </summary>
+    public static string? ResolveMcpExecutable(string baseDirectory)
+    {
+        var installed = Path.Combine(baseDirectory, "mcp", McpExecutableName);
+        if (File.Exists(installed))
+            return installed;
+
+        var framework = new DirectoryInfo(Path.TrimEndingDirectorySeparator(baseDirectory));
+        var configuration = framework.Parent;
+        var serviceProject = configuration?.Parent?.Parent;
+        if (serviceProject?.Parent is null)
+            return null;
+        var built = Path.Combine(serviceProject.Parent.FullName, "004_MdExplorerMcp", "bin", configuration!.Name, framework.Name, McpExecutableName);
+        return File.Exists(built) ? built : null;
+    }
 }
