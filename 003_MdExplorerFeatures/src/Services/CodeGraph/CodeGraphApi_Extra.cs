@@ -212,25 +212,20 @@ namespace MdExplorer.Features.Services.CodeGraph
         Task<List<CodeParserProfile>> ParserProfilesAsync(string projectPath, CancellationToken ct = default);
         Task<List<CodeParserProfile>> ParserProfilesAsync(string projectPath, string folder, CancellationToken ct = default);
         Task<List<CodeExternalUse>> ExternalUsesAsync(string projectPath, string pathPrefix, CancellationToken ct = default);
-        /// <summary>
-        /// Tuple results have unnamed elements, so their order is a contract shared with every
-        /// implementation. Swapping two elements of the same type breaks callers without a compile
-        /// error.
-        /// </summary>
-        Task<(int, int)> DescribedCountsAsync(string projectPath, string pathPrefix, CancellationToken ct = default);
-        Task<List<(CodeSymbolView, int)>> EntryPointsAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
-        Task<List<(string, int, string)>> FilesUnderAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
+        Task<(int All, int Described)> DescribedCountsAsync(string projectPath, string pathPrefix, CancellationToken ct = default);
+        Task<List<(CodeSymbolView Symbol, int Score)>> EntryPointsAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
+        Task<List<(string Path, int Symbols, string Summary)>> FilesUnderAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
         Task<List<CodeSymbolView>> TopLevelTypesAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
-        Task<List<(CodeSymbolView, int, int)>> HotspotsAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
+        Task<List<(CodeSymbolView Symbol, int Calls, int Callers)>> HotspotsAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
         Task<List<CodeSymbolView>> UnusedAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
-        Task<List<(CodeSymbolView, string, int)>> UncertainAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
+        Task<List<(CodeSymbolView Symbol, string Confidence, int Edges)>> UncertainAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
         Task<CodeSparqlResult> SparqlAsync(string projectPath, string query, int limit, CancellationToken ct = default);
-        Task<List<(string, string, string, int)>> FileEdgesAsync(string projectPath, CancellationToken ct = default);
-        Task<List<(string, string, string, int)>> FileEdgesAsync(string projectPath, string fromPrefix, CancellationToken ct = default);
+        Task<List<(string From, string To, string Relation, int Edges)>> FileEdgesAsync(string projectPath, CancellationToken ct = default);
+        Task<List<(string From, string To, string Relation, int Edges)>> FileEdgesAsync(string projectPath, string fromPrefix, CancellationToken ct = default);
         Task<IReadOnlyList<CodeNavEdge>> NavigationEdgesAsync(string projectPath, CancellationToken ct = default);
         Task<IReadOnlyList<CodeNavEdge>> NavigationEdgesOfAsync(string projectPath, IReadOnlyCollection<string> ids, bool outgoing, CancellationToken ct = default);
-        Task<List<(string, string, string, string)>> SymbolsOfKindsAsync(string projectPath, IReadOnlyCollection<string> kinds, IReadOnlyCollection<string> pathPrefixes, CancellationToken ct = default);
-        Task<List<(string, string)>> FileProjectsAsync(string projectPath, CancellationToken ct = default);
+        Task<List<(string Id, string Kind, string Qn, string Path)>> SymbolsOfKindsAsync(string projectPath, IReadOnlyCollection<string> kinds, IReadOnlyCollection<string> pathPrefixes, CancellationToken ct = default);
+        Task<List<(string Path, string ProjectPath)>> FileProjectsAsync(string projectPath, CancellationToken ct = default);
         Task<List<string>> PagesWithoutClassAsync(string projectPath, string pathPrefix, CancellationToken ct = default);
         Task<List<CodeOwnerMember>> OwnersWithMembersAsync(string projectPath, IEnumerable<string> keys, CancellationToken ct = default);
         Task<List<CodeOwnerMember>> PagesAsync(string projectPath, IReadOnlyCollection<string> pageLanguages, CancellationToken ct = default);
@@ -242,7 +237,7 @@ namespace MdExplorer.Features.Services.CodeGraph
         /// This progress callback takes two ints, unlike the three-argument progress of the load
         /// methods.
         /// </summary>
-        Task<(long, long)> TripleCountsAsync(string projectPath, string folderRelative, CancellationToken ct = default, Action<int, int> progress = null);
+        Task<(long Nodes, long Triples)> TripleCountsAsync(string projectPath, string folderRelative, CancellationToken ct = default, Action<int, int> progress = null);
         Task<CodeScanState> GetScanStateAsync(string projectPath, string programFolder, CancellationToken ct = default);
         Task UpsertScanStateAsync(string projectPath, CodeScanState state, CancellationToken ct = default);
         Task<int> RetireOldScriptsAsync(string projectPath, CancellationToken ct = default);
@@ -290,7 +285,7 @@ namespace MdExplorer.Features.Services.CodeGraph
         IReadOnlyList<string> Files();
         string Read(string logicalPath);
         CodeSourceFile Source(string logicalPath);
-        IEnumerable<(string, int, string)> Grep(Regex pattern, IReadOnlyCollection<string> extensions);
-        IEnumerable<(int, string, int, string)> GrepMany(IReadOnlyList<Regex> patterns, IReadOnlyCollection<string> extensions);
+        IEnumerable<(string File, int Line, string Text)> Grep(Regex pattern, IReadOnlyCollection<string> extensions);
+        IEnumerable<(int Pattern, string File, int Line, string Text)> GrepMany(IReadOnlyList<Regex> patterns, IReadOnlyCollection<string> extensions);
     }
 }

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using MdExplorer.Abstractions.Diagnostics;
-using MdExplorer.Features.Mcp;
 
 namespace MdExplorer.Features.Services.CodeGraph;
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using MdExplorer.Abstractions.CodeGraph;
 
 namespace MdExplorer.Features.Services.CodeGraph;
 

@@ -1,6 +1,5 @@
 namespace MdExplorer.Features.Services.CodeGraph;
 
-using MdExplorer.Abstractions.Services.Ui;
 
 /// <summary>
 /// One sample file of the preview, checked against its own source: Ok = its

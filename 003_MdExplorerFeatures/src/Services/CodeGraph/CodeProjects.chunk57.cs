@@ -114,10 +114,10 @@ namespace MdExplorer.Features.Services.CodeGraph
         protected virtual SyntaxNode Whole(SyntaxNode memberDeclaration) => memberDeclaration;
 
         /// <summary>
-        /// The events that a method handles, as pairs of a container node and an event node. The default is none.
+        /// The events that a method handles, as pairs of an event node and its container node (null when none is named). The default is none.
         /// </summary>
-        protected virtual IEnumerable<(SyntaxNode Container, SyntaxNode Event)> HandledEvents(SyntaxNode methodDeclaration)
-            => Enumerable.Empty<(SyntaxNode, SyntaxNode)>();
+        protected virtual IEnumerable<(SyntaxNode EventMember, SyntaxNode? Container)> HandledEvents(SyntaxNode methodDeclaration)
+            => Enumerable.Empty<(SyntaxNode, SyntaxNode?)>();
 
         /// <summary>The receiver of an event node, or <c>null</c> when none is named.</summary>
         protected virtual string OwnEventReceiver(SyntaxNode eventNode) => null;

@@ -1,8 +1,6 @@
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
-using MdExplorer.Abstractions.Models.Graph;
 using MdExplorer.Features.Utilities;
-using MdExplorer.InteractiveSkill.Project;
 
 namespace MdExplorer.Features.Services.CodeGraph;
 

@@ -1,6 +1,5 @@
 using System.Text;
 
-using MdExplorer.Abstractions.Paths;
 
 using Microsoft.Extensions.Logging;
 

@@ -1,4 +1,3 @@
-using Ad.Tools.Dal.Abstractions;
 
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;

@@ -2,8 +2,6 @@ using System.Collections.Concurrent;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
-using MdExplorer.Abstractions.Services;
-using MdExplorer.Features.Services.Copilot;
 using Microsoft.Extensions.Logging;
 
 namespace MdExplorer.Features.Services.CodeGraph;

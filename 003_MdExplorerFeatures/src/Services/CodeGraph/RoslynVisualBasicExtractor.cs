@@ -114,6 +114,58 @@ public sealed class RoslynVisualBasicExtractor : RoslynExtractorBase
         };
 
     /// <summary>
+    /// The attributes on the declaration's statement (a block's opening statement) or, for a node
+    /// inside one, on its nearest enclosing declaration. Lists with an explicit target
+    /// (<c>Assembly:</c>, <c>Module:</c>) are skipped.
+    /// </summary>
+    protected override IEnumerable<AttributeShape> AttributesOf(SyntaxNode declaration)
+    {
+        var owner = declaration.AncestorsAndSelf().OfType<DeclarationStatementSyntax>().FirstOrDefault();
+        SyntaxNode? statement = owner switch
+        {
+            MethodBlockBaseSyntax block => block.BlockStatement,
+            TypeBlockSyntax block => block.BlockStatement,
+            EnumBlockSyntax block => block.EnumStatement,
+            PropertyBlockSyntax block => block.PropertyStatement,
+            EventBlockSyntax block => block.EventStatement,
+            _ => owner,
+        };
+        if (statement is null) yield break;
+        foreach (var attribute in statement.ChildNodes().OfType<AttributeListSyntax>()
+                     .SelectMany(l => l.Attributes).Where(a => a.Target is null))
+        {
+            var arguments = new List<AttributeArgumentShape>();
+            var index = 0;
+            foreach (var argument in attribute.ArgumentList?.Arguments.OfType<SimpleArgumentSyntax>() ?? [])
+            {
+                // Named arguments (Name:=value) get position -1; an array argument yields one
+                // shape per element, as in C#.
+                var element = argument.NameColonEquals?.Name.Identifier.ValueText;
+                var position = element is not null ? -1 : index++;
+                foreach (var value in AttributeElements(argument.Expression))
+                {
+                    arguments.Add(new AttributeArgumentShape
+                    {
+                        Element = element,
+                        Position = position,
+                        Value = value.IsKind(SyntaxKind.StringLiteralExpression)
+                            ? ((LiteralExpressionSyntax)value).Token.ValueText : null,
+                        TypeNode = value is GetTypeExpressionSyntax getType ? getType.Type : null,
+                    });
+                }
+            }
+            yield return new AttributeShape { NameNode = attribute.Name, Arguments = arguments };
+        }
+    }
+
+    private static IEnumerable<ExpressionSyntax> AttributeElements(ExpressionSyntax e) => e switch
+    {
+        CollectionInitializerSyntax collection => collection.Initializers,
+        ArrayCreationExpressionSyntax array => array.Initializer.Initializers,
+        _ => new[] { e },
+    };
+
+    /// <summary>
     /// The whole member — the block over the statement (methods,
     /// constructors, accessors), the block over the property statement
     /// (properties), the field declaration over the declarator's

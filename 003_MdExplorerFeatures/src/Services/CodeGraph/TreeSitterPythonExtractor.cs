@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.Logging;
-using MdExplorer.Abstractions.CodeGraph;
 using MdExplorer.Features.Services.CodeGraph.Grammars;
 
 namespace MdExplorer.Features.Services.CodeGraph;

@@ -4,10 +4,6 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using ExCSS;
-using HtmlAgilityPack;
-using MdExplorer.Abstractions.Files;
-using Stylesheet = ExCSS.Stylesheet;
 
 namespace MdExplorer.Features.Services.CodeGraph;
 

@@ -1,5 +1,4 @@
-using DeclarativeLanguage;
-using MdExplorer.Features.Services.Kg;
+using static MdExplorer.Features.Services.CodeGraph.DeclarativeLanguage;
 
 namespace MdExplorer.Features.Services.CodeGraph;
 

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text;
+using MdExplorer.Features.Services.CodeGraph;
 
 namespace MdExplorer.Features.Services.Fuseki;
 
@@ -84,7 +85,7 @@ public static class FusekiManagedConfig
         sb.Append("@prefix rdf:    <http://www.w3.org/1999/02/22-rdf-syntax-ns#> .\n");
         sb.Append("@prefix tdb2:   <http://jena.apache.org/2016/tdb#> .\n");
         sb.Append("@prefix text:   <http://jena.apache.org/text#> .\n");
-        sb.Append("@prefix ").Append(CodeDataset).Append(":   <").Append(FusekiCodeGraph.Namespace).Append("> .\n\n");
+        sb.Append("@prefix ").Append(CodeDataset).Append(":   <").Append(CodeOntology.Namespace).Append("> .\n\n");
 
         sb.Append(":service rdf:type fuseki:Service ;\n");
         sb.Append("    fuseki:name \"").Append(CodeDataset).Append("\" ;\n");
@@ -113,10 +114,10 @@ public static class FusekiManagedConfig
         sb.Append("    text:graphField \"graph\" ;\n");
         sb.Append("    text:map (\n");
         // One field per predicate the text index holds.
-        sb.Append("        [ text:field \"name\"             ; text:predicate <").Append(FusekiCodeGraph.Name).Append("> ]\n");
-        sb.Append("        [ text:field \"qualifiedName\"    ; text:predicate <").Append(FusekiCodeGraph.QualifiedName).Append("> ]\n");
-        sb.Append("        [ text:field \"summary\"          ; text:predicate <").Append(FusekiCodeGraph.Summary).Append("> ]\n");
-        sb.Append("        [ text:field \"paramDescription\" ; text:predicate <").Append(FusekiCodeGraph.Description).Append("> ]\n");
+        sb.Append("        [ text:field \"name\"             ; text:predicate <").Append(CodeOntology.Name).Append("> ]\n");
+        sb.Append("        [ text:field \"qualifiedName\"    ; text:predicate <").Append(CodeOntology.QualifiedName).Append("> ]\n");
+        sb.Append("        [ text:field \"summary\"          ; text:predicate <").Append(CodeOntology.Summary).Append("> ]\n");
+        sb.Append("        [ text:field \"paramDescription\" ; text:predicate <").Append(CodeOntology.Description).Append("> ]\n");
         sb.Append("    ) .\n");
 
         return sb.ToString();

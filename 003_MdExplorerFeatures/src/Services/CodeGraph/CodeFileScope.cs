@@ -1,0 +1,42 @@
+namespace MdExplorer.Features.Services.CodeGraph;
+
+/// <summary>
+/// File-scoped symbol ids: a name that holds only inside the file that declares it (a script module, a
+/// page, a procedure of a line-based language) gets an id made of that file and its plain id, so the same
+/// name in two files stays two symbols.
+/// </summary>
+public static class CodeFileScope
+{
+    /// <summary>The id of <paramref name="id"/> declared in the file at <paramref name="logicalPath"/>.</summary>
+    public static string FileId(string logicalPath, string id) =>
+        RoslynCSharpExtractor.StableId("file", logicalPath.Replace('\\', '/'), id);
+}
+
+/// <summary>
+/// The symbols that a set of scripts declares, with the file that declares each: what a reference to a
+/// name is resolved against when the name is declared in another file of the same set.
+/// </summary>
+public sealed class CodeDeclarations
+{
+    private readonly Dictionary<string, List<string>> _sources = new(StringComparer.Ordinal);
+
+    /// <summary>Records every symbol the script declares (external ones are not declarations).</summary>
+    public void Add(string logicalPath, CodeScript script)
+    {
+        foreach (var symbol in script.Symbols.Where(s => !s.IsExternal && s.Id != null))
+        {
+            if (!_sources.TryGetValue(symbol.Id, out var sources)) _sources[symbol.Id] = sources = new List<string>();
+            if (!sources.Contains(logicalPath, StringComparer.Ordinal)) sources.Add(logicalPath);
+        }
+    }
+
+    /// <summary>The ids declared by one file only, with that file.</summary>
+    public IEnumerable<(string Id, string Source)> Single =>
+        _sources.Where(kv => kv.Value.Count == 1).Select(kv => (kv.Key, kv.Value[0]));
+
+    public bool IsDeclared(string id) => _sources.ContainsKey(id);
+
+    /// <summary>The file-scoped id of a name declared by one file; null when no file or several declare it.</summary>
+    public string Resolve(string id) =>
+        _sources.TryGetValue(id, out var sources) && sources.Count == 1 ? CodeFileScope.FileId(sources[0], id) : null;
+}
