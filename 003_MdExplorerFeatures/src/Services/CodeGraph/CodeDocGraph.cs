@@ -257,7 +257,7 @@ public sealed class CodeDocGraph
             .Where ( c => c != null ).Select ( c => c! ).ToList ();
 
          if ( candidates.Count != 0 )
-            amo.Add ( new CodeDocCall { Line = grp.Key, Candidates = candidates } );
+            amo.Add ( new CodeDocCall { Id = null, Line = grp.Key, QualifiedName = null, Signature = null, Summary = null, External = false, Candidates = candidates } );
       }
 
       return amo;
@@ -282,6 +282,8 @@ public sealed class CodeDocGraph
             continue;
 
          amo.Add ( new CodeDocCall {
+            Id = null,
+            External = false,
             Line = sym.Symbol.LineStart,
             QualifiedName = sym.Symbol.QualifiedName,
             Signature = sym.Symbol.Signature,
@@ -310,9 +312,12 @@ public sealed class CodeDocGraph
             continue;
 
          jumps.Add ( new CodeDocCall {
+            Id = null,
             Line = e.Line,
             QualifiedName = sym.Symbol.QualifiedName,
-            Signature = sym.Symbol.Signature
+            Signature = sym.Symbol.Signature,
+            Summary = null,
+            External = false
          } );
       }
 
@@ -398,7 +403,7 @@ public sealed class CodeDocGraph
    /// simbolo da cui arrivano; chi non può unirsi ferma la cascata su quel
    /// ramo.
    /// </summary>
-   public Dictionary<string, ( int Depth, string Via )> Cascade (
+   public Dictionary<string, ( int Level, string From )> Cascade (
       IEnumerable<string> rewritten, Func<string, bool> canJoin )
    {
       // I dipendenti si ricavano una volta sola dai contesti di tutti i simboli.
@@ -507,10 +512,10 @@ public sealed class CodeDocGraph
       // nome qualificato (CODE-DOC.md §7.3, §5.7.3); un ignoto diventa un avviso.
       if ( _symbols.TryGetValue ( targetId, out var f ) )
          return new CodeDocCall { Id = withId ? targetId : null, Line = line, QualifiedName = f.Symbol.QualifiedName, Signature = f.Symbol.Signature,
-                                  Summary = summaryOf ( targetId ) };
+                                  Summary = summaryOf ( targetId ), External = false };
 
       if ( _externals.TryGetValue ( targetId, out ScriptSymbol? ext ) )
-         return new CodeDocCall { Id = withId ? targetId : null, Line = line, QualifiedName = ext.QualifiedName, External = true };
+         return new CodeDocCall { Id = withId ? targetId : null, Line = line, QualifiedName = ext.QualifiedName, Signature = null, Summary = null, External = true };
 
       // Every unresolved lookup appends a warning, so repeated calls for the same symbol repeat
       // it.

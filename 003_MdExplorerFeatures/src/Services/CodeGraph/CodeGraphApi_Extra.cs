@@ -52,8 +52,8 @@ namespace MdExplorer.Features.Services.CodeGraph
     public static class CodeOntology
     {
         /// <summary>
-        /// Namespace, the code: prefix in SparqlPrefixes and the full IRIs below must stay in step.
-        /// Name is Namespace plus "name", so changing one means changing all of them.
+        /// The one spelling of the code: namespace: every writer and reader of the graph and of the
+        /// scripts takes it from here, and the prefixes and full IRIs below are built from it.
         /// </summary>
         public const string Namespace = "https://codegraph.example/ns/code#";
         public const string Prefix = "code";
@@ -62,11 +62,11 @@ namespace MdExplorer.Features.Services.CodeGraph
         /// Each PREFIX line ends in a newline, so the block can go straight in front of a query
         /// body. text: is the Jena full-text namespace.
         /// </summary>
-        public const string SparqlPrefixes = "PREFIX code: <https://codegraph.example/ns/code#>\nPREFIX text: <http://jena.apache.org/text#>\nPREFIX xsd: <http://www.w3.org/2001/XMLSchema#>\n";
-        public const string Name = "https://codegraph.example/ns/code#name";
-        public const string QualifiedName = "https://codegraph.example/ns/code#qualifiedName";
-        public const string Summary = "https://codegraph.example/ns/code#summary";
-        public const string Description = "https://codegraph.example/ns/code#description";
+        public const string SparqlPrefixes = "PREFIX code: <" + Namespace + ">\nPREFIX text: <http://jena.apache.org/text#>\nPREFIX xsd: <http://www.w3.org/2001/XMLSchema#>\n";
+        public const string Name = Namespace + "name";
+        public const string QualifiedName = Namespace + "qualifiedName";
+        public const string Summary = Namespace + "summary";
+        public const string Description = Namespace + "description";
         /// <summary>
         /// From here on, class names are prefixed names, not full IRIs. They only resolve in a
         /// query that starts with SparqlPrefixes.

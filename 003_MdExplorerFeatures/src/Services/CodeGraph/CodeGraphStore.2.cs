@@ -123,13 +123,13 @@ public sealed partial class CodeGraphStore : ICodeGraphStore
             .ToList();
         var after = await DatabaseSymbolsOfScriptsAsync(g, defines, plan.Databases, ct);
         var beforeShapes = new HashSet<string>(
-            plan.Before.Select(ShapeOf),
+            plan.Before.Select(OwnerMemberKey),
             StringComparer.Ordinal);
-        var afterShapes = new HashSet<string>(after.Select(ShapeOf), StringComparer.Ordinal);
+        var afterShapes = new HashSet<string>(after.Select(OwnerMemberKey), StringComparer.Ordinal);
         // Symmetric difference by shape: members whose shape disappeared plus members whose shape
         // is new. A renamed column shows up on both sides.
-        var changed = plan.Before.Where(m => !afterShapes.Contains(ShapeOf(m)))
-            .Concat(after.Where(m => !beforeShapes.Contains(ShapeOf(m))))
+        var changed = plan.Before.Where(m => !afterShapes.Contains(OwnerMemberKey(m)))
+            .Concat(after.Where(m => !beforeShapes.Contains(OwnerMemberKey(m))))
             .ToList();
         // Returning a null resolver here skips the relink entirely.
         if (changed.Count == 0 && loaded.Count == 0)
@@ -278,9 +278,7 @@ public sealed partial class CodeGraphStore : ICodeGraphStore
         // Runs after the flush so the new edges are in place. It then drops SQL externals that
         // nothing references any more.
         await UpdateAsync(
-            "PREFIX code: <https://code-graph.example/ns/code#>\n" +
-            "PREFIX text: <http://jena.apache.org/text#>\n" +
-            "PREFIX xsd: <http://www.w3.org/2001/XMLSchema#>\n" +
+            CodeOntology.SparqlPrefixes +
             "DELETE { GRAPH " + g.DataIri + " { ?x ?p ?o } } WHERE { GRAPH " + g.DataIri + " { " +
             "?x code:kind \"external\" ; code:language " + CodeGraphIris.Lit("sql") + " ; ?p ?o . " +
             "FILTER NOT EXISTS { ?e code:target ?x } " +

@@ -98,7 +98,7 @@ namespace MdExplorer.Features.Services.CodeGraph
 
             // Every prepared update is one operation in a single SPARQL update request, so the
             // prefixes are declared once here and apply to all operations joined below by ";".
-            const string prefixes = "PREFIX code: <https://mdexplorer.example/ns/code#>\nPREFIX text: <http://jena.apache.org/text#>\nPREFIX xsd: <http://www.w3.org/2001/XMLSchema#>\n";
+            const string prefixes = CodeOntology.SparqlPrefixes;
             var sb = new StringBuilder(prefixes);
             foreach (var item in batch)
             {

@@ -75,9 +75,6 @@ public sealed partial class CodeGraphStore : ICodeGraphStore
     /// </summary>
     internal static string OwnerMemberKey(CodeOwnerMember m) => $"{m.MemberId}\n{m.MemberName}\n{m.MemberQualifiedName}\n{m.ParentKind}";
 
-    private static string OwnerOfVariable(string variable, List<Dictionary<string, string>> programs) =>
-        ProgramOwner(programs, variable);
-
     private static CodeParserProfile ProfileOf(string? language, Dictionary<string, CodeParserProfile> byLanguage)
     {
         // Symbols without a language share the "?" profile.
@@ -97,7 +94,7 @@ public sealed partial class CodeGraphStore : ICodeGraphStore
             "?t a " + cls + " ; code:argumentOf ?c . ?c code:callee ?callee ; code:path ?p .");
 
     internal static CodePageLink ToPageLink(Dictionary<string, string> r, string relation, string source, string target,
-        string? name, string line, string? path) =>
+        string? name, string line, string? path = null) =>
         new()
         {
             SourceId = CodeGraphIris.SymbolId(r[source]),

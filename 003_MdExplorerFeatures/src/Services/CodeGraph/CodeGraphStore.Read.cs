@@ -179,7 +179,7 @@ public sealed partial class CodeGraphStore
 
         // A component whose templateUrl names a page renders that page.
         foreach (var r in await RowsAsync($"SELECT DISTINCT ?cls ?page ?tline WHERE {{ GRAPH {g.DataIri} {{ {pages}{view}}} }}", ct))
-            links.Add(V(r, "renders", "cls", "page", null, "tline"));
+            links.Add(ToPageLink(r, "renders", "cls", "page", null, "tline"));
 
         // Methods called from a view, same class — drop the receiver ones.
         foreach (var r in await RowsAsync(
@@ -187,7 +187,7 @@ public sealed partial class CodeGraphStore
             + "?c a code:CallSite ; code:caller ?caller ; code:callee ?callee ; code:path ?path ; code:line ?line . "
             + "FILTER NOT EXISTS { ?c code:receiver ?recv } "
             + "?m code:parent ?cls ; code:kind \"method\" ; code:name ?callee . } }", ct))
-            links.Add(V(r, "calls", "caller", "m", "callee", "line", "path"));
+            links.Add(ToPageLink(r, "calls", "caller", "m", "callee", "line", "path"));
 
         // A selector used in a page instantiates the component that declares it.
         foreach (var r in await RowsAsync(
@@ -196,7 +196,7 @@ public sealed partial class CodeGraphStore
             + "?ca code:argumentOf ?c ; code:value ?sel . "
             + "?s a code:CallSite ; code:caller ?cls ; code:callee \"selector\" . "
             + "?sa code:argumentOf ?s ; code:value ?sel . ?cls code:kind \"component\" . } }", ct))
-            links.Add(V(r, "instantiates", "caller", "cls", "sel", "line", "path"));
+            links.Add(ToPageLink(r, "instantiates", "caller", "cls", "sel", "line", "path"));
         return links;
     }
 
@@ -239,7 +239,7 @@ public sealed partial class CodeGraphStore
         {
             // A page whose bound class name does not resolve to a class gets no links at all, not
             // even the renders link.
-            var cls = Resolve(SparqlResults.Str(r, "cname"), SparqlResults.Str(r, "path"));
+            var cls = ResolveWrittenClass(SparqlResults.Str(r, "cname")!, SparqlResults.Str(r, "path")!, codeFiles, classes);
             if (cls is null) continue;
             var page = r["page"];
             var path = SparqlResults.Str(r, "path")!;

@@ -63,9 +63,7 @@ public sealed partial class CodeGraphStore : ICodeGraphStore
         // every query answers with two rows for the one thing.
         foreach (var property in new[] { "code:qualifiedName", "code:name" })
             await UpdateAsync(
-                "PREFIX code: <https://mdexplorer.example/ns/code#>\n" +
-                "PREFIX text: <http://jena.apache.org/text#>\n" +
-                "PREFIX xsd: <http://www.w3.org/2001/XMLSchema#>\n" +
+                CodeOntology.SparqlPrefixes +
                 $"DELETE {{ GRAPH {g.DataIri} {{ ?x {property} ?v }} }} WHERE {{ GRAPH {g.DataIri} {{ ?x code:kind \"external\" ; {property} ?v . ?x {property} ?other . FILTER(STR(?other) < STR(?v)) }} }}",
                 ct);
     }
@@ -83,9 +81,7 @@ public sealed partial class CodeGraphStore : ICodeGraphStore
         if (n == 0) return 0;
         // This removes every triple of each orphan, not just its kind.
         await UpdateAsync(
-            "PREFIX code: <https://mdexplorer.example/ns/code#>\n" +
-            "PREFIX text: <http://jena.apache.org/text#>\n" +
-            "PREFIX xsd: <http://www.w3.org/2001/XMLSchema#>\n" +
+            CodeOntology.SparqlPrefixes +
             $"DELETE {{ GRAPH {g.DataIri} {{ ?x ?p ?o }} }} WHERE {{ GRAPH {g.DataIri} {{ ?x code:kind \"external\" ; ?p ?o . FILTER NOT EXISTS {{ ?s ?q ?x }} }} }}",
             ct);
         _logger?.LogInformation("[CodeGraph] {Count} nodi esterni senza archi tolti dal grafo", n);
@@ -122,7 +118,7 @@ public sealed partial class CodeGraphStore : ICodeGraphStore
         var timeout = CodeQueryBudget.Clamp(wanted);
         try
         {
-            return await _client.QueryAsync(endpoint, "code", Prefix + sparql, timeout, ct, accept);
+            return await _client.QueryAsync(endpoint, "code", CodeOntology.SparqlPrefixes + sparql, timeout, ct, accept);
         }
         catch (FusekiRequestException ex) when (ex.StatusCode == 503)
         {
@@ -202,7 +198,7 @@ public sealed partial class CodeGraphStore : ICodeGraphStore
     {
         var endpoint = await _fuseki.EnsureRunningAsync(ct);
         // Updates that already carry their own PREFIX lines get no second prefix block.
-        var body = sparqlUpdate.StartsWith("PREFIX", StringComparison.Ordinal) ? sparqlUpdate : Prefix + sparqlUpdate;
+        var body = sparqlUpdate.StartsWith("PREFIX", StringComparison.Ordinal) ? sparqlUpdate : CodeOntology.SparqlPrefixes + sparqlUpdate;
         try
         {
             await _client.UpdateAsync(endpoint, "code", body, CodeGraphTimeouts.Write, ct);

@@ -120,8 +120,8 @@ public sealed class CodeOverview
     public Dictionary<string, int> SymbolsByKind { get; set; } = new();
     public Dictionary<string, int> SymbolsByLanguage { get; set; } = new();
     public Dictionary<string, int> EdgesByRelation { get; set; } = new();
-    public List<(CodeSymbolView Symbol, int Edges)> MostConnected { get; set; } = new();
-    public List<(string Path, int Symbols, string Language)> LargestFiles { get; set; } = new();
+    public List<(CodeSymbolView Sym, int Degree)> MostConnected { get; set; } = new();
+    public List<(string Path, int Symbols, string Summary)> LargestFiles { get; set; } = new();
 }
 
 public sealed class CodeProgramCounts
@@ -221,7 +221,7 @@ public sealed class CodeGraphMapLink
 public sealed class CodeGraphMapPartLinks
 {
     public string Part { get; set; }
-    public int Block { get; set; }
+    public int? Block { get; set; }
     public int Blocks { get; set; }
     public List<CodeGraphMapLink> Links { get; set; } = new();
 }

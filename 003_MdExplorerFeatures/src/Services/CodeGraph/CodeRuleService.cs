@@ -322,7 +322,7 @@ public sealed class CodeRuleService
         // Each method is queried once even if several loaders name it; dynamic call sites are
         // included.
         foreach (var method in loaders.Select(l => l.Method).Distinct(StringComparer.Ordinal))
-            sitesByMethod[method] = await _store.CallSitesAsync(projectPath, method!, ct, includeDynamic: true);
+            sitesByMethod[method] = await _store.CallSitesAsync(projectPath, method!, ct, withFileNames: true);
 
         var entries = XmlCatalogLinker.Entries(
             await _store.SymbolsOfLanguagesAsync(projectPath, catalogs.Where(l => l.Xml != null).Select(l => l.Id).ToList(), ct));

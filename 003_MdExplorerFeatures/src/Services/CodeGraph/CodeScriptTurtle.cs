@@ -33,7 +33,7 @@ public static class CodeScriptTurtle
 
     private const string RdfType = "http://www.w3.org/1999/02/22-rdf-syntax-ns#type";
 
-    private static readonly string Ns = "https://code-graph.example/ns/code#";
+    private static readonly string Ns = CodeOntology.Namespace;
 
     /// <summary>
     /// Le proprietà ammesse per ogni classe.

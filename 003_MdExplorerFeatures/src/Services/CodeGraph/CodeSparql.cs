@@ -36,9 +36,7 @@ public static class CodeSparql
 
     /// <summary>Prefissi premessi a ogni query.</summary>
     public const string Prefixes =
-        "PREFIX code: <https://code-graph.example/ns/code#>\n"
-        + "PREFIX text: <http://jena.apache.org/text#>\n"
-        + "PREFIX xsd: <http://www.w3.org/2001/XMLSchema#>\n"
+        CodeOntology.SparqlPrefixes
         + "PREFIX rdf: <http://www.w3.org/1999/02/22-rdf-syntax-ns#>\n"
         + "PREFIX rdfs: <http://www.w3.org/2000/01/rdf-schema#>\n"
         + "PREFIX owl: <http://www.w3.org/2002/07/owl#>\n";

@@ -151,7 +151,7 @@ public static class CodeTBox
             .Select(a => (a.c.Key, a.p, Range: RangeOn.TryGetValue(a.c.Key + "." + a.p, out var on) ? on
                 : Properties.TryGetValue(a.p, out var type) ? type.Range : null));
 
-    private const string VocabNamespace = "https://code-graph.example/ns/code#";
+    private const string VocabNamespace = CodeOntology.Namespace;
     /// <summary>
     /// This is written into owl:versionInfo as a quoted literal, not as an integer.
     /// </summary>

@@ -9,8 +9,7 @@ namespace MdExplorer.Features.Services.CodeGraph;
 /// </summary>
 public static class CodeTripleWriter
 {
-    private const string Prefixes =
-        "PREFIX code: <https://codegraph.example/ns/code#>\nPREFIX text: <http://jena.apache.org/text#>\nPREFIX xsd: <http://www.w3.org/2001/XMLSchema#>\n";
+    private const string Prefixes = CodeOntology.SparqlPrefixes;
 
     /// <summary>
     /// Written as code:schema on every file, rule set and description set node. Changing it affects

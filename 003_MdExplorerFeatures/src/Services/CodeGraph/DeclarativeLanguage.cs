@@ -19,6 +19,9 @@ public sealed class DeclarativeLanguage {
 
     public const string LegacyFileSuffix = ".lang.yml";
 
+    /// <summary>The code: namespace a language package's TBox is written in.</summary>
+    public const string NamespaceUri = CodeOntology.Namespace;
+
     /// <summary>L'unico schema che questo motore sa leggere.</summary>
     public const int CurrentSchema = 1;
 

@@ -46,7 +46,7 @@ public sealed class DotNetProject
   /// <summary>
   ///  GUID e nome dei progetti a cui un VisualStudioProject fa riferimento.
   /// </summary>
-  public System.Collections.Generic.IReadOnlyList<(string Guid, string Name)> ProjectReferenceGuids { get; init; } = System.Array.Empty<(string, string)>();
+  public System.Collections.Generic.IReadOnlyList<(string Project, string Hint)> ProjectReferenceGuids { get; init; } = System.Array.Empty<(string, string)>();
 
   public static DotNetProject Load(string path)
   {

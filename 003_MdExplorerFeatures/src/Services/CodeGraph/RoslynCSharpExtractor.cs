@@ -306,7 +306,7 @@ public sealed class RoslynCSharpExtractor : RoslynExtractorBase
             MemberBindingExpressionSyntax conditional => conditional.Name,
             _ => null,
         };
-        IReadOnlyList<string>? arguments = null;
+        List<string>? arguments = null;
         // nameof(x) parses as an invocation. Clearing the callee leaves it with no argument values
         // or nodes.
         if (callee == "nameof")

@@ -98,8 +98,8 @@ public abstract partial class RoslynExtractorBase : ICodeExtractor
         var borrowedLibraries = new Dictionary<ProjectGroup, List<string>>();
         // Lazy, so the disk is scanned for libraries and projects only when some reference has to
         // be looked for elsewhere.
-        var librariesOnDisk = local ? new Lazy<List<string>>(LibrariesOnDisk) : null;
-        var projectsOnDisk = local ? new Lazy<List<(string Key, List<(string Type, string Path, string Origin)> Links)>>(CandidateProjects) : null;
+        var librariesOnDisk = local ? new Lazy<List<string>>(() => LibrariesOnDisk(request.ProjectPath)) : null;
+        var projectsOnDisk = local ? new Lazy<List<(string Key, List<(string Type, string Path, string Origin)> Links)>>(() => CandidateProjects(request.ProjectPath)) : null;
         if (local)
             AddForeignGroups(groups, groupByFile, request, result.Warnings, ct);
 

@@ -47,7 +47,7 @@ public abstract partial class RoslynExtractorBase : ICodeExtractor
             // The type is declared before any edge, so its id exists for the contains and
             // inheritance edges below.
             var typeId = context.Declare(symbol, decl, KindOf(symbol),
-                symbol.ToDisplayString(SignatureFormat));
+                symbol.ToDisplayString(SignatureFormat), null);
             context.Annotate(typeId, decl);
 
             // A nested type is contained by its enclosing type.
@@ -104,7 +104,7 @@ public abstract partial class RoslynExtractorBase : ICodeExtractor
                         // otherwise a receiver that is the type itself is recorded.
                         foreach (var (handler, ownControl) in HandledEvents(node))
                         {
-                            context.Handler(handler, methodId, Line(handler), direct: true);
+                            context.Handler(handler, methodId, Line(handler), certain: true);
                             if (ownControl is not null)
                                 context.ControlHandler(ownControl, methodId, Line(handler));
                             else if (OwnEventReceiver(handler) is { } receiver)

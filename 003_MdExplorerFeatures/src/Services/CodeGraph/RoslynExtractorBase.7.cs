@@ -228,7 +228,7 @@ public abstract partial class RoslynExtractorBase : ICodeExtractor
             Func<string, string?> core, bool certain, string? condition, bool fromCallersHere)
         {
             // An invisible character does not make a procedure named two ways.
-            var names = value.Known.Select(k => k.Trim()).Where(ProcedureName.IsMatch).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var names = value.Known.Select(k => k.Trim()).Where(k => ProcedureName.IsMatch(k)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             var combined = value.Combined ? "combination of pieces not verified" : null;
             foreach (var name in names)
                 SqlEdge(ownerId, name, SqlAccess.Call, false, line, NameGuard(core(name), names.Count,

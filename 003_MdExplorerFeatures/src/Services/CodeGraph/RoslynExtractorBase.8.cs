@@ -194,7 +194,7 @@ public abstract partial class RoslynExtractorBase : ICodeExtractor
             {
                 result.AddRange(_perimeter.OverridesOf(target).Select(o => o.OriginalDefinition));
             }
-            return result.Distinct(SymbolEqualityComparer.Default);
+            return result.Distinct(SymbolEqualityComparer.Default).Cast<IMethodSymbol>();
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using Microsoft.Extensions.Logging;
 
 namespace MdExplorer.Features.Services.CodeGraph.Grammars;
