@@ -135,6 +135,12 @@ public sealed class Node
         return nodes;
     }
 
+    /// Two wrappers of one node of one tree are equal, as tree-sitter's ts_node_eq says.
+    public override bool Equals(object? obj) => obj is Node other && other._node.Id == _node.Id && ReferenceEquals(other._tree, _tree);
+    public override int GetHashCode() => _node.Id.GetHashCode();
+    public static bool operator ==(Node? a, Node? b) => a is null ? b is null : a.Equals(b);
+    public static bool operator !=(Node? a, Node? b) => !(a == b);
+
     public override string ToString() => Type;
 }
 
