@@ -59,4 +59,16 @@ public static class ProjectsManager
         var name = GroupsName(projectPath);
         return db.GetDal<Setting>().GetList().Where(s => s.Name == name).ToList().FirstOrDefault();
     }
+
+    private static string McpExecutableName => OperatingSystem.IsWindows() ? "MdExplorer.Mcp.exe" : "MdExplorer.Mcp";
+
+    /// <summary>
+    /// The MCP server's executable, in the <c>mcp</c> folder of the installation (the MCP project builds
+    /// into the service's output there). Null when it is not there.
+    /// </summary>
+    public static string? ResolveMcpExecutable(string baseDirectory)
+    {
+        var installed = Path.Combine(baseDirectory, "mcp", McpExecutableName);
+        return File.Exists(installed) ? installed : null;
+    }
 }
