@@ -36,7 +36,7 @@ public sealed class ClangCppExtractor : ICodeExtractor
 
     public string LanguageId => "cpp";
     public string ExtractorName => "clang";
-    public string ExtractorVersion => "1+clang23.1.5";
+    public string ExtractorVersion => "1+clang" + ClangToolchain.Version;
     public string Availability => _store.IsInstalled
         ? "ready"
         : UiText.Say($"compilatore C/C++ da scaricare (circa {ClangToolchain.ApproxDownloadMb(_store.Rid)} MB)",

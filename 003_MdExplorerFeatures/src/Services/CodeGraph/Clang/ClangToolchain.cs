@@ -12,8 +12,11 @@ namespace MdExplorer.Features.Services.CodeGraph.Clang;
 /// </summary>
 public static class ClangToolchain
 {
-    /// <summary>The one compiler version MdExplorer is built and tested against.</summary>
-    public const string Version = "23.1.5";
+    /// <summary>
+    /// The one compiler version MdExplorer is built and tested against: the libclang that the ClangSharp
+    /// binding of this build (21.1.8.3, whose libClangSharp links libclang.so.21.1) is made for.
+    /// </summary>
+    public const string Version = "21.1.8";
 
     /// <summary>Environment variable pointing at an already installed Clang.</summary>
     public const string HomeVariable = "MDE_CLANG_HOME";

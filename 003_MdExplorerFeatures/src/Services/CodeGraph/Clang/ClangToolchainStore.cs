@@ -23,7 +23,7 @@ public sealed class ClangToolchainStore
 
     /// <summary>
     /// This is fixed when the store is built. With the pinned version, DownloadHome for "linux-x64"
-    /// is {appData}/clang/linux-x64/23.1.5.
+    /// is {appData}/clang/linux-x64/21.1.8.
     /// </summary>
     public string Rid { get; } = GrammarCatalog.CurrentRid();
 
