@@ -90,6 +90,9 @@ services.AddSingleton<MdExplorer.Services.AgentRun.IAgentTurnDiary>(sp => sp.Get
 services.AddSingleton<MdExplorer.Services.AgentRun.IAgentActivityBoard>(sp => sp.GetRequiredService<MdExplorer.Services.AgentRun.AgentTurnDiary>());
 services.AddHostedService<MdExplorer.Services.AgentRun.AgentTurnDiaryBroadcaster>();
 
+// [redmine] Redmine per project (api/redmine): the client over the default HttpClient of the factory.
+services.AddSingleton<MdExplorer.Features.Services.Redmine.IRedmineClient, MdExplorer.Features.Services.Redmine.RedmineClient>();
+
 var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();
 UiText.Language = app.Services.GetRequiredService<IUiLanguage>();
