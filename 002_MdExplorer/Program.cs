@@ -31,6 +31,18 @@ services.AddSingleton<INativeGitRunner, NativeGitRunner>();
 services.AddSingleton<ResourceMonitor>();
 services.AddHostedService(sp => sp.GetRequiredService<ResourceMonitor>());
 
+// [telegram] Remote control and the project bot (J25, J26). The Bot API's and GitHub's hosts that the code names
+// reach the base address of the setting OutsideHosts:<host> where one is given (the stand-in, README).
+services.AddTransient<MdExplorer.Services.Telegram.OutsideHostHandler>();
+services.AddHttpClient(MdExplorer.Services.Telegram.TelegramBotApi.HttpClientName).AddHttpMessageHandler<MdExplorer.Services.Telegram.OutsideHostHandler>();
+services.AddHttpClient(Microsoft.Extensions.Options.Options.DefaultName).AddHttpMessageHandler<MdExplorer.Services.Telegram.OutsideHostHandler>();
+services.AddSingleton<MdExplorer.Services.Telegram.TelegramBotApi>();
+services.AddSingleton<MdExplorer.Services.Telegram.TelegramSettingsStore>();
+services.AddSingleton<MdExplorer.Services.Telegram.TelegramRemoteService>();
+services.AddHostedService(sp => sp.GetRequiredService<MdExplorer.Services.Telegram.TelegramRemoteService>());
+services.AddSingleton<MdExplorer.Services.Telegram.ProjectBotService>();
+services.AddSingleton<MdExplorer.Services.Telegram.TelegramPairingService>();
+
 var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();
 UiText.Language = app.Services.GetRequiredService<IUiLanguage>();
