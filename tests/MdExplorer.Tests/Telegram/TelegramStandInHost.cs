@@ -10,13 +10,14 @@ namespace MdExplorer.Tests.Telegram;
 static class TelegramStandInHost
 {
     public static HttpClient Http { get; private set; } = null!;
+    static Microsoft.AspNetCore.Builder.WebApplication _app = null!;
 
     [ModuleInitializer]
     internal static void Start()
     {
-        var app = TelegramStandIn.StandIn.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
-        app.StartAsync().GetAwaiter().GetResult();
-        var url = app.Urls.First();
+        _app = TelegramStandIn.StandIn.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
+        _app.StartAsync().GetAwaiter().GetResult();
+        var url = _app.Urls.First();
         Http = new HttpClient { BaseAddress = new Uri(url) };
         ServiceFixture.Environment["Telegram__ManagerUrl"] = url;
         ServiceFixture.Environment["OutsideHosts__api.telegram.org"] = url;
