@@ -1,3 +1,9 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+using MdExplorer.Service.Models;
+using MdExplorer.Utilities;
+using System.Text.Json;
+
 namespace MdExplorer.Services.Telegram;
 
 /// <summary>State of the project channel — derived, never stored (§2). Only <see cref="State"/> is
