@@ -8,7 +8,9 @@ using MdExplorer.Features.Services.SetupGuide;
 using MdExplorer.Features.Services.KnowledgeGraph;
 using MdExplorer.Features.Services.RootChanges;
 using MdExplorer.Features.Utilities;
+using MdExplorer.Features.Services.Ocr;
 using MdExplorer.Hubs;
+using MdExplorer.Service.Services.Ocr;
 using MdExplorer.Services;
 using MdExplorer.Services.CodeGraph;
 using MdExplorer.Services.Diagnostics;
@@ -69,6 +71,14 @@ services.AddSingleton<StartupNotices>();
 services.AddSingleton<JavaHealthService>();
 services.AddHostedService(sp => sp.GetRequiredService<JavaHealthService>());
 
+// [conversion] Document conversion: the OCR engine and models, pdf, Word and Excel into markdown.
+services.Configure<LocalModelOptions>(builder.Configuration.GetSection(LocalModelOptions.Section));
+services.AddSingleton<IModelDownloadService, ModelDownloadService>();
+services.AddSingleton<ILlamaBackendService, LlamaBackendService>();
+services.AddSingleton<IOcrEngine, OcrEngine>();
+services.AddSingleton<IPdfOcrService, PdfOcrService>();
+services.AddSingleton<IDocumentConversionJobs, DocumentConversionJobs>();
+
 // [telegram] Remote control and the project bot (J25, J26). The Bot API's and GitHub's hosts that the code names
 // reach the base address of the setting OutsideHosts:<host> where one is given (the stand-in, README).
 services.AddTransient<MdExplorer.Services.Telegram.OutsideHostHandler>();
@@ -101,6 +111,9 @@ app.Lifetime.ApplicationStarted.Register(() =>
 _ = UiText.Language.Current;
 // The MCP server in the user's Codex configuration, for the terminals the program embeds.
 CodexMcp.RegisterInstallationForUser(string.Empty);
+
+// [conversion] A llama-server left by a session that was not closed goes.
+app.Services.GetRequiredService<IOcrEngine>().KillOrphan();
 
 app.Run();
 
