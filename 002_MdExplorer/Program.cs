@@ -7,6 +7,7 @@ using MdExplorer.Services;
 using MdExplorer.Services.Diagnostics;
 using MdExplorer.Services.Git;
 using MdExplorer.Services.Security;
+using MdExplorer.Services.Templates;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 
@@ -30,6 +31,9 @@ services.AddSingleton<INativeGitRunner, NativeGitRunner>();
 
 services.AddSingleton<ResourceMonitor>();
 services.AddHostedService(sp => sp.GetRequiredService<ResourceMonitor>());
+
+// [templates] The template showcase (api/templateshowcase).
+services.AddSingleton<ITemplateShowcase, TemplateShowcase>();
 
 var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();

@@ -183,7 +183,7 @@ public sealed class TemplateManifest
     /// <para>EN – The slide in the working language, with the fallback to
     /// <see cref="SlidesFallbackLanguage"/>: <c>null</c> if there is neither.</para>
     /// </summary>
-    public (string Language, string From)? SlidesFor(string language)
+    public (string language, string file)? SlidesFor(string language)
     {
         // With no Slides at all, the result is null straight away and the fallback is not tried.
         if (Slides == null) return null;

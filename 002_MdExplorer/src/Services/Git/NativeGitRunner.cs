@@ -4,7 +4,7 @@ using System.Text;
 namespace MdExplorer.Services.Git;
 
 /// One run of the git program.
-public sealed record GitRunResult(int ExitCode, string Stdout, string Stderr, bool TimedOut = false)
+public sealed record GitResult(int ExitCode, string Stdout, string Stderr, bool TimedOut = false)
 {
     public bool Ok => ExitCode == 0 && !TimedOut;
 
@@ -17,12 +17,12 @@ public sealed record GitRunResult(int ExitCode, string Stdout, string Stderr, bo
 /// Runs the git program installed on this machine in a folder.
 public interface INativeGitRunner
 {
-    Task<GitRunResult> RunAsync(string workingDirectory, IEnumerable<string> args, CancellationToken ct = default, int timeoutMs = 120_000);
+    Task<GitResult> RunAsync(string workingDirectory, IEnumerable<string> args, CancellationToken ct = default, int timeoutMs = 120_000);
 }
 
 public sealed class NativeGitRunner : INativeGitRunner
 {
-    public async Task<GitRunResult> RunAsync(string workingDirectory, IEnumerable<string> args, CancellationToken ct = default, int timeoutMs = 120_000)
+    public async Task<GitResult> RunAsync(string workingDirectory, IEnumerable<string> args, CancellationToken ct = default, int timeoutMs = 120_000)
     {
         var psi = new ProcessStartInfo("git")
         {
@@ -47,8 +47,8 @@ public sealed class NativeGitRunner : INativeGitRunner
         {
             try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
             ct.ThrowIfCancellationRequested();
-            return new GitRunResult(-1, "", "", TimedOut: true);
+            return new GitResult(-1, "", "", TimedOut: true);
         }
-        return new GitRunResult(process.ExitCode, await stdout, await stderr);
+        return new GitResult(process.ExitCode, await stdout, await stderr);
     }
 }

@@ -12,7 +12,7 @@ public static class DocumentViewPipeline
     /// A blank or whitespace-only Jira URL leaves Jira links out of the pipeline instead of
     /// failing.
     /// </summary>
-    public static MarkdownPipeline Build(string jiraUrl)
+    public static MarkdownPipeline Build(string jiraUrl = null)
     {
         var builder = new MarkdownPipelineBuilder()
             .UseAdvancedExtensions()
