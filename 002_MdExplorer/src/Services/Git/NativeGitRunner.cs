@@ -12,6 +12,9 @@ public sealed record GitResult(int ExitCode, string Stdout, string Stderr, bool 
     public string Describe() => TimedOut ? "git timed out"
         : !string.IsNullOrWhiteSpace(Stderr) ? Stderr.Trim()
         : $"git exited with {ExitCode}";
+
+    /// The same line, under the name the transport's callers read.
+    public string Error => Describe();
 }
 
 /// Runs the git program installed on this machine in a folder.
