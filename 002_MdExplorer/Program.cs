@@ -50,8 +50,14 @@ services.AddSingleton<RootChangeReview>();
 services.AddSingleton<MdeAutoCommit>();
 services.AddHostedService(sp => sp.GetRequiredService<MdeAutoCommit>());
 
-// [templates] The template showcase (api/templateshowcase).
+// [templates] The template showcase (api/templateshowcase); projects from template repositories, their
+// methods, theory, updates and agent city (api/MdProjects/template..., agent-city): one creator for all four.
 services.AddSingleton<ITemplateShowcase, TemplateShowcase>();
+services.AddSingleton<ProjectTemplateCreator>();
+services.AddSingleton<IProjectTemplateCreator>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
+services.AddSingleton<IProjectTemplateTheory>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
+services.AddSingleton<IProjectTemplateUpdates>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
+services.AddSingleton<IProjectAgentCity>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
 
 var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();

@@ -2,6 +2,9 @@ using Ad.Tools.Dal.Extensions;
 using MdExplorer.Abstractions.DB;
 using MdExplorer.Abstractions.Entities.UserDB;
 using MdExplorer.Features.Services;
+using MdExplorer.Service.Models;
+using MdExplorer.Services.CodeGraph;
+using MdExplorer.Utilities;
 
 namespace MdExplorer.Service;
 
@@ -59,4 +62,38 @@ public static class ProjectsManager
         var name = GroupsName(projectPath);
         return db.GetDal<Setting>().GetList().Where(s => s.Name == name).ToList().FirstOrDefault();
     }
+
+    /// <summary>The entries MDE keeps out of a project's repository: the folder of what it makes for this machine.</summary>
+    private static readonly string[] GitignoreEntries = [".md/"];
+
+    /// <summary>Adds MDE's entries that the project's <c>.gitignore</c> lacks, making the file when there is none.</summary>
+    public static void EnsureGitignoreEntries(string projectPath)
+    {
+        var file = Path.Combine(projectPath, ".gitignore");
+        var text = File.Exists(file) ? File.ReadAllText(file) : "";
+        var lines = text.Split('\n').Select(l => l.Trim()).ToHashSet();
+        var missing = GitignoreEntries.Where(e => !lines.Contains(e)).ToList();
+        if (missing.Count == 0 && File.Exists(file)) return;
+        File.WriteAllText(file, text + (text.Length == 0 || text.EndsWith('\n') ? "" : "\n") + string.Concat(missing.Select(e => e + "\n")));
+    }
+
+    /// <summary>
+    /// Readies a project just checked out from its template: MDE's <c>.gitignore</c> entries, and in
+    /// <c>.development.yml</c> the engine asked for, else the one the template names, else none.
+    /// <c>EngineChosen</c> says the engine was asked for.
+    /// </summary>
+    public static (HarnessTarget Harness, bool EngineChosen) PrepareTemplateProject(string projectPath, HarnessTarget? requested)
+    {
+        EnsureGitignoreEntries(projectPath);
+        var file = DevelopmentConfigFile.PathIn(projectPath);
+        var config = File.Exists(file) ? DevelopmentConfigFile.Config(file) : new DevelopmentConfig();
+        var harness = requested ?? HarnessSettings.Read(projectPath) ?? HarnessTarget.None;
+        (config.Harness ??= new()).Target = HarnessSettings.IdOf(harness);
+        MdeRepoWriter.WriteDevelopmentConfig(file, config, new MdeWhy("il motore del progetto", "the project's engine"));
+        return (harness, requested is not null);
+    }
+
+    /// <summary>Whether the project's code graph goes into Fuseki on this machine (its per-project load setting).</summary>
+    public static bool IsFusekiEnabled(IServiceProvider services, string projectPath)
+        => ActivatorUtilities.GetServiceOrCreateInstance<CodeGraphAutoScanPreference>(services).IsLoadEnabled(projectPath);
 }

@@ -56,4 +56,14 @@ public static class MdeOwnedFiles
     /// <summary>The owned name in <paramref name="folder"/> that is <paramref name="fullPath"/>, or null.</summary>
     public static string? Find(string folder, string fullPath)
         => Names.FirstOrDefault(n => string.Equals(Path.Combine(folder, n), Path.GetFullPath(fullPath), StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>An agent asset MDE writes (project-relative, '/' separated): a name with the reserved prefix
+    /// under a folder the engines read, as <see cref="MdExplorer.Features.Services.GitIgnore.MdeHarnessAssets"/> says.</summary>
+    public static bool IsMdeAsset(string relativePath)
+    {
+        var parts = relativePath.Replace('\\', '/').Split('/', StringSplitOptions.RemoveEmptyEntries);
+        return parts.Length >= 2
+            && MdExplorer.Features.Services.GitIgnore.MdeHarnessAssets.HarnessRoots.Contains(parts[0], StringComparer.OrdinalIgnoreCase)
+            && parts.Skip(1).Any(p => p.StartsWith("mde-", StringComparison.OrdinalIgnoreCase));
+    }
 }
