@@ -26,6 +26,7 @@ public class ProjectTemplateTests
         [".mde-template/demo/CHANGELOG.md"] = "## 1.0.0 — 2026-01-01\n- first\n",
         [".mde-template/demo/theory/intro.md"] = "# Intro\n",
         ["README.md"] = "# version one\n",
+        [".development.yml"] = "folders:\n- path: docs\n",
     });
 
     static string NewFolder() => Path.Combine(Directory.CreateTempSubdirectory("mde-new").FullName, "project");
@@ -78,6 +79,7 @@ public class ProjectTemplateTests
             [".mde-template/demo/mde-template.yml"] = TemplateRepo.Manifest("demo", "project", "1.1.0"),
             [".mde-template/demo/CHANGELOG.md"] = "## 1.1.0 — 2026-02-01\n- a new README\n\n## 1.0.0 — 2026-01-01\n- first\n",
             ["README.md"] = "# version two\n",
+            [".development.yml"] = "folders:\n- path: docs\n- path: src\n",
         }, "1.1.0");
 
         var updates = await PostAsync("template/updates", new { path });
@@ -88,6 +90,10 @@ public class ProjectTemplateTests
         var applied = await PostAsync("template/update", new { path, id = "demo" });
         Assert.Equal("1.1.0", applied.GetProperty("to").GetString());
         Assert.Equal("# version two\n", File.ReadAllText(Path.Combine(path, "README.md")));
+        // The template's .development.yml and the project's rows both changed it: merged key by key.
+        var config = File.ReadAllText(Path.Combine(path, ".development.yml"));
+        Assert.Contains("- path: src", config);
+        Assert.Contains("version: 1.1.0", config);
 
         await PostAsync("agent-city", new { path, language = "None" });
         Assert.Contains("| City owner |", File.ReadAllText(Path.Combine(path, "agent-city", "responsibilities.md")));
