@@ -48,11 +48,9 @@ public static class ProjectsManager
         }
     }
 
-    /// <summary>Writes the MCP server with the project's groups into the agents' configuration.</summary>
+    /// <summary>Writes the MCP server with the project's groups into the user's Codex configuration.</summary>
     public static void RefreshMcpRegistration(string projectPath, string mcpGroupsArgument)
-        => throw new InvalidOperationException(UiText.Say(
-            $"Registrazione MCP di {projectPath} ({mcpGroupsArgument}) non disponibile: manca la configurazione di Codex.",
-            $"MCP registration of {projectPath} ({mcpGroupsArgument}) is not available: the Codex setup is missing."));
+        => CodexMcp.RegisterInstallationForUser(mcpGroupsArgument);
 
     private static string GroupsName(string projectPath)
         => McpGroupsSetting + ":" + Path.GetFullPath(projectPath).TrimEnd(Path.DirectorySeparatorChar);
@@ -61,6 +59,18 @@ public static class ProjectsManager
     {
         var name = GroupsName(projectPath);
         return db.GetDal<Setting>().GetList().Where(s => s.Name == name).ToList().FirstOrDefault();
+    }
+
+    private static string McpExecutableName => OperatingSystem.IsWindows() ? "MdExplorer.Mcp.exe" : "MdExplorer.Mcp";
+
+    /// <summary>
+    /// The MCP server's executable, in the <c>mcp</c> folder of the installation (the MCP project builds
+    /// into the service's output there). Null when it is not there.
+    /// </summary>
+    public static string? ResolveMcpExecutable(string baseDirectory)
+    {
+        var installed = Path.Combine(baseDirectory, "mcp", McpExecutableName);
+        return File.Exists(installed) ? installed : null;
     }
 
     /// <summary>The entries MDE keeps out of a project's repository: the folder of what it makes for this machine.</summary>
