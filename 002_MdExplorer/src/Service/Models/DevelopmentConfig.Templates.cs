@@ -7,9 +7,6 @@ public partial class DevelopmentConfig
     public List<ProjectTemplateConfig>? Templates { get; set; }
 
     public AgentCityConfig? AgentCity { get; set; }
-
-    /// <summary>The agent engine the project works with.</summary>
-    public HarnessConfig? Harness { get; set; }
 }
 
 /// <summary>A template of the project: where it comes from, in which language and version; a detached
@@ -36,10 +33,4 @@ public class AgentCityConfig
     public string? OwnershipDoc { get; set; }
     public List<string>? WorkflowDocs { get; set; }
     public string? RoomSecret { get; set; }
-}
-
-/// <summary>The engine by its id (claude, codex, copilot, opencode, none).</summary>
-public class HarnessConfig
-{
-    public string? Target { get; set; }
 }
