@@ -52,8 +52,8 @@ namespace MdExplorer.Features.Services.CodeGraph
     public static class CodeOntology
     {
         /// <summary>
-        /// Namespace, the code: prefix in SparqlPrefixes and the full IRIs below must stay in step.
-        /// Name is Namespace plus "name", so changing one means changing all of them.
+        /// The one spelling of the code: namespace: every writer and reader of the graph and of the
+        /// scripts takes it from here, and the prefixes and full IRIs below are built from it.
         /// </summary>
         public const string Namespace = "https://codegraph.example/ns/code#";
         public const string Prefix = "code";
@@ -62,11 +62,11 @@ namespace MdExplorer.Features.Services.CodeGraph
         /// Each PREFIX line ends in a newline, so the block can go straight in front of a query
         /// body. text: is the Jena full-text namespace.
         /// </summary>
-        public const string SparqlPrefixes = "PREFIX code: <https://codegraph.example/ns/code#>\nPREFIX text: <http://jena.apache.org/text#>\nPREFIX xsd: <http://www.w3.org/2001/XMLSchema#>\n";
-        public const string Name = "https://codegraph.example/ns/code#name";
-        public const string QualifiedName = "https://codegraph.example/ns/code#qualifiedName";
-        public const string Summary = "https://codegraph.example/ns/code#summary";
-        public const string Description = "https://codegraph.example/ns/code#description";
+        public const string SparqlPrefixes = "PREFIX code: <" + Namespace + ">\nPREFIX text: <http://jena.apache.org/text#>\nPREFIX xsd: <http://www.w3.org/2001/XMLSchema#>\n";
+        public const string Name = Namespace + "name";
+        public const string QualifiedName = Namespace + "qualifiedName";
+        public const string Summary = Namespace + "summary";
+        public const string Description = Namespace + "description";
         /// <summary>
         /// From here on, class names are prefixed names, not full IRIs. They only resolve in a
         /// query that starts with SparqlPrefixes.
@@ -199,25 +199,20 @@ namespace MdExplorer.Features.Services.CodeGraph
         Task<List<CodeParserProfile>> ParserProfilesAsync(string projectPath, CancellationToken ct = default);
         Task<List<CodeParserProfile>> ParserProfilesAsync(string projectPath, string folder, CancellationToken ct = default);
         Task<List<CodeExternalUse>> ExternalUsesAsync(string projectPath, string pathPrefix, CancellationToken ct = default);
-        /// <summary>
-        /// Tuple results have unnamed elements, so their order is a contract shared with every
-        /// implementation. Swapping two elements of the same type breaks callers without a compile
-        /// error.
-        /// </summary>
-        Task<(int, int)> DescribedCountsAsync(string projectPath, string pathPrefix, CancellationToken ct = default);
-        Task<List<(CodeSymbolView, int)>> EntryPointsAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
-        Task<List<(string, int, string)>> FilesUnderAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
+        Task<(int All, int Described)> DescribedCountsAsync(string projectPath, string pathPrefix, CancellationToken ct = default);
+        Task<List<(CodeSymbolView Symbol, int Score)>> EntryPointsAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
+        Task<List<(string Path, int Symbols, string Summary)>> FilesUnderAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
         Task<List<CodeSymbolView>> TopLevelTypesAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
-        Task<List<(CodeSymbolView, int, int)>> HotspotsAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
+        Task<List<(CodeSymbolView Symbol, int Calls, int Callers)>> HotspotsAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
         Task<List<CodeSymbolView>> UnusedAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
-        Task<List<(CodeSymbolView, string, int)>> UncertainAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
+        Task<List<(CodeSymbolView Symbol, string Confidence, int Edges)>> UncertainAsync(string projectPath, string pathPrefix, int limit, CancellationToken ct = default);
         Task<CodeSparqlResult> SparqlAsync(string projectPath, string query, int limit, CancellationToken ct = default);
-        Task<List<(string, string, string, int)>> FileEdgesAsync(string projectPath, CancellationToken ct = default);
-        Task<List<(string, string, string, int)>> FileEdgesAsync(string projectPath, string fromPrefix, CancellationToken ct = default);
+        Task<List<(string From, string To, string Relation, int Edges)>> FileEdgesAsync(string projectPath, CancellationToken ct = default);
+        Task<List<(string From, string To, string Relation, int Edges)>> FileEdgesAsync(string projectPath, string fromPrefix, CancellationToken ct = default);
         Task<IReadOnlyList<CodeNavEdge>> NavigationEdgesAsync(string projectPath, CancellationToken ct = default);
         Task<IReadOnlyList<CodeNavEdge>> NavigationEdgesOfAsync(string projectPath, IReadOnlyCollection<string> ids, bool outgoing, CancellationToken ct = default);
-        Task<List<(string, string, string, string)>> SymbolsOfKindsAsync(string projectPath, IReadOnlyCollection<string> kinds, IReadOnlyCollection<string> pathPrefixes, CancellationToken ct = default);
-        Task<List<(string, string)>> FileProjectsAsync(string projectPath, CancellationToken ct = default);
+        Task<List<(string Id, string Kind, string Qn, string Path)>> SymbolsOfKindsAsync(string projectPath, IReadOnlyCollection<string> kinds, IReadOnlyCollection<string> pathPrefixes, CancellationToken ct = default);
+        Task<List<(string Path, string ProjectPath)>> FileProjectsAsync(string projectPath, CancellationToken ct = default);
         Task<List<string>> PagesWithoutClassAsync(string projectPath, string pathPrefix, CancellationToken ct = default);
         Task<List<CodeOwnerMember>> OwnersWithMembersAsync(string projectPath, IEnumerable<string> keys, CancellationToken ct = default);
         Task<List<CodeOwnerMember>> PagesAsync(string projectPath, IReadOnlyCollection<string> pageLanguages, CancellationToken ct = default);
@@ -229,7 +224,7 @@ namespace MdExplorer.Features.Services.CodeGraph
         /// This progress callback takes two ints, unlike the three-argument progress of the load
         /// methods.
         /// </summary>
-        Task<(long, long)> TripleCountsAsync(string projectPath, string folderRelative, CancellationToken ct = default, Action<int, int> progress = null);
+        Task<(long Nodes, long Triples)> TripleCountsAsync(string projectPath, string folderRelative, CancellationToken ct = default, Action<int, int> progress = null);
         Task<CodeScanState> GetScanStateAsync(string projectPath, string programFolder, CancellationToken ct = default);
         Task UpsertScanStateAsync(string projectPath, CodeScanState state, CancellationToken ct = default);
         Task<int> RetireOldScriptsAsync(string projectPath, CancellationToken ct = default);
@@ -277,7 +272,7 @@ namespace MdExplorer.Features.Services.CodeGraph
         IReadOnlyList<string> Files();
         string Read(string logicalPath);
         CodeSourceFile Source(string logicalPath);
-        IEnumerable<(string, int, string)> Grep(Regex pattern, IReadOnlyCollection<string> extensions);
-        IEnumerable<(int, string, int, string)> GrepMany(IReadOnlyList<Regex> patterns, IReadOnlyCollection<string> extensions);
+        IEnumerable<(string File, int Line, string Text)> Grep(Regex pattern, IReadOnlyCollection<string> extensions);
+        IEnumerable<(int Pattern, string File, int Line, string Text)> GrepMany(IReadOnlyList<Regex> patterns, IReadOnlyCollection<string> extensions);
     }
 }
