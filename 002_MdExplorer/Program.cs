@@ -19,6 +19,7 @@ using MdExplorer.Services.RemoteFolders;
 using MdExplorer.Services.RootChanges;
 using MdExplorer.Services.Java;
 using MdExplorer.Services.Security;
+using MdExplorer.Services.Templates;
 using MdExplorer.Utilities;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -101,6 +102,15 @@ services.AddSingleton<MdExplorer.Services.Telegram.TelegramRemoteService>();
 services.AddHostedService(sp => sp.GetRequiredService<MdExplorer.Services.Telegram.TelegramRemoteService>());
 services.AddSingleton<MdExplorer.Services.Telegram.ProjectBotService>();
 services.AddSingleton<MdExplorer.Services.Telegram.TelegramPairingService>();
+
+// [templates] The template showcase (api/templateshowcase); projects from template repositories, their
+// methods, theory, updates and agent city (api/MdProjects/template..., agent-city): one creator for all four.
+services.AddSingleton<ITemplateShowcase, TemplateShowcase>();
+services.AddSingleton<ProjectTemplateCreator>();
+services.AddSingleton<IProjectTemplateCreator>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
+services.AddSingleton<IProjectTemplateTheory>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
+services.AddSingleton<IProjectTemplateUpdates>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
+services.AddSingleton<IProjectAgentCity>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
 
 var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();

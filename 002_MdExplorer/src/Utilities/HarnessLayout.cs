@@ -15,6 +15,24 @@ public sealed record HarnessLayout(string Id, string SkillsFolder)
     ];
 
     public static HarnessLayout For(HarnessTarget target) => All.Single(l => l.Id == HarnessSettings.IdOf(target));
+
+    /// The ids a project may name, "none" included.
+    public static string AllowedIds => string.Join(", ", All.Select(l => l.Id).Append(HarnessSettings.IdOf(HarnessTarget.None)));
+
+    /// The engine of an id (case ignored), or false when no engine has it.
+    public static bool TryParseId(string id, out HarnessTarget target)
+    {
+        target = Enum.GetValues<HarnessTarget>().FirstOrDefault(t => string.Equals(HarnessSettings.IdOf(t), id, StringComparison.OrdinalIgnoreCase));
+        return string.Equals(HarnessSettings.IdOf(target), id, StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// The folder the skills folder sits in, the engine's own.
+    public string RootFolder => SkillsFolder[..SkillsFolder.IndexOf('/')];
+
+    /// The engine's folder of agents, of prompts (its commands), and its instructions file.
+    public string AgentsFolder => Id switch { "claude" => ".claude/agents", "copilot" => ".github/agents", "opencode" => ".opencode/agent", _ => ".codex/agents" };
+    public string PromptsFolder => Id switch { "claude" => ".claude/commands", "copilot" => ".github/prompts", "opencode" => ".opencode/command", _ => ".codex/prompts" };
+    public string InstructionsFile => Id switch { "claude" => "CLAUDE.md", "copilot" => ".github/copilot-instructions.md", _ => "AGENTS.md" };
 }
 
 /// The project's engine as its .development.yml says.
