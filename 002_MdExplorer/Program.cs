@@ -4,6 +4,10 @@ using MdExplorer.Abstractions.Services;
 using MdExplorer.Features.Services;
 using MdExplorer.Features.Services.AI.AgenticEnvironments;
 using MdExplorer.Features.Services.AI.Codex;
+using MdExplorer.Features.Services.CodeGraph;
+using MdExplorer.Features.Services.CodeGraph.Clang;
+using MdExplorer.Features.Services.CodeGraph.Grammars;
+using MdExplorer.Features.Services.Fuseki;
 using MdExplorer.Features.Services.SetupGuide;
 using MdExplorer.Features.Services.KnowledgeGraph;
 using MdExplorer.Features.Services.RootChanges;
@@ -89,6 +93,41 @@ services.AddSingleton<MdExplorer.Services.AgentRun.AgentTurnDiary>();
 services.AddSingleton<MdExplorer.Services.AgentRun.IAgentTurnDiary>(sp => sp.GetRequiredService<MdExplorer.Services.AgentRun.AgentTurnDiary>());
 services.AddSingleton<MdExplorer.Services.AgentRun.IAgentActivityBoard>(sp => sp.GetRequiredService<MdExplorer.Services.AgentRun.AgentTurnDiary>());
 services.AddHostedService<MdExplorer.Services.AgentRun.AgentTurnDiaryBroadcaster>();
+
+// [codegraph] The code graph (api/codegraph): the extractors, the store over Fuseki (an external server when
+// Fuseki:Endpoint names one, else the bundled jar), the optional grammars and C/C++ toolchain, the analysis.
+var codeGraphOptions = builder.Configuration.GetSection("CodeGraph").Get<CodeGraphOptions>() ?? new CodeGraphOptions();
+var fusekiSettings = builder.Configuration.GetSection("Fuseki");
+services.AddSingleton(codeGraphOptions);
+services.AddSingleton(fusekiSettings.Get<ManagedFusekiOptions>() ?? new ManagedFusekiOptions());
+services.AddSingleton<IFusekiProcessManager>(sp => new FusekiProcessManager(sp.GetRequiredService<ManagedFusekiOptions>(),
+    fusekiSettings["Endpoint"], sp.GetRequiredService<ILogger<FusekiProcessManager>>()));
+services.AddHttpClient<IFusekiClient, FusekiClient>();
+services.AddSingleton<ICodeGraphStore, CodeGraphStore>();
+services.AddSingleton(_ => new GrammarStore(CrossPlatformPath.GetAppDataPath()));
+services.AddSingleton(_ => new ClangToolchainStore(CrossPlatformPath.GetAppDataPath()));
+services.AddSingleton<IGrammarDownloader, GrammarDownloader>();
+services.AddSingleton<IClangToolchainDownloader, ClangToolchainDownloader>();
+services.AddSingleton<ICodeExtractor, RoslynCSharpExtractor>();
+services.AddSingleton<ICodeExtractor, RoslynVisualBasicExtractor>();
+services.AddSingleton<ICodeExtractor, TreeSitterTypeScriptExtractor>();
+services.AddSingleton<ICodeExtractor, TreeSitterJavaScriptExtractor>();
+services.AddSingleton<ICodeExtractor, TreeSitterPythonExtractor>();
+services.AddSingleton<ICodeExtractor, TreeSitterJavaExtractor>();
+services.AddSingleton<ICodeExtractor, PowerShellExtractor>();
+services.AddSingleton<ICodeExtractor, ClangCppExtractor>();
+services.AddSingleton<ICodeExtractorRegistry, CodeExtractorRegistry>();
+services.AddSingleton<CodeGraphReportWriter>();
+services.AddSingleton<CodeRuleService>();
+services.AddSingleton<ICodeChangeScanner, CodeChangeScanner>();
+services.AddSingleton<ISourceControlProbe, GitSourceControlProbe>();
+services.AddSingleton<RemoteCodeScanner>();
+services.AddSingleton<ICodeAnalysisService, CodeAnalysisService>();
+services.AddSingleton<CodeQueryService>();
+services.AddSingleton<CodeLanguageService>();
+services.AddSingleton<CodeRulePending>();
+services.AddSingleton<CodeSeedService>();
+services.AddSingleton<CodeSeedStore>();
 
 var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();

@@ -45,6 +45,54 @@ public static class ProjectsManager
         }
     }
 
+    /// <summary>Turns the "code" group of MCP tools on for the project (see <see cref="TurnOnMcpGroup"/>).</summary>
+    public static string? TurnOnCodeMcpGroup(IUserSettingsDB db, string projectPath)
+        => TurnOnMcpGroup(db, projectPath, "code");
+
+    /// <summary>The engine that writes the project's code descriptions, the model chosen for them (null: the
+    /// engine's default) and the model of the project's own tab (null: none chosen). A project with no engine
+    /// is an <see cref="InvalidOperationException"/>.</summary>
+    public static (MarkAgentEngine Engine, string? Model, string? TabModel) CodeDescriptionChoice(IUserSettingsDB db, string projectPath)
+    {
+        var engine = MarkAgentEngines.Of(projectPath) ?? throw new InvalidOperationException(MdExplorer.Features.Services.UiText.Say(
+            "Il progetto non ha un motore: sceglilo nel .development.yml (harness: target).",
+            "The project has no engine: choose it in .development.yml (harness: target)."));
+        return (engine, Find(db, CodeDescriptionModelName(projectPath))?.ValueString, null);
+    }
+
+    /// <summary>Saves the model of the project's code descriptions; a blank one removes the choice.</summary>
+    public static void SaveCodeDescriptionModel(IUserSettingsDB db, string projectPath, string? model)
+    {
+        db.BeginTransaction();
+        try
+        {
+            var name = CodeDescriptionModelName(projectPath);
+            var row = Find(db, name);
+            if (string.IsNullOrWhiteSpace(model))
+            {
+                if (row != null) db.GetDal<Setting>().Delete(row);
+            }
+            else
+            {
+                row ??= new Setting { Name = name, Description = projectPath };
+                row.ValueString = model.Trim();
+                db.GetDal<Setting>().Save(row);
+            }
+            db.Commit();
+        }
+        catch
+        {
+            db.Rollback();
+            throw;
+        }
+    }
+
+    private static string CodeDescriptionModelName(string projectPath)
+        => "CodeDescriptionModel:" + Path.GetFullPath(projectPath).TrimEnd(Path.DirectorySeparatorChar);
+
+    private static Setting? Find(IUserSettingsDB db, string name)
+        => db.GetDal<Setting>().GetList().Where(s => s.Name == name).ToList().FirstOrDefault();
+
     /// <summary>Writes the MCP server with the project's groups into the user's Codex configuration.</summary>
     public static void RefreshMcpRegistration(string projectPath, string mcpGroupsArgument)
         => CodexMcp.RegisterInstallationForUser(mcpGroupsArgument);

@@ -237,9 +237,11 @@ public partial class CodeGraphController : ControllerBase
   {
     try
     {
+      // A query that does not fit in time gets a note naming the program folders to ask about.
+      var (value, timeout) = await AwaitCodeGraphOrTimeout(part, projectPath, ct, folder);
+      if (timeout != null) return (null, timeout);
       // A null result is not a failure: it comes back with the absent-specification message beside
       // it.
-      var value = await part();
       return (value, value == null ? UiText.Say(
         "specifica assente in .markalive/graph-spec.yaml: è la mappa scritta in YAML con i nodi da aggiungere o correggere (cfr. ANALISI_CODICE.md, «La specifica del grafo: una mappa in YAML»)",
         "specification absent from .markalive/graph-spec.yaml: it is the graph draft written in YAML with the nodes to add or fix (cfr. ANALISI_CODICE.md, \"The graph specification: an YAML blueprint\")") : null);
@@ -268,34 +270,6 @@ public partial class CodeGraphController : ControllerBase
     if (string.IsNullOrWhiteSpace(folder)) return null;
     return folder.Replace('\\', '/').Trim().TrimEnd('/') + "/";
   }
-
-  // L'ontologia del grafo, per cartella o sull'intero grafo se non la si dà
-  [HttpGet("ontology")]
-  public Task<IActionResult> Ontology([FromQuery] string projectPath,
-    [FromQuery] string folder = null, CancellationToken ct = default) => Guarded(async () =>
-  {
-    var error = ValidateProject(projectPath);
-    if (error != null) return error;
-    var (ontology, ontologyError) = await PartAsync(projectPath, folder,
-      () => _analysis.ReadOntologyAsync(projectPath, Folder(folder)), ct);
-    return Ok(new { ontology, error = ontologyError });
-  });
-
-  // La specifica del grafo e l'ontologia delle funzioni dei file, per cartella
-  [HttpGet("schema")]
-  public Task<IActionResult> Schema([FromQuery] string projectPath,
-    [FromQuery] string folder = null, CancellationToken ct = default) => Guarded(async () =>
-  {
-    var error = ValidateProject(projectPath);
-    if (error != null) return error;
-    var (spec, error2) = await PartAsync(projectPath, folder,
-      () => _analysis.ReadSpecificationAsync(projectPath, Folder(folder)), ct);
-    var (functions, functionsError) = await PartAsync(projectPath, folder,
-      () => _analysis.ReadFileFunctionsOntologyAsync(projectPath, Folder(folder)), ct);
-    // Only one error is returned. If the specification fails, an error from the functions ontology
-    // is hidden.
-    return Ok(new { specification = spec, functions, error = error2 ?? functionsError });
-  });
 
   // Una query con nome sul grafo del progetto: il corpo porta progetto, nome
   // e parametri; un errore della query torna come richiesta non valida
@@ -349,17 +323,5 @@ public partial class CodeGraphController : ControllerBase
     {
       return BadRequest(new { error = ex.Message });
     }
-  });
-
-  // Riassunto del progetto, per cartella se la si dà
-  [HttpGet("overview")]
-  public Task<IActionResult> Overview([FromQuery] string projectPath,
-    [FromQuery] string folder = null, CancellationToken ct = default) => Guarded(async () =>
-  {
-    var error = ValidateProject(projectPath);
-    if (error != null) return error;
-    var (overview, overviewError) = await PartAsync(projectPath, folder,
-      () => _analysis.GetOverviewAsync(projectPath, Folder(folder), true, ct), ct);
-    return Ok(new { overview, error = overviewError });
   });
 }

@@ -8,7 +8,6 @@ using MdExplorer.Features.Services.CodeGraph;
 using MdExplorer.Features.Services.Fuseki;
 using MdExplorer.Features.Services.KnowledgeGraph;
 using MdExplorer.Features.Utilities;
-using MdExplorer.Features.Utilities.CodeGraph;
 using MdExplorer.Hubs;
 using MdExplorer.Services.CodeGraph;
 using Microsoft.AspNetCore.Http.Features;

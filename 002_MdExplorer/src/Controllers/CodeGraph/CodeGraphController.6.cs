@@ -118,6 +118,7 @@ public partial class CodeGraphController : ControllerBase
     /// <summary>The single shared catalog, together with the vocabulary and
     /// the parsers that put facts into the store for the folder.</summary>
     [HttpGet("queries")]
+    [HttpGet("ontology")]
     public async Task<IActionResult> Queries(string projectPath = null, string folder = null, CancellationToken ct = default)
     {
         // A non-null result from the validation ends the request before the folder is normalized

@@ -12,6 +12,7 @@ namespace MdExplorer.Controllers.CodeGraph
         /// counts, how much is described, rule facts, stored rules and the query catalog.
         /// </summary>
         [HttpGet("analysis")]
+        [HttpGet("schema")]
         public async Task<IActionResult> Analysis([FromQuery] string projectPath, [FromQuery] string? folder, CancellationToken ct)
         {
             // Validation runs before any store query, so a bad project path costs no database

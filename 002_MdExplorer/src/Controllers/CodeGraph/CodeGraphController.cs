@@ -335,10 +335,19 @@ public partial class CodeGraphController : ControllerBase, IAsyncActionFilter
             return BadRequest(new { error = UiText.Say("folder è obbligatorio", "folder is required") });
 
         var docs = HttpContext.RequestServices.GetRequiredService<ICodeDocJobService>();
+        // The lookup matches the folder by exact, case-sensitive string equality.
+        var run = (await docs.ResumableAsync(request.ProjectPath, ct))
+            .FirstOrDefault(r => r.ProgramFolder == request.Folder);
+        if (run == null)
+            return NotFound(new { error = UiText.Say(
+                $"nessuna descrizione da riprendere per '{request.Folder}'",
+                $"no description to resume for '{request.Folder}'") });
         try
         {
-            await docs.ResumeAsync(request.ConnectionId, request.ProjectPath,
-                request.Folder, ct, review: request.Review);
+            // CancellationToken.None keeps the resumed job from being stopped when this request
+            // ends; the run keeps the review mode it started with.
+            _ = docs.RunDescribeAsync(request.ConnectionId, request.ProjectPath,
+                run.ProgramFolder, run.Force, CancellationToken.None, run);
         }
         catch (InvalidOperationException ex)
         {
@@ -353,8 +362,9 @@ public partial class CodeGraphController : ControllerBase, IAsyncActionFilter
             // the wording in ResumeAsync changes the status code the client gets.
             return StatusCode(422, new { error = ex.Message });
         }
-        // The anonymous member takes its name from request.Folder, so the JSON field is "folder".
-        return Ok(new { resumed = true, request.Folder });
+        // The anonymous member takes its name from request.Folder, so the JSON field is "folder";
+        // fromFile and fileIndex say where it resumes.
+        return Ok(new { resumed = true, request.Folder, fromFile = run.CurrentFile, fileIndex = run.FileIndex });
     });
 
     /// <summary>«Non mi interessa, c'ho ripensato» sulla casella «lavori da riprendere»: leva la

@@ -90,7 +90,7 @@ public sealed partial class CodeAnalysisService : ICodeAnalysisService
         {
             // The returned task is not awaited, so this method returns while the description goes
             // on. The key starts with "auto:" and joins project and folder.
-            jobs.RunDescribeAsync("auto:" + projectPath + "|" + folder, projectPath, folder, missingOnly: false, default);
+            jobs.RunDescribeAsync("auto:" + projectPath + "|" + folder, projectPath, folder, force: false, default);
             _logger.LogInformation("[CodeGraph] '{Folder}': descrizione partita da sola (modo all, {Reparsed} file riletti)", folder, outcome.Reparsed);
         }
         catch (InvalidOperationException ex)

@@ -180,7 +180,7 @@ namespace MdExplorer.Services.CodeGraph
                 {
                     try
                     {
-                        CodeFolderAnalysisOutcome outcome = await _analysis.AnalyzeFolderAsync(projectPath, folder, force: true);
+                        CodeFolderAnalysisOutcome outcome = await _analysis.AnalyzeFolderAsync(projectPath, folder, includeExtractorChanges: true);
                         if (outcome.Error != null)
                         {
                             _logger.LogWarning("[CodeGraph] '{Folder}' dopo il linguaggio: {Error}", folder, outcome.Error);

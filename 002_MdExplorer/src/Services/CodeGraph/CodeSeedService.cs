@@ -57,7 +57,7 @@ public sealed class CodeSeedService
     /// <summary>Anteprima: la chiusura del seme, senza scrivere nulla.</summary>
     /// <param name="included">Gli appartenenti a confermare, in percorso logico (prefisso della radice): «Includi» per ognuno.</param>
     public async Task<CodeSeedPreview> PreviewAsync(
-        string projectPath, string seed, IEnumerable<string> pruned, int? maxFiles, long? maxLines,
+        string projectPath, string seed, IEnumerable<string> pruned, int? maxFiles = null, long? maxLines = null,
         CancellationToken ct = default, IEnumerable<string>? included = null, string? connectionId = null, int? maxDepth = null)
     {
         var started = Stopwatch.StartNew();
@@ -99,7 +99,7 @@ public sealed class CodeSeedService
         Func<CodeClosure> compute;
         // Only rule-based languages whose definition has neither Template nor Xml take the
         // declarative closure. Java needs its extractor, and any other language is refused.
-        if (lang.ExtractorKind == CodeExtractorKind.Rules && lang.Definition is not null && lang.Definition.Template is null && lang.Definition.Xml is null)
+        if (lang.ExtractorKind == CodeExtractorKind.Declarative && lang.Definition is not null && lang.Definition.Template is null && lang.Definition.Xml is null)
         {
             compute = () => new DeclarativeClosure(lang.Definition!, ws).Compute(request);
         }

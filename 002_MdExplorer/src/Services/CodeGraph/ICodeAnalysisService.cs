@@ -78,10 +78,10 @@ namespace MdExplorer.Services.CodeGraph
             System.Threading.CancellationToken ct = default);
 
         /// <summary>
-        /// The result is a named tuple: Confident holds CodeBridge objects and Weak holds plain
+        /// The result is a named tuple: Bridges holds CodeBridge objects and Warnings holds plain
         /// strings. programs is optional, after ct, as in ListOutdatedScriptsAsync.
         /// </summary>
-        Task<(List<CodeBridge> Confident, List<string> Weak)> BridgesAsync(string projectPath,
+        Task<(List<CodeBridge> Bridges, List<string> Warnings)> BridgesAsync(string projectPath,
             System.Threading.CancellationToken ct = default, IReadOnlyList<CodeProgramFolder> programs = null);
 
         /// <summary>

@@ -77,7 +77,7 @@ public sealed class ObservedCodeWorkspace : ICodeWorkspace
     public CodeSourceFile Source(string logicalPath)
         => _inner.Source(logicalPath);
 
-    public IEnumerable<(string Path, int Line, string Text)> Grep(Regex pattern, IReadOnlyCollection<string> extensions)
+    public IEnumerable<(string File, int Line, string Text)> Grep(Regex pattern, IReadOnlyCollection<string> extensions)
     {
         var sw = Stopwatch.StartNew();
         // ToList runs the search now, so the measured time covers all of it rather than building a
@@ -88,7 +88,7 @@ public sealed class ObservedCodeWorkspace : ICodeWorkspace
         return hits;
     }
 
-    public IEnumerable<(int PatternIndex, string Path, int Line, string Text)> GrepMany(
+    public IEnumerable<(int Pattern, string File, int Line, string Text)> GrepMany(
         IReadOnlyList<Regex> patterns, IReadOnlyCollection<string> extensions)
     {
         // Count is the number of expressions at the start and the number of matched lines at the

@@ -10,6 +10,35 @@ public static class CodeFileScope
     /// <summary>The id of <paramref name="id"/> declared in the file at <paramref name="logicalPath"/>.</summary>
     public static string FileId(string logicalPath, string id) =>
         RoslynCSharpExtractor.StableId("file", logicalPath.Replace('\\', '/'), id);
+
+    /// <summary>
+    /// Resolves the edge targets of <paramref name="script"/> that it does not declare itself: a name of
+    /// another language takes the id that <paramref name="foreignIds"/> gives it (its declaring script may
+    /// hold it file-scoped); a name declared by a file of <paramref name="declarations"/>, of the sets in
+    /// <paramref name="elsewhere"/> or among the ids <paramref name="known"/> stays as it is. Returns how
+    /// many edges point at a target declared nowhere: not in the script (not even as an external), not in
+    /// the sets, not known.
+    /// </summary>
+    public static int Apply(CodeScript script, CodeDeclarations declarations,
+        IReadOnlyList<CodeDeclarations>? elsewhere, ISet<string>? known, Func<string, string?>? foreignIds)
+    {
+        var own = new HashSet<string>(script.Symbols.Where(s => s.Id != null).Select(s => s.Id), StringComparer.Ordinal);
+        var unresolved = 0;
+        foreach (var edge in script.Edges)
+        {
+            if (edge.TargetId == null || own.Contains(edge.TargetId)) continue;
+            if (foreignIds?.Invoke(edge.TargetId) is { } foreign)
+            {
+                edge.TargetId = foreign;
+                continue;
+            }
+            if (declarations.IsDeclared(edge.TargetId)
+                || (elsewhere?.Any(d => d.IsDeclared(edge.TargetId)) ?? false)
+                || (known?.Contains(edge.TargetId) ?? false)) continue;
+            unresolved++;
+        }
+        return unresolved;
+    }
 }
 
 /// <summary>

@@ -306,11 +306,7 @@ public sealed class CodeDescriptionRun
 public sealed record CodeBridge(string From, string To, string Language, string Evidence);
 
 /// <summary>A program of the project: its key and its folder on disk.</summary>
-public sealed class CodeProgramLocation
-{
-    public string Key { get; set; }
-    public string FolderAbs { get; set; }
-}
+public sealed record CodeProgramLocation(string Key, string FolderAbs);
 
 /// <summary>A point where a rule links code, to be described.</summary>
 public sealed class CodeLinkPoint

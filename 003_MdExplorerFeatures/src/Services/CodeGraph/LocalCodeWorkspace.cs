@@ -21,14 +21,14 @@ public sealed class LocalCodeWorkspace : ICodeWorkspace
 
     public LocalCodeWorkspace(
         string folder,
-        string logicalPrefix,
-        IReadOnlyDictionary<string, string>? encodings = null,
+        string prefix = null,
+        IReadOnlyDictionary<string, string>? extensionEncodings = null,
         IEnumerable<string>? skipFolders = null)
     {
         _folder = Path.GetFullPath(folder ?? throw new ArgumentNullException(nameof(folder)));
         // Slashes are unified and trimmed, so \repo\src\ becomes repo/src.
-        _prefix = (logicalPrefix ?? string.Empty).Replace('\\', '/').Trim('/');
-        _encodings = encodings;
+        _prefix = (prefix ?? string.Empty).Replace('\\', '/').Trim('/');
+        _encodings = extensionEncodings;
         // Folder names are matched at any depth, ignoring case. A given list replaces the defaults
         // entirely.
         _skip = new HashSet<string>(
