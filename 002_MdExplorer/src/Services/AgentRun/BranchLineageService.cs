@@ -1,6 +1,5 @@
 namespace MdExplorer.Services.AgentRun;
 
-using MdExplorer.Features.Agents.Rounds;
 using MdExplorer.Features.Agents.Workflow.Scheduler;
 using MdExplorer.Features.Services;
 using MdExplorer.Services.Federation;

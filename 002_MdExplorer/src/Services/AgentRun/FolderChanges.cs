@@ -31,7 +31,7 @@ namespace MdExplorer.Services.AgentRun
             var top = Top(projectPath);
 
             // The project's folder, relative to the root, with a separator on it.
-            var folder = GitCli.Run(projectPath, "rev-parse", "--show-prefix").stdout.Trim();
+            var folder = GitCli.Run(projectPath, "rev-parse", "--show-prefix").Out.Trim();
 
             var args = new List<string>
             {

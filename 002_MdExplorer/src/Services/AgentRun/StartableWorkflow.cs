@@ -1,4 +1,4 @@
-using MdExplorer.Features.Agents.Workflow.WorkflowVariableSources;
+using static MdExplorer.Features.Agents.Workflow.WorkflowVariableSources;
 
 namespace MdExplorer.Services.AgentRun;
 

@@ -603,7 +603,7 @@ public static class WorkflowScheduler
     // Held, or blocked with the reason.
     private static SchedulerAction Begin(WorkflowDescriptor wf, WorkflowStep step,
                                          IReadOnlyDictionary<string, StepView> views, IReadOnlyDictionary<string, string> variables,
-                                         int round, int attempt, string? reworkNote,
+                                         int round, int attempt, string? reworkNote = null,
                                          IReadOnlyDictionary<string, string>? entries = null)
     {
         var skill = SkillOf(wf, step);
