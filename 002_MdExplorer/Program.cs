@@ -23,6 +23,7 @@ using MdExplorer.Services.RemoteFolders;
 using MdExplorer.Services.RootChanges;
 using MdExplorer.Services.Java;
 using MdExplorer.Services.Security;
+using MdExplorer.Services.Templates;
 using MdExplorer.Utilities;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -93,6 +94,30 @@ services.AddSingleton<MdExplorer.Services.AgentRun.AgentTurnDiary>();
 services.AddSingleton<MdExplorer.Services.AgentRun.IAgentTurnDiary>(sp => sp.GetRequiredService<MdExplorer.Services.AgentRun.AgentTurnDiary>());
 services.AddSingleton<MdExplorer.Services.AgentRun.IAgentActivityBoard>(sp => sp.GetRequiredService<MdExplorer.Services.AgentRun.AgentTurnDiary>());
 services.AddHostedService<MdExplorer.Services.AgentRun.AgentTurnDiaryBroadcaster>();
+
+// [telegram] Remote control and the project bot (J25, J26). The Bot API's and GitHub's hosts that the code names
+// reach the base address of the setting OutsideHosts:<host> where one is given (the stand-in, README).
+services.AddTransient<MdExplorer.Services.Telegram.OutsideHostHandler>();
+services.AddHttpClient(MdExplorer.Services.Telegram.TelegramBotApi.HttpClientName).AddHttpMessageHandler<MdExplorer.Services.Telegram.OutsideHostHandler>();
+services.AddHttpClient(Microsoft.Extensions.Options.Options.DefaultName).AddHttpMessageHandler<MdExplorer.Services.Telegram.OutsideHostHandler>();
+services.AddSingleton<MdExplorer.Services.Telegram.TelegramBotApi>();
+services.AddSingleton<MdExplorer.Services.Telegram.TelegramSettingsStore>();
+services.AddSingleton<MdExplorer.Services.Telegram.TelegramRemoteService>();
+services.AddHostedService(sp => sp.GetRequiredService<MdExplorer.Services.Telegram.TelegramRemoteService>());
+services.AddSingleton<MdExplorer.Services.Telegram.ProjectBotService>();
+services.AddSingleton<MdExplorer.Services.Telegram.TelegramPairingService>();
+
+// [templates] The template showcase (api/templateshowcase); projects from template repositories, their
+// methods, theory, updates and agent city (api/MdProjects/template..., agent-city): one creator for all four.
+services.AddSingleton<ITemplateShowcase, TemplateShowcase>();
+services.AddSingleton<ProjectTemplateCreator>();
+services.AddSingleton<IProjectTemplateCreator>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
+services.AddSingleton<IProjectTemplateTheory>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
+services.AddSingleton<IProjectTemplateUpdates>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
+services.AddSingleton<IProjectAgentCity>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
+
+// [redmine] Redmine per project (api/redmine): the client over the default HttpClient of the factory.
+services.AddSingleton<MdExplorer.Features.Services.Redmine.IRedmineClient, MdExplorer.Features.Services.Redmine.RedmineClient>();
 
 // [codegraph] The code graph (api/codegraph): the extractors, the store over Fuseki (an external server when
 // Fuseki:Endpoint names one, else the bundled jar), the optional grammars and C/C++ toolchain, the analysis.
