@@ -78,6 +78,29 @@ public class CodeGraphServiceTests(ServiceFixture service, FusekiFixture _) : IC
     }
 
     [Fact]
+    public async Task ReanalysisFollowsChangedAndRemovedFiles()
+    {
+        var (_, path) = await service.NewProjectAsync(fill: p =>
+        {
+            Directory.CreateDirectory(Path.Combine(p, "lib"));
+            File.WriteAllText(Path.Combine(p, "lib", "A.cs"), "namespace L;\npublic class A { }\n");
+            File.WriteAllText(Path.Combine(p, "lib", "B.cs"), "namespace L;\npublic class B { }\n");
+        });
+        var lib = Path.Combine(path, "lib");
+        await Post("languages", new { projectPath = path, folderPath = lib, languages = new[] { "csharp" } });
+        await Post("analyze", new { projectPath = path, folderPath = lib });
+
+        File.WriteAllText(Path.Combine(lib, "A.cs"), "namespace L;\npublic class A { public void Run() { } }\n");
+        File.Delete(Path.Combine(lib, "B.cs"));
+        var folder = (await Post("analyze", new { projectPath = path, folderPath = lib })).GetProperty("folder");
+
+        Assert.Equal((1, 1), (folder.GetProperty("reparsed").GetInt32(), folder.GetProperty("scriptsRemoved").GetInt32()));
+        Assert.False(File.Exists(Path.Combine(path, ".mde-code", "lib", "B.cs.ast.ttl")));
+        Assert.Equal(1, (await Get("status", path)).GetProperty("files").GetInt32());
+        Assert.Single((await Get("symbols/resolve?q=Run", path)).EnumerateArray());
+    }
+
+    [Fact]
     public async Task J8_AnswersQuestionsOnTheGraph()
     {
         var (path, _) = await AnalysedAsync();
