@@ -266,7 +266,8 @@ sealed class TextIndex
     /// <summary>Reads the indexed predicates and the services' names from a Fuseki configuration.</summary>
     public IEnumerable<string> Configure(string path)
     {
-        var graph = new Graph();
+        // The configuration's own relative IRIs (<#service>) resolve against the file.
+        var graph = new Graph { BaseUri = new Uri(Path.GetFullPath(path)) };
         new TurtleParser().Load(graph, path);
         INode Uri(string iri) => graph.CreateUriNode(new Uri(iri));
         var predicate = Uri(TextNs + "predicate");
