@@ -1,7 +1,4 @@
 using System.Text.Json;
-using MdExplorer.Features.MdTree.Models;
-using MdExplorer.Features.MdTree.Services;
-using MdExplorer.Features.Yaml.Interfaces;
 using MdExplorer.Features.Yaml.Models;
 
 namespace MdExplorer.Features.Slides;

@@ -1,12 +1,7 @@
 using Markdig;
 using MdExplorer.Abstractions.Models;
-using MdExplorer.Features.MdTree.Models;
-using MdExplorer.Features.MdTree.Services;
 using MdExplorer.Features.Services;
-using MdExplorer.Features.Services.Configuration;
-using MdExplorer.Features.Yaml.Interfaces;
 using MdExplorer.Features.Yaml.Models;
-using MdExplorer.Features.Yaml.Services;
 
 namespace MdExplorer.Features.StaticSite;
 

@@ -1,5 +1,4 @@
 using MdExplorer.Abstractions.Models;
-using MdExplorer.Features.MdTree.Models;
 using System.Diagnostics.CodeAnalysis;
 
 namespace MdExplorer.bll.Models.AI;
