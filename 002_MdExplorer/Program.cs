@@ -112,6 +112,9 @@ services.AddSingleton<IProjectTemplateTheory>(sp => sp.GetRequiredService<Projec
 services.AddSingleton<IProjectTemplateUpdates>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
 services.AddSingleton<IProjectAgentCity>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
 
+// [redmine] Redmine per project (api/redmine): the client over the default HttpClient of the factory.
+services.AddSingleton<MdExplorer.Features.Services.Redmine.IRedmineClient, MdExplorer.Features.Services.Redmine.RedmineClient>();
+
 var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();
 UiText.Language = app.Services.GetRequiredService<IUiLanguage>();
