@@ -170,7 +170,7 @@ public sealed partial class CodeAnalysisService
                 CodeBodyHash.Apply(script, text);
                 script.Header.SourceHash = CodeSourceText.Hash(text);
                 script.Header.ExtractorVersion = version;
-                script.Header.Project ??= extracted.Projects.TryGetValue(file.LogicalPath, out var project) ? project : CodeProjectFiles.Of(file, lang.Id, projectPath, diskPaths);
+                script.Header.Project = extracted.Projects.TryGetValue(file.LogicalPath, out var project) ? project : CodeProjectFiles.Of(file, lang.Id, projectPath, diskPaths);
                 // Sorgente e versione uguali: lo script resta quello di prima, e non si conta.
                 if (header is not null && header.SourceHash == script.Header.SourceHash && header.ExtractorVersion == version)
                 {
