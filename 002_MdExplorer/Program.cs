@@ -154,6 +154,11 @@ services.AddSingleton<IProjectAgentCity>(sp => sp.GetRequiredService<ProjectTemp
 // [redmine] Redmine per project (api/redmine): the client over the default HttpClient of the factory.
 services.AddSingleton<MdExplorer.Features.Services.Redmine.IRedmineClient, MdExplorer.Features.Services.Redmine.RedmineClient>();
 
+// [describe] Code described with the engine the project picked (api/codegraph/describe*, set-description,
+// description-model): one-shot questions on that engine, the description jobs.
+services.AddSingleton<MdExplorer.Services.LlmSessions.OneShotReadOnlySession>();
+services.AddSingleton<ICodeDocJobService, CodeDocJobService>();
+
 var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();
 UiText.Language = app.Services.GetRequiredService<IUiLanguage>();

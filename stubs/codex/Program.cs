@@ -4,6 +4,13 @@
 //   codex app-server       JSON-RPC over stdio, one message per line and no "jsonrpc" field: initialize,
 //                          model/list (the catalogue in models.json beside the program, paged), config/read and
 //                          config/value/write on $CODEX_HOME/config.toml (CODEX_HOME defaults to ~/.codex).
+//   codex exec [--json] [--model m] [options] <prompt | ->
+//                          one prompt (from standard input with "-"), one answer: the last message, or with --json
+//                          the run as JSON lines (thread.started, turn.started, item.completed reasoning and
+//                          agent_message, turn.completed; turn.failed for a model the catalogue lacks). The answer
+//                          is built from the prompt: a description question (MdExplorer's code descriptions) gets a
+//                          symbolDoc and parameterDoc line per symbol asked, and a fileDoc line when the file is
+//                          asked too; a link question gets a line per point; any other prompt gets its last line back.
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -33,6 +40,8 @@ switch (args)
         return 0;
     case ["app-server"]:
         return AppServer();
+    case ["exec", ..]:
+        return Exec(args[1..]);
     default:
         Console.Error.WriteLine($"codex (stand-in): unsupported command: {string.Join(' ', args)}");
         return 2;
@@ -76,6 +85,96 @@ int AppServer()
         Console.Out.Flush();
     }
     return 0;
+}
+
+int Exec(string[] options)
+{
+    string? prompt = null, model = null;
+    var json = false;
+    for (var i = 0; i < options.Length; i++)
+        switch (options[i])
+        {
+            case "--json": json = true; break;
+            case "--model" or "-m": model = options[++i]; break;
+            case "--sandbox" or "-s" or "--cd" or "-C" or "--config" or "-c": i++; break;
+            case var flag when flag.StartsWith("--"): break;
+            case var text: prompt = text == "-" ? Console.In.ReadToEnd() : text; break;
+        }
+    if (prompt is null)
+    {
+        Console.Error.WriteLine("codex exec (stand-in): no prompt");
+        return 2;
+    }
+    var catalogue = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "models.json")))!.AsArray();
+    var failure = model is null || catalogue.Any(m => (string?)m!["id"] == model) ? null : $"The model '{model}' does not exist or you do not have access to it.";
+    var answer = failure is null ? Answer(prompt) : null;
+    if (!json)
+    {
+        if (failure is not null) Console.Error.WriteLine(failure);
+        else Console.WriteLine(answer);
+        return failure is null ? 0 : 1;
+    }
+    void Event(JsonObject e) => Console.WriteLine(e.ToJsonString());
+    Event(new JsonObject { ["type"] = "thread.started", ["thread_id"] = Guid.NewGuid().ToString() });
+    Event(new JsonObject { ["type"] = "turn.started" });
+    if (failure is not null)
+    {
+        Event(new JsonObject { ["type"] = "turn.failed", ["error"] = new JsonObject { ["message"] = failure } });
+        return 1;
+    }
+    Event(new JsonObject { ["type"] = "item.completed", ["item"] = new JsonObject { ["id"] = "item_0", ["type"] = "reasoning", ["text"] = $"Reading {prompt.Split('\n').Length} lines of the request" } });
+    Event(new JsonObject { ["type"] = "item.completed", ["item"] = new JsonObject { ["id"] = "item_1", ["type"] = "agent_message", ["text"] = answer } });
+    Event(new JsonObject { ["type"] = "turn.completed", ["usage"] = new JsonObject { ["input_tokens"] = prompt.Length / 4, ["output_tokens"] = answer!.Length / 4 } });
+    return 0;
+}
+
+// The answer to a prompt, from what the prompt names.
+static string Answer(string prompt)
+{
+    var lines = prompt.Replace("\r\n", "\n").Split('\n');
+    var answer = new List<string>();
+    var asked = Array.FindIndex(lines, l => l.StartsWith("---- SIMBOLI DA DESCRIVERE", StringComparison.Ordinal));
+    if (asked >= 0)
+    {
+        foreach (var line in lines.Skip(asked + 1).TakeWhile(l => l.StartsWith('{')))
+        {
+            var symbol = JsonNode.Parse(line)!;
+            var id = (string)symbol["symbolId"]!;
+            var parameters = symbol["parameters"]?.AsArray() ?? [];
+            var calls = (symbol["calls"]?.AsArray() ?? []).Select(c => (string?)c!["name"]).Where(n => n != null).ToList();
+            if (symbol["onlyParameters"] is null)
+            {
+                var doc = new JsonObject
+                {
+                    ["type"] = "symbolDoc", ["symbolId"] = id,
+                    ["summary"] = $"The {symbol["kind"]} {symbol["qualifiedName"]}" + (calls.Count > 0 ? $", which calls {string.Join(", ", calls)}." : "."),
+                };
+                if ((string?)symbol["returnType"] is { } returns and not ("void" or "Task"))
+                    doc["returnsDescription"] = $"the {returns} it gives back";
+                answer.Add(doc.ToJsonString());
+            }
+            foreach (var parameter in parameters)
+                answer.Add(new JsonObject
+                {
+                    ["type"] = "parameterDoc", ["symbolId"] = id, ["parameterName"] = (string)parameter!["name"]!,
+                    ["description"] = $"the {parameter["type"] ?? "value"} {parameter["name"]}",
+                }.ToJsonString());
+        }
+        if (lines.Contains("---- DESCRIVI ANCHE IL FILE ----"))
+        {
+            var file = lines[Array.IndexOf(lines, "---- FILE ----") + 1];
+            var symbols = lines.Skip(asked + 1).TakeWhile(l => l.StartsWith('{')).Select(l => (string?)JsonNode.Parse(l)!["qualifiedName"]).ToList();
+            answer.Add(new JsonObject { ["type"] = "fileDoc", ["summary"] = $"{file}: {(symbols.Count > 0 ? string.Join(", ", symbols) : "its symbols")}." }.ToJsonString());
+        }
+        return string.Join("\n", answer);
+    }
+    for (var i = 0; i < lines.Length; i++)
+        if (lines[i].StartsWith("=== PUNTO ", StringComparison.Ordinal) && lines[i].EndsWith(" ===", StringComparison.Ordinal))
+        {
+            var links = lines.Skip(i + 1).TakeWhile(l => l.StartsWith("collegamento: ", StringComparison.Ordinal)).Select(l => l["collegamento: ".Length..]);
+            answer.Add(new JsonObject { ["point"] = lines[i]["=== PUNTO ".Length..^" ===".Length], ["summary"] = $"Links {string.Join("; ", links)}." }.ToJsonString());
+        }
+    return answer.Count > 0 ? string.Join("\n", answer) : lines.Last(l => l.Trim().Length > 0).Trim();
 }
 
 JsonNode Initialize() => new JsonObject { ["userAgent"] = $"codex_cli_rs/{version} (stand-in)", ["codexHome"] = home };

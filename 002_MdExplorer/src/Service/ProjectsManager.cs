@@ -63,6 +63,13 @@ public static class ProjectsManager
         return (engine, Find(db, CodeDescriptionModelName(projectPath))?.ValueString, null);
     }
 
+    /// <summary>The engine and the model (null: the engine's default) that write the project's code descriptions.</summary>
+    public static (MarkAgentEngine Engine, string? Model) CodeDescriptionEngine(IUserSettingsDB db, string projectPath)
+    {
+        var (engine, model, _) = CodeDescriptionChoice(db, projectPath);
+        return (engine, model);
+    }
+
     /// <summary>Saves the model of the project's code descriptions; a blank one removes the choice.</summary>
     public static void SaveCodeDescriptionModel(IUserSettingsDB db, string projectPath, string? model)
     {

@@ -87,6 +87,18 @@ public sealed class CodeDocJobProgress
     /// <summary>File falliti.</summary>
     public int FilesFailed { get; set; }
 
+    /// <summary>Domande finite (descritte, fallite o bloccate).</summary>
+    public int QuestionsDone { get; set; }
+
+    /// <summary>Le domande in corso, una riga ciascuna, con da quanto aspettano.</summary>
+    public string[] Waiting { get; set; } = [];
+
+    /// <summary>Da quanti secondi gira la prima domanda non ancora scritta; nullo se nessuna.</summary>
+    public double? LowGroupSeconds { get; set; }
+
+    /// <summary>Una fotografia di questo stato, da mandare senza tenerne il lucchetto.</summary>
+    public CodeDocJobProgress Clone() => (CodeDocJobProgress)MemberwiseClone();
+
     /// <summary>L'esito del giro quando è finito; nullo mentre gira.</summary>
     public CodeDescriptionRun? Run { get; set; }
 }

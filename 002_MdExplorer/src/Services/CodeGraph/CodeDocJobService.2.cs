@@ -22,8 +22,8 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
             var script = CodeRuleService.ReadScript(projectPath, rule.Id);
             if (script == null) continue;
             rules.Add((rule, script, CodeLinkDocs.PromptVersion(rule.Describe!),
-                CodeLinkDocs.Points(script).Where(p => mine.Contains(p.Path))
-                    .Select(p => (p.Path, p.Line, p.Edges)).ToList()));
+                CodeLinkDocs.Points(script).Where(p => mine.Contains(p.File))
+                    .Select(p => (p.File, p.Line, p.Links)).ToList()));
         }
         // Distinct paths over every rule, matching how many reads the cache below will actually
         // perform, so the progress total is exact.
@@ -130,7 +130,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
                 if (onSkipped != null) await onSkipped(rel, e.Message);
                 continue;
             }
-            var docPath = CodeScriptWriter.ScriptPathFor(projectPath, scriptFile.Header.Source, CodeScriptKind.Documentation);
+            var docPath = CodeScriptWriter.ScriptPathFor(projectPath, scriptFile.Header.Source, CodeScriptKind.Doc);
             // Keyed by the declared source, so a later analysis for the same source replaces an
             // earlier one.
             plan.DocFiles[scriptFile.Header.Source] =
@@ -164,7 +164,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
                     Header = new CodeScriptHeader
                     {
                         Schema = 3,
-                        Kind = CodeScriptKind.Documentation,
+                        Kind = CodeScriptKind.Doc,
                         Source = f.Ast.Header.Source,
                         WrittenBy = doc?.Header?.WrittenBy ?? "mdexplorer (metodo banale)",
                         WrittenAt = DateTime.UtcNow.ToString("o"),

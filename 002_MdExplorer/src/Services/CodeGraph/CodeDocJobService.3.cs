@@ -189,8 +189,8 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
             SignatureChanged = assessment.Count(CodeDocVerdict.SignatureChanged),
             BodyChanged = assessment.Count(CodeDocVerdict.BodyChanged),
             Incomplete = assessment.Count(CodeDocVerdict.Incomplete),
-            ReviewContext = assessment.Count(CodeDocVerdict.ReviewContextStale),
-            ReviewPrompt = assessment.Count(CodeDocVerdict.ReviewPromptStale),
+            ReviewContext = assessment.Count(CodeDocVerdict.ReviewContext),
+            ReviewPrompt = assessment.Count(CodeDocVerdict.ReviewPrompt),
             ReviewNoFingerprint = assessment.Count(CodeDocVerdict.ReviewNoFingerprint),
             Cascade = assessment.Cascade.Count,
             CascadeByLevel = assessment.CascadeByLevel,
@@ -239,7 +239,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
             return outcome;
         }
         var astPath = CodeScriptWriter.ScriptPathFor(projectPath, symbol.Path,
-            CodeScriptKind.AstScript);
+            CodeScriptKind.Ast);
         if (!File.Exists(astPath))
         {
             outcome.Error = UiText.Say(
@@ -252,7 +252,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
         // The descriptions script is placed by the source named in the AST header, not by the path
         // it was looked up with.
         var docPath = CodeScriptWriter.ScriptPathFor(projectPath, ast.Header.Source,
-            CodeScriptKind.DocScript);
+            CodeScriptKind.Doc);
         CodeScript existing = null;
         // An unreadable descriptions script is logged and treated as absent, so describing goes on
         // without it.
@@ -343,7 +343,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
         // "src/a.cs".
         logicalPath = logicalPath.Replace('\\', '/').TrimStart('/');
         var astPath = CodeScriptWriter.ScriptPathFor(projectPath, logicalPath,
-            CodeScriptKind.AstScript);
+            CodeScriptKind.Ast);
         if (!File.Exists(astPath))
         {
             outcome.Error = UiText.Say(
@@ -354,7 +354,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
         var ast = CodeScriptParser.Parse(
             File.ReadAllText(astPath, Encoding.UTF8), CodeGraphPaths.ToProjectRelative(projectPath, astPath));
         var docPath = CodeScriptWriter.ScriptPathFor(projectPath, ast.Header.Source,
-            CodeScriptKind.DocScript);
+            CodeScriptKind.Doc);
         CodeScript existing = null;
         try
         {
@@ -451,7 +451,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
         outcome.Path = logicalPath;
 
         var astPath = CodeScriptWriter.ScriptPathFor(edit.ProjectPath, logicalPath,
-            CodeScriptKind.AstScript);
+            CodeScriptKind.Ast);
         if (!File.Exists(astPath))
         {
             outcome.Error = UiText.Say(
@@ -462,7 +462,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
         var ast = CodeScriptParser.Parse(
             File.ReadAllText(astPath, Encoding.UTF8), CodeGraphPaths.ToProjectRelative(edit.ProjectPath, astPath));
         var docPath = CodeScriptWriter.ScriptPathFor(edit.ProjectPath, ast.Header.Source,
-            CodeScriptKind.DocScript);
+            CodeScriptKind.Doc);
         CodeScript existing;
         try
         {

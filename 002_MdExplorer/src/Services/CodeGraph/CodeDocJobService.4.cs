@@ -1,10 +1,7 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using MdExplorer.Abstractions.Serialization;
 using MdExplorer.Features.Services;
 using MdExplorer.Features.Services.CodeGraph;
-using MdExplorer.Features.Services.Jobs;
-using MdExplorer.Features.Services.WikiSync;
 using MdExplorer.Utilities;
 using Microsoft.Extensions.Logging;
 using MdExplorer.Abstractions.Services;

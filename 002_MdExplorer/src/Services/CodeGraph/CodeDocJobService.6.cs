@@ -1,5 +1,3 @@
-using MdExplorer.Abstractions.Code.Doc;
-using MdExplorer.Abstractions.Jobs;
 using MdExplorer.Features.Services;
 using MdExplorer.Features.Services.CodeGraph;
 using Microsoft.Extensions.Logging;
@@ -12,19 +10,19 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
     /// Describes one file's symbols piece by piece and merges the valid answers into the existing
     /// doc. When no symbol is described, it writes nothing and returns with Error set.
     /// </summary>
-    public async Task<FileResult> RunOneAsync(
+    private async Task<FileResult> DescribeFileAsync(
         string projectPath,
-        MdExplorer.Features.Services.CodeGraph.CodeScript existing,
         MdExplorer.Features.Services.CodeGraph.CodeRootResolver resolver,
         MdExplorer.Features.Services.CodeGraph.CodeScript ast,
-        CancellationToken token,
-        string skillBody,
-        bool askFile,
         IReadOnlyList<MdExplorer.Features.Services.CodeGraph.CodeDocCandidate> candidates,
+        MdExplorer.Features.Services.CodeGraph.CodeScript existing,
+        string docPath,
         MdExplorer.Utilities.MarkAgentEngine engine,
         string? model,
+        string skillBody,
         string writtenBy,
-        string docPath)
+        CancellationToken token,
+        bool askFile)
     {
         var result = new FileResult();
         var (source, readError) = await SourceTextAsync(resolver, ast.Header.Source, token);
@@ -47,6 +45,8 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
                 .OrderBy(x => x.S.LineStart ?? 0)
                 .Select(x => new CodeDocCall
                 {
+                    Id = x.S.Id,
+                    External = false,
                     QualifiedName = x.S.QualifiedName,
                     Signature = x.S.Signature,
                     Summary = x.Doc!.Summary
@@ -77,7 +77,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
                 answer = await _llm.AskAsync(projectPath, engine, model, prompt, "code-doc",
                     UiText.Say("le descrizioni del codice si scrivono solo con quello che c'è nella richiesta: righe del simbolo e sintesi delle funzioni chiamate; nessun file si legge né si scrive",
                                "code descriptions are written only from what is in the request: the symbol's lines and the summaries of the called functions; no file is read or written"),
-                    token, stdin: true);
+                    token);
             }
             catch (OperationCanceledException)
             {

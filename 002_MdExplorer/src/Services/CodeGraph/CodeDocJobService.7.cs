@@ -46,11 +46,11 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
             sources[source] = text!;
         }
 
-        var seen = new Dictionary<string, string>(StringComparer.Ordinal);              // qualifiedName → id già descritto nel giro
-        var context = group.Candidates.ToDictionary(c => c.Symbol.Id,
-            c => CodeDocPlanner.BuildContext(c, seen, summaries), StringComparer.Ordinal);
-        var contextHashById = group.Candidates.ToDictionary(c => c.Symbol.Id, c => c.Symbol.ContextHash, StringComparer.Ordinal);
-        var promptVersionById = group.Candidates.ToDictionary(c => c.Symbol.Id, c => promptVersion, StringComparer.Ordinal);
+        var scope = new DescribeScope { docFiles = docFiles, prompts = prompts, promptVersion = promptVersion,
+            seen = new(StringComparer.Ordinal), summaries = summaries, graph = graph };   // sintesi lette una volta nel giro
+        var context = scope.context = group.Candidates.ToDictionary(c => c.Symbol.Id, scope.ContextOf, StringComparer.Ordinal);
+        var contextHashById = group.Candidates.ToDictionary(c => c.Symbol.Id, scope.ContextHashOf, StringComparer.Ordinal);
+        var promptVersionById = group.Candidates.ToDictionary(c => c.Symbol.Id, scope.PromptVersionOf, StringComparer.Ordinal);
         var symbolsById = group.Candidates.ToDictionary(c => c.Symbol.Id, c => c.Symbol, StringComparer.Ordinal);
         // With sources "a.cs" and "b.cs" in a cycle, the name is "a.cs + b.cs". It is also a key
         // into sources and docFiles, which holds only outside cycles.
@@ -61,8 +61,8 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
             : CodeDocPlanner.Pieces(sources[displayName], group.Candidates, docFiles[displayName].Ast, askFile);
 
         var calls = askFile && !group.IsCrossFileCycle
-            ? docFiles[displayName].Ast.Symbols.Where(CodeScriptParser.ProducesOutput)
-                                               .OrderBy(s => s.LineStart ?? 0).Select(CodeDocPlanner.ToCall).ToList()
+            ? docFiles[displayName].Ast.Symbols.Where(scope.IsContextCall)
+                                               .OrderBy(s => s.LineStart ?? 0).Select(scope.ToCall).ToList()
             : null;
 
         var docs = new List<ScriptSymbolDoc>();
@@ -101,7 +101,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
                 reply = await _llm.AskAsync(projectPath, engine, model, prompt, "code-doc",
                     UiText.Say("le descrizioni del codice si scrivono solo con quello che c'è nella richiesta: righe del simbolo e sintesi delle funzioni chiamate; nessun file si legge né si scrive",
                                "code descriptions are written only from what is in the request: the symbol's lines and the summaries of the called functions; no file is read or written"),
-                    token, unattended: true);
+                    token);
             }
             catch (OperationCanceledException)
             {
@@ -176,7 +176,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
                 Header = new CodeScriptHeader
                 {
                     Schema = 3,
-                    Kind = CodeScriptKind.Project,
+                    Kind = CodeScriptKind.Doc,
                     Source = source,
                     WrittenBy = writtenBy,
                     WrittenAt = DateTime.UtcNow.ToString("o"),
@@ -186,7 +186,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
             // a group candidate reaches no script.
             skeleton.SymbolDocs.AddRange(docs.Where(d => sourceOf.TryGetValue(d.SymbolId, out var s) && s == source));
             skeleton.ParameterDocs.AddRange(paramDocs.Where(d => sourceOf.TryGetValue(d.SymbolId, out var s) && s == source));
-            skeleton.CallResolutions.AddRange(resolutions.Where(d => sourceOf.TryGetValue(d.SymbolId, out var s) && s == source));
+            skeleton.CallResolutions.AddRange(resolutions.Where(d => sourceOf.TryGetValue(d.SourceId, out var s) && s == source));
             // A cross-file cycle has no single file to describe, so no file doc is attached. The
             // call list is also left null for cycles.
             if (!group.IsCrossFileCycle)

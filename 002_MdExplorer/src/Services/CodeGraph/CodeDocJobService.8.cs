@@ -17,7 +17,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
     /// Descrive i punti di collegamento regola per regola, a blocchi, e manda l'avanzamento: per ogni blocco
     /// quanti punti passano all'AI, prima di cominciare, e alla fine quanti sono stati descritti o sono rimasti senza descrizione.
     /// </summary>
-    private async Task<(int Documented, int Failed)> LinkPassAsync(
+    private async Task<(int Documented, int Failed)> DescribeLinksAsync(
         string projectPath, MarkAgentEngine engine, string model, string? writtenBy,
         List<(CodeEnrichmentRule Rule, CodeLinkPoint Point, List<ScriptEdge> Edges)> links,
         string connectionId, CancellationToken token)
@@ -28,6 +28,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
         // I titoli leggibili dei due estremi: il sorgente, quando il simbolo si trova nel catalogo.
         var symbols = await _store.SymbolsAsync(projectPath,
             links.SelectMany(l => l.Edges).SelectMany(e => new[] { e.SourceId, e.TargetId }), token);
+        var naming = new LinkNaming { writtenBy = writtenBy, symbols = symbols };
         int documented = 0, missing = 0;
         // Every item in a group has the same rule id, so the first item's rule stands for the
         // whole group.
@@ -39,7 +40,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
                 // Cancellation is checked before each batch, so nothing is sent for a batch that
                 // never starts.
                 token.ThrowIfCancellationRequested();
-                var points = batch.Select(l => l.Point).ToList();
+                var points = batch.Select(naming.ToLinkPoint).ToList();
                 // Il numero dei punti va fuori prima che l'AI lavori.
                 await SendAsync(connectionId, new { phase = PreviewStepLinks, rule = rule.Id, points = points.Count });
                 _logger.LogInformation("[CodeDoc] collegamenti di '{Rule}': {Count} punti ({Missing} nuovi, {Changed} cambiati)",
@@ -78,10 +79,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
                 // This throws if two points in the batch share a key, so keys must be unique. The
                 // lookup below expects every parsed key to be one of these points.
                 var byKey = points.ToDictionary(p => p.Key, StringComparer.Ordinal);
-                var docs = parsed
-                    .Select(p => new ScriptLinkDoc(p.Key, p.Text, byKey[p.Key].SourceFile,
-                        symbols.TryGetValue(byKey[p.Key].SourceId, out var sym) ? sym.Title : null))
-                    .ToList();
+                var docs = parsed.Select(new LinkDocs { byKey = byKey, naming = naming }.ToLinkDoc).ToList();
                 if (docs.Count > 0)
                     await _rules.SaveLinkDocsAsync(projectPath, rule.Id, docs, token);
                 documented += docs.Count;
@@ -102,7 +100,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
     }
 
     /// <summary>Il sorgente di una riga, ovunque stia: sul disco, oppure — se è sull'unità del chiamante — sulla sua macchina.</summary>
-    private async Task<(string? Content, string? Error)> ReadSourceAsync(
+    private async Task<(string? Content, string? Error)> SourceTextAsync(
         CodeRootResolver resolver, string source, CancellationToken ct)
     {
         // Only InvalidOperationException becomes an error result. Any other exception reaches the

@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using MdExplorer.Utilities;
 
 namespace MdExplorer.Services.CodeGraph;
@@ -210,10 +211,9 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
             var resolver = await _roots.CreateResolverAsync(projectPath, token);
             var progress = _progress[connectionId];
             progress.Engine = engineLabel;
-            var plan = await BuildPlanAsync(projectPath, resolver, scriptsFolder, force, review, promptVersion, persistBodies: true,
-                reportTrivials: async (done, written) =>
-                    await SendAsync(connectionId, new { State = "started", SymbolsTotal = done, Groups = 0, LinesQueued = 0, TrivialsDone = written, Folder = folderRelative, looksDone = (int?)null }),
-                ct: token);
+            var plan = await BuildPlanAsync(projectPath, resolver, scriptsFolder, force, review, promptVersion, write: true,
+                onSkipped: (file, why) => SendAsync(connectionId, new { phase = "file-failed", file, detail = why }),
+                token: token);
             var docFiles = plan.DocFiles;
             var summaries = plan.Summaries;
             var graph = plan.Graph;
@@ -304,13 +304,15 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
                 progress.Waiting = runningSince.OrderBy(kv => kv.Value).Select(kv =>
                 {
                     var q = kv.Key + 1; // 1-based, as the bar's index is
-                    var who = groups[kv.Key].Domain is { } d ? $"Domain {d.Name()}" : "";
+                    var who = GroupLabel(groups[kv.Key]);
                     var why = readyNow.Contains(kv.Key) ? " — answer in, waiting its turn to be written"
-                        : groups[kv.Key].DependsOn.Length > 0
+                        : groups[kv.Key].DependsOn.Count > 0
                             ? $" — its answer waits on questions {string.Join(", ", groups[kv.Key].DependsOn.Select(p => p + 1))}"
                             : "";
                     return $"question {q}{(who.Length > 0 ? $" ({who})" : "")}: {(DateTime.UtcNow - kv.Value).TotalSeconds:0}s{why}";
                 }).ToArray();
+                // How long the first question not yet written has been running: what the bar waits on.
+                progress.LowGroupSeconds = low < groups.Count && runningSince.TryGetValue(low, out var since) ? (DateTime.UtcNow - since).TotalSeconds : null;
             }
             // The aggregate counters read what a run has written, so while it writes
             // they refresh every FlushEvery answers or every FlushEveryMinutes —
@@ -322,33 +324,14 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
                 if (!final && Interlocked.CompareExchange(ref flushing, 1, 0) != 0) { return false; }
                 try
                 {
-                    var globals = EmptyGlobalSet.Names;
-                    // Every group finished so far is sent on each flush, not only those since the
-                    // last one.
-                    var done = groups.Where((_, i) => finished[i]).SelectMany(g => g.Rows).ToList();
-                    var pathByType = plan.Graph.Files
-                        .Where(f => f.ClassFqn is not null)
-                        .GroupBy(f => f.ClassFqn!)
-                        .ToDictionary(g => g.Key, g => g.First().Path, StringComparer.Ordinal);
-                    // The store always receives the folder with forward slashes.
-                    var r = await _store.ReplaceDescriptionsAsync(projectPath,
-                        folderRelative.Replace('\\', '/'), done, writtenBy, globals, ct);
+                    // Every group finished so far is loaded on each flush, not only those since the
+                    // last one; the store skips the scripts it already holds unchanged. Descriptions
+                    // written while planning (trivial ones) are among the folder's scripts too.
+                    var done = docFiles.Values.Select(f => f.DocPath).Where(File.Exists).ToList();
+                    var r = await _store.ReplaceDescriptionsAsync(projectPath, done, ct);
                     // This is overwritten by each flush, so it holds the count from the latest
                     // write.
-                    loadedInRun = r.LoadedTriples;
-                    if (plan.Links.Count > 0)
-                    {
-                        var signatures = graph.Signatures(s => s.Symbol, s => s.Parameters, s => s.Returns);
-                        var references = (await MethodReferencesReader.FilesReferencingAsync(
-                            projectPath, folderRelative, plan.ContextBlacklist, ct)).ToDictionary(r => r.Path, r => r.References);
-                        await WriteLinksAsync(folderRelative, plan.Links, signatures, plan.Conventions, engine, model, projectPath, pathByType, writtenBy, globals, references, ct);
-                    }
-                    var table = await _store.GetDescriptionIndexAsync(projectPath, ct);
-                    if (table is not null)
-                    {
-                        await _store.ReplaceSemanticsAsync(projectPath, table, ct);
-                        await _store.RefreshGuessedSymbolsAsync(projectPath, table.Values.SelectMany(v => v), ct);
-                    }
+                    loadedInRun = r.Loaded;
                     sinceFlush = 0;
                     lastFlush = DateTime.UtcNow;
                     await SaveRunAsync(projectPath, run!, ct);
@@ -388,11 +371,11 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
                         State = "progress",
                         Index = snapshot.FileIndex, // queries finished so far — the unit the bar counts
                         Engine = snapshot.Engine,
-                        Model = snapshot.Model,
+                        Model = model,
                         Folder = folderRelative,
                         Groups = groups.Count,
                         QuestionsDone = snapshot.QuestionsDone,
-                        SymbolsDone = snapshot.SymbolsDone,
+                        SymbolsDone = snapshot.SymbolsDescribed,
                         QuestionsFailed = snapshot.FilesFailed,
                         Waiting = snapshot.Waiting,
                         Eta = TimeSpan.FromSeconds(snapshot.LowGroupSeconds ?? 0).ToString(@"mm\:ss")
@@ -410,10 +393,240 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
                 // DependsOn may only name lower indices: a later index would still be null in
                 // tasks when this line runs, and Task.WhenAll rejects a null entry.
                 var deps = group.DependsOn.Select(i => tasks[i]).ToArray();
+                // Waits for the questions it depends on, then for a free slot; the first error stops everything.
                 tasks[index] = Task.Run(async () =>
                 {
-                    await Task.WhenAll(deps);
+                    try
+                    {
+                        // Dependency tasks never throw, since this task catches everything. Whether a
+                        // prerequisite produced descriptions is checked later through notDescribed.
+                        await Task.WhenAll(deps);
+                        lock (sync)
+                            readyNow.Add(group.Index);
+
+                        // The slot is taken only after the prerequisites finish, so waiting groups never
+                        // hold one. Once failFast is cancelled, this wait ends with
+                        // OperationCanceledException, which is ignored.
+                        await slots.WaitAsync(failFast.Token);
+                        try
+                        {
+                            // Released only when the slot was acquired, because the wait sits outside this
+                            // try.
+                            await RunGroupAsync(group);
+                        }
+                        finally
+                        {
+                            slots.Release();
+                        }
+                    }
+                    catch (OperationCanceledException)
+                    {
+                    }
+                    catch (Exception ex)
+                    {
+                        lock (sync)
+                            firstFailure ??= ex;
+                        failFast.Cancel();
+                    }
                 });
+            }
+
+            // Una domanda del piano: parte solo se nessuna delle domande da cui dipende è rimasta
+            // senza descrizioni, e alla fine aggiorna l’avanzamento, il salvataggio e lo scarico.
+            async Task RunGroupAsync(CodeDocGroup group)
+            {
+                var ct = failFast.Token;
+                var done = false;
+                var label = GroupLabel(group);
+                var sw = Stopwatch.StartNew();
+
+                int blocker;
+                lock (sync)
+                {
+                    readyNow.Remove(group.Index);
+                    // -1 means no prerequisite is left without descriptions. runningSince is set only
+                    // for a group that really starts.
+                    blocker = group.DependsOn.FirstOrDefault(d => notDescribed[d], -1);
+                    if (blocker < 0)
+                        runningSince[group.Index] = DateTime.UtcNow;
+                }
+
+                // Candidates reached by cascade. The log lists at most ten of them.
+                var cascade = group.Candidates.Where(c => c.CascadeLevel > 0).ToList();
+                if (blocker < 0)
+                {
+                    _logger.LogInformation(
+                        "[CodeDoc] domanda {Index}/{Total} liv {Level} partita: {File} ({Symbols} simboli, {Cascade} a cascata, dipende da {Deps}){CascadeList}",
+                        group.Index + 1, groups.Count, group.Level, label, group.Candidates.Count, cascade.Count,
+                        group.DependsOn.Count,
+                        cascade.Count == 0
+                            ? string.Empty
+                            : " — " + string.Join("; ", cascade.Take(10).Select(c =>
+                                $"{c.Symbol.QualifiedName} ← {c.CascadeFrom} (cascata liv {c.CascadeLevel})")));
+                }
+
+                try
+                {
+                    if (blocker >= 0)
+                    {
+                        lock (sync)
+                        {
+                            // A blocked group is marked too, so its own dependents are skipped in
+                            // turn.
+                            notDescribed[group.Index] = true;
+                            blockedCount++;
+                            progress.FilesFailed++;
+                        }
+
+                        var reason = UiText.Say(
+                            $"non avviata: dipende dalla richiesta {blocker + 1} ({GroupLabel(groups[blocker])}), rimasta senza descrizioni; «Riprendi» le ripete entrambe",
+                            $"not started: it depends on request {blocker + 1} ({GroupLabel(groups[blocker])}), left without descriptions; «Resume» repeats both");
+                        _logger.LogWarning(
+                            "[CodeDoc] domanda {Index}/{Total} NON partita: {File} — dipende dalla {Blocker} rimasta senza descrizioni",
+                            group.Index + 1, groups.Count, label, blocker + 1);
+                        await SendAsync(connectionId,
+                            new { phase = "file-blocked", file = label, detail = reason });
+                        return;
+                    }
+
+                    await SendAsync(connectionId, new
+                    {
+                        phase = "describing",
+                        file = label,
+                        fileIndex = group.Index + 1,
+                        fileTotal = groups.Count,
+                        level = group.Level,
+                        symbols = group.Candidates.Count,
+                        cascade = cascade.Count,
+                        cascadeFrom = cascade.Select(c => c.CascadeFrom).Distinct(StringComparer.Ordinal).Take(3).ToList()
+                    });
+
+                    // Only whether an entry exists for this index is passed on.
+                    askFileIn.TryGetValue(group.Index, out var asked);
+                    var result = await DescribeAsync(projectPath, resolver, docFiles, plan.Prompts,
+                        skillBody, promptVersion, summaries, group, writtenBy, engine, model, writeGate,
+                        asked != null, graph, ct);
+
+                    // Rejected lines are counted even when the request reports an error.
+                    lock (sync)
+                        rejectedTotal += result.Rejected;
+
+                    if (result.Error != null)
+                    {
+                        lock (sync)
+                        {
+                            progress.FilesFailed++;
+                            failedCount++;
+                            notDescribed[group.Index] = true;
+                        }
+
+                        _logger.LogWarning(
+                            "[CodeDoc] domanda {Index}/{Total} FALLITA in {Seconds:0.0} s: {File} — {Error}",
+                            group.Index + 1, groups.Count, sw.Elapsed.TotalSeconds, label, result.Error);
+                        await SendAsync(connectionId,
+                            new { phase = "file-failed", file = label, detail = result.Error });
+                        return;
+                    }
+
+                    lock (sync)
+                    {
+                        files++;
+                        described += result.Described;
+                        progress.FilesDescribed = files;
+                        progress.SymbolsDescribed = described;
+                        run.FilesDescribed++;
+                    }
+                    // done is set before the check for undescribed symbols, so a partial file is
+                    // counted as described and saved, and also counted in FilesFailed.
+                    done = true;
+
+                    _logger.LogInformation(
+                        "[CodeDoc] domanda {Index}/{Total} finita in {Seconds:0.0} s: {File} ({Described} descritti, {Rejected} righe scartate)",
+                        group.Index + 1, groups.Count, sw.Elapsed.TotalSeconds, label, result.Described, result.Rejected);
+                    await SendAsync(connectionId, new
+                    {
+                        phase = "file-done",
+                        file = label,
+                        described = result.Described,
+                        rejected = result.Rejected,
+                        loaded = result.Loaded,
+                        error = result.LoadError
+                    });
+
+                    // Any symbol left without a summary marks the whole group, so every group
+                    // depending on it will be blocked.
+                    if (result.Undescribed.Count > 0)
+                    {
+                        lock (sync)
+                        {
+                            notDescribed[group.Index] = true;
+                            partialCount++;
+                            progress.FilesFailed++;
+                        }
+
+                        _logger.LogWarning(
+                            "[CodeDoc] domanda {Index}/{Total} a metà: {File} — {Count} simboli senza sintesi: {List}",
+                            group.Index + 1, groups.Count, label, result.Undescribed.Count,
+                            string.Join(", ", result.Undescribed.Take(10)));
+
+                        // The client sees five names and the log ten. TooLong, when set, is appended.
+                        var firstFive = string.Join(", ", result.Undescribed.Take(5));
+                        var detail = UiText.Say(
+                                $"{result.Undescribed.Count} simboli senza descrizione ({firstFive}): chi dipende da questa domanda non parte",
+                                $"{result.Undescribed.Count} symbols without a description ({firstFive}): what depends on this question does not start")
+                            + (result.TooLong != null ? " — " + result.TooLong : string.Empty);
+                        await SendAsync(connectionId,
+                            new { phase = "file-failed", file = label, detail });
+                    }
+                }
+                finally
+                {
+                    // This block runs on every exit, including blocked and failed groups, so
+                    // doneCount, finished and low always advance.
+                    var flushNow = false;
+                    bool save;
+                    lock (sync)
+                    {
+                        runningSince.Remove(group.Index);
+                        doneCount++;
+                        run.QuestionsDone = doneCount;
+                        finished[group.Index] = true;
+                        // Groups finish out of order, so low is the first index not yet finished. With
+                        // 0, 1 and 3 finished, low is 2; once 2 finishes it jumps to 4.
+                        while (low < groups.Count && finished[low])
+                            low++;
+
+                        run.FileIndex = low;
+                        progress.FileIndex = low;
+                        // Running files show as their last path segment, ordered by index. With none
+                        // running, the full path of the first unfinished group is shown; when all are
+                        // finished it is null.
+                        run.CurrentFile = runningSince.Count > 0
+                            ? string.Join(", ", runningSince.Keys.OrderBy(k => k)
+                                .Select(k => groups[k].Sources[0].Split('/').Last()))
+                            : low < groups.Count ? groups[low].Sources[0] : null;
+                        progress.CurrentFile = run.CurrentFile;
+
+                        // Every described file is saved. Blocked or failed ones are saved only once
+                        // per 100.
+                        save = done || ++sinceSave >= 100;
+                        if (save)
+                            sinceSave = 0;
+
+                        // Flush after FlushEvery finished groups or FlushEveryMinutes since the last
+                        // flush. FlushAsync lets one flush run at a time; if another is running, the
+                        // counters stay as they are and a later finisher tries again.
+                        flushNow = ++sinceFlush >= FlushEvery || DateTime.UtcNow - lastFlush > TimeSpan.FromMinutes(FlushEveryMinutes);
+                    }
+
+                    // Saving and flushing happen outside the lock so other groups are not held up by
+                    // the I/O.
+                    if (save && !ct.IsCancellationRequested)
+                        await SaveRunAsync(projectPath, run, ct);
+
+                    if (flushNow && !ct.IsCancellationRequested)
+                        await FlushAsync(false, ct);
+                }
             }
 
             await Task.WhenAll(tasks);
@@ -432,7 +645,7 @@ public sealed partial class CodeDocJobService : ICodeDocJobService
             // "cancelled" with its finished work stored.
             token.ThrowIfCancellationRequested();
 
-            var (linksDone, linkFailures) = await DescribeLinksAsync(connectionId, projectPath, resolver, plan.Links, engine, model, writtenBy, token);
+            var (linksDone, linkFailures) = await DescribeLinksAsync(projectPath, engine, model, writtenBy, plan.Links, connectionId, token);
             failedCount += linkFailures;
             // The report is not cancellable, and a failure to write it is only logged, so it never
             // changes the run's outcome.

@@ -187,6 +187,7 @@ namespace MdExplorer.Features.Services.CodeGraph
         Task CompactAsync(CancellationToken ct = default, Action<string, int, int> progress = null);
         Task<CodeScriptResult> LoadScriptAsync(string projectPath, string scriptAbsolutePath, CancellationToken ct = default);
         Task<CodeScriptResult> RemoveScriptAsync(string projectPath, string scriptAbsolutePath, CancellationToken ct = default);
+        Task<CodeScriptLoadOutcome> ReplaceDescriptionsAsync(string projectPath, IEnumerable<string> docScripts, CancellationToken ct = default);
         Task<CodeGraphStatus> GetStatusAsync(string projectPath, CancellationToken ct = default);
         Task<CodeDatabaseHealth> DatabaseHealthAsync(string projectPath, CancellationToken ct = default);
         Task<List<CodeCallSiteView>> CallSitesAsync(string projectPath, string callee, CancellationToken ct = default, bool withFileNames = false);

@@ -497,6 +497,32 @@ public sealed partial class CodeGraphStore : ICodeGraphStore
         }
     }
 
+    /// <summary>Puts the descriptions of the given doc scripts in the store in place of those it holds for
+    /// them: one state read for all, and the scripts it holds unchanged are skipped.</summary>
+    public async Task<CodeScriptLoadOutcome> ReplaceDescriptionsAsync(
+        string projectPath, IEnumerable<string> docScripts, CancellationToken ct = default)
+    {
+        var g = GraphsOf(projectPath);
+        var gate = GateFor(projectPath);
+        var outcome = new CodeScriptLoadOutcome();
+        await gate.WaitAsync(ct);
+        try
+        {
+            var states = await ReadScriptStatesAsync(g, ct);
+            foreach (var script in docScripts)
+            {
+                var relative = CodeGraphPaths.ToProjectRelative(projectPath, script);
+                states.TryGetValue(relative, out var storedState);
+                outcome.Results.Add(await LoadOneAsync(g, Path.GetFullPath(script), relative, storedState, ct));
+            }
+            return outcome;
+        }
+        finally
+        {
+            gate.Release();
+        }
+    }
+
     public async Task<CodeScriptResult> RemoveScriptAsync(
         string projectPath, string scriptAbsolutePath, CancellationToken ct = default)
     {

@@ -311,7 +311,8 @@ public sealed record CodeProgramLocation(string Key, string FolderAbs);
 /// <summary>A point where a rule links code, to be described.</summary>
 public sealed class CodeLinkPoint
 {
-    public string Key { get; set; }
+    /// <summary>The point as the question names it and the answer gives it back: <c>file:line</c>.</summary>
+    public string Key => $"{Path}:{Line}";
     public string Path { get; set; }
     public int Line { get; set; }
     public string RuleId { get; set; }
