@@ -186,6 +186,8 @@ public class CodeDescribeTests(ServiceFixture service, FusekiFixture _) : IClass
             .Single(r => r.GetProperty("run").GetProperty("programFolder").GetString() == "many");
         Assert.Equal("stopped", stopped.GetProperty("state").GetString());
         await Post("describe/stop", new { projectPath = path, folder = "many" }, HttpStatusCode.NotFound);
+        // A run the user stopped is no interruption: it is not among those to pick up again.
+        Assert.Equal(0, (await Get("describe/interrupted", path)).GetArrayLength());
 
         var resumed = await Post("describe/resume", new { projectPath = path, folder = "many", connectionId = window.Hub.ConnectionId });
         Assert.True(resumed.GetProperty("resumed").GetBoolean());
