@@ -95,6 +95,30 @@ services.AddSingleton<MdExplorer.Services.AgentRun.IAgentTurnDiary>(sp => sp.Get
 services.AddSingleton<MdExplorer.Services.AgentRun.IAgentActivityBoard>(sp => sp.GetRequiredService<MdExplorer.Services.AgentRun.AgentTurnDiary>());
 services.AddHostedService<MdExplorer.Services.AgentRun.AgentTurnDiaryBroadcaster>();
 
+// [telegram] Remote control and the project bot (J25, J26). The Bot API's and GitHub's hosts that the code names
+// reach the base address of the setting OutsideHosts:<host> where one is given (the stand-in, README).
+services.AddTransient<MdExplorer.Services.Telegram.OutsideHostHandler>();
+services.AddHttpClient(MdExplorer.Services.Telegram.TelegramBotApi.HttpClientName).AddHttpMessageHandler<MdExplorer.Services.Telegram.OutsideHostHandler>();
+services.AddHttpClient(Microsoft.Extensions.Options.Options.DefaultName).AddHttpMessageHandler<MdExplorer.Services.Telegram.OutsideHostHandler>();
+services.AddSingleton<MdExplorer.Services.Telegram.TelegramBotApi>();
+services.AddSingleton<MdExplorer.Services.Telegram.TelegramSettingsStore>();
+services.AddSingleton<MdExplorer.Services.Telegram.TelegramRemoteService>();
+services.AddHostedService(sp => sp.GetRequiredService<MdExplorer.Services.Telegram.TelegramRemoteService>());
+services.AddSingleton<MdExplorer.Services.Telegram.ProjectBotService>();
+services.AddSingleton<MdExplorer.Services.Telegram.TelegramPairingService>();
+
+// [templates] The template showcase (api/templateshowcase); projects from template repositories, their
+// methods, theory, updates and agent city (api/MdProjects/template..., agent-city): one creator for all four.
+services.AddSingleton<ITemplateShowcase, TemplateShowcase>();
+services.AddSingleton<ProjectTemplateCreator>();
+services.AddSingleton<IProjectTemplateCreator>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
+services.AddSingleton<IProjectTemplateTheory>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
+services.AddSingleton<IProjectTemplateUpdates>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
+services.AddSingleton<IProjectAgentCity>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
+
+// [redmine] Redmine per project (api/redmine): the client over the default HttpClient of the factory.
+services.AddSingleton<MdExplorer.Features.Services.Redmine.IRedmineClient, MdExplorer.Features.Services.Redmine.RedmineClient>();
+
 // [codegraph] The code graph (api/codegraph): the extractors, the store over Fuseki (an external server when
 // Fuseki:Endpoint names one, else the bundled jar), the optional grammars and C/C++ toolchain, the analysis.
 var codeGraphOptions = builder.Configuration.GetSection("CodeGraph").Get<CodeGraphOptions>() ?? new CodeGraphOptions();
@@ -129,30 +153,6 @@ services.AddSingleton<CodeLanguageService>();
 services.AddSingleton<CodeRulePending>();
 services.AddSingleton<CodeSeedService>();
 services.AddSingleton<CodeSeedStore>();
-
-// [telegram] Remote control and the project bot (J25, J26). The Bot API's and GitHub's hosts that the code names
-// reach the base address of the setting OutsideHosts:<host> where one is given (the stand-in, README).
-services.AddTransient<MdExplorer.Services.Telegram.OutsideHostHandler>();
-services.AddHttpClient(MdExplorer.Services.Telegram.TelegramBotApi.HttpClientName).AddHttpMessageHandler<MdExplorer.Services.Telegram.OutsideHostHandler>();
-services.AddHttpClient(Microsoft.Extensions.Options.Options.DefaultName).AddHttpMessageHandler<MdExplorer.Services.Telegram.OutsideHostHandler>();
-services.AddSingleton<MdExplorer.Services.Telegram.TelegramBotApi>();
-services.AddSingleton<MdExplorer.Services.Telegram.TelegramSettingsStore>();
-services.AddSingleton<MdExplorer.Services.Telegram.TelegramRemoteService>();
-services.AddHostedService(sp => sp.GetRequiredService<MdExplorer.Services.Telegram.TelegramRemoteService>());
-services.AddSingleton<MdExplorer.Services.Telegram.ProjectBotService>();
-services.AddSingleton<MdExplorer.Services.Telegram.TelegramPairingService>();
-
-// [templates] The template showcase (api/templateshowcase); projects from template repositories, their
-// methods, theory, updates and agent city (api/MdProjects/template..., agent-city): one creator for all four.
-services.AddSingleton<ITemplateShowcase, TemplateShowcase>();
-services.AddSingleton<ProjectTemplateCreator>();
-services.AddSingleton<IProjectTemplateCreator>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
-services.AddSingleton<IProjectTemplateTheory>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
-services.AddSingleton<IProjectTemplateUpdates>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
-services.AddSingleton<IProjectAgentCity>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
-
-// [redmine] Redmine per project (api/redmine): the client over the default HttpClient of the factory.
-services.AddSingleton<MdExplorer.Features.Services.Redmine.IRedmineClient, MdExplorer.Features.Services.Redmine.RedmineClient>();
 
 // [describe] Code described with the engine the project picked (api/codegraph/describe*, set-description,
 // description-model): one-shot questions on that engine, the description jobs.
