@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Json;
 using System.Text.Json;
 using MdExplorer.Tests.Service;
 using ModelContextProtocol.Client;
@@ -10,7 +9,7 @@ namespace MdExplorer.Tests.CodeGraph;
 /// J7, J8, J9 and the MCP code tools: a project's C# program folder analysed by the running service into the
 /// Fuseki stand-in, then queried and its storage looked at.
 [Collection("service")]
-public class CodeGraphServiceTests(ServiceFixture service, FusekiFixture _) : IClassFixture<FusekiFixture>
+public class CodeGraphServiceTests(ServiceFixture service, FusekiFixture _)
 {
     static readonly SemaphoreSlim Once = new(1, 1);
     static (string Path, JsonElement Analysis)? _analysed;
@@ -42,19 +41,9 @@ public class CodeGraphServiceTests(ServiceFixture service, FusekiFixture _) : IC
         }
     }
 
-    async Task<JsonElement> Post(string route, object body, HttpStatusCode expected = HttpStatusCode.OK)
-    {
-        var response = await service.Http.PostAsJsonAsync("/api/codegraph/" + route, body);
-        Assert.True(expected == response.StatusCode, await response.Content.ReadAsStringAsync());
-        return await response.Content.ReadFromJsonAsync<JsonElement>();
-    }
+    Task<JsonElement> Post(string route, object body, HttpStatusCode expected = HttpStatusCode.OK) => service.CodeGraphPostAsync(route, body, expected);
 
-    async Task<JsonElement> Get(string route, string projectPath)
-    {
-        var response = await service.Http.GetAsync($"/api/codegraph/{route}{(route.Contains('?') ? '&' : '?')}projectPath={Uri.EscapeDataString(projectPath)}");
-        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
-        return await response.Content.ReadFromJsonAsync<JsonElement>();
-    }
+    Task<JsonElement> Get(string route, string projectPath) => service.CodeGraphGetAsync(route, projectPath);
 
     static string Id(JsonElement symbols, string qualifiedName) =>
         symbols.EnumerateArray().Single(s => s.GetProperty("qualifiedName").GetString() == qualifiedName).GetProperty("id").GetString()!;

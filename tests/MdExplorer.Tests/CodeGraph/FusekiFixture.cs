@@ -7,7 +7,7 @@ using MdExplorer.Tests.Service;
 namespace MdExplorer.Tests.CodeGraph;
 
 /// The Fuseki stand-in (stubs/Fuseki, its dataset "code" in memory) on a port of 127.0.0.1 that the
-/// service's settings name before it starts (Fuseki:Endpoint); the stand-in starts with the tests that use it.
+/// service's settings name before it starts (Fuseki:Endpoint); one for the "service" collection.
 public sealed class FusekiFixture : IDisposable
 {
     static readonly int Port = FreePort();

@@ -78,4 +78,5 @@ public sealed class ServiceFixture : IDisposable
 }
 
 [CollectionDefinition("service")]
-public sealed class ServiceCollection : ICollectionFixture<ServiceFixture>;
+/// The Fuseki stand-in is one for the collection: the code graph tests of every class share it.
+public sealed class ServiceCollection : ICollectionFixture<ServiceFixture>, ICollectionFixture<CodeGraph.FusekiFixture>;
