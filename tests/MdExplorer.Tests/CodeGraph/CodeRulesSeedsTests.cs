@@ -13,6 +13,7 @@ public class CodeRulesSeedsTests(ServiceFixture service, FusekiFixture _)
 {
     static readonly SemaphoreSlim Once = new(1, 1);
     static string? _analysed;
+    static JsonElement _catalogMisses;
 
     const string Dispatch = """
         {"id": "router-dispatch", "description": "Dispatch names the handler it runs",
@@ -21,7 +22,7 @@ public class CodeRulesSeedsTests(ServiceFixture service, FusekiFixture _)
     static readonly JsonElement DispatchRule = JsonDocument.Parse(Dispatch).RootElement;
 
     /// A project whose app/ holds Router.Run calling Dispatch("Handlers.Save") and Dispatch("Handlers.Load"), a generic
-    /// DI registration and a ServiceLoader file, analysed once.
+    /// DI registration, a ServiceLoader file and a call reading a query of an XML catalog, analysed once.
     async Task<string> AnalysedAsync()
     {
         await Once.WaitAsync();
@@ -42,9 +43,19 @@ public class CodeRulesSeedsTests(ServiceFixture service, FusekiFixture _)
                     "public class Setup\n{\n    public void Configure(Services services) => services.AddScoped<IStore, DiskStore>();\n}\n");
                 Directory.CreateDirectory(Path.Combine(p, "app", "META-INF", "services"));
                 File.WriteAllText(Path.Combine(p, "app", "META-INF", "services", "Demo.IStore"), "# the store\nDemo.DiskStore\n");
+                // A catalog of named queries (a language of the project with an xml section) and a call that reads one.
+                Directory.CreateDirectory(Path.Combine(p, ".mde-languages", "sqlcat"));
+                File.WriteAllText(Path.Combine(p, ".mde-languages", "sqlcat", "language.yml"),
+                    "schema: 1\nid: sqlcat\nname: SQL catalog\nversion: 1\nextensions: [.sqlxml]\n" +
+                    "xml:\n  queries:\n    - match: //query\n      name: \"@name\"\n  loaders:\n    - method: Query\n      name: 0\n");
+                File.WriteAllText(Path.Combine(p, "app", "orders.sqlxml"),
+                    "<queries>\n  <query name=\"byId\">SELECT * FROM orders WHERE id = {0}</query>\n</queries>\n");
+                File.WriteAllText(Path.Combine(p, "app", "Orders.cs"),
+                    "namespace Demo;\npublic class Db { public string Query(string name) => name; }\n" +
+                    "public class Orders\n{\n    public string One(Db db) => db.Query(\"byId\");\n    public string Other(Db db) => db.Query(\"nope\");\n}\n");
             });
-            await Post("languages", new { projectPath = path, folderPath = Path.Combine(path, "app"), languages = new[] { "csharp" } });
-            await Post("analyze", new { projectPath = path, folderPath = Path.Combine(path, "app") });
+            await Post("languages", new { projectPath = path, folderPath = Path.Combine(path, "app"), languages = new[] { "csharp", "sqlcat" } });
+            _catalogMisses = (await Post("analyze", new { projectPath = path, folderPath = Path.Combine(path, "app") })).GetProperty("folder").GetProperty("warnings");
             return _analysed = path;
         }
         finally
@@ -79,11 +90,12 @@ public class CodeRulesSeedsTests(ServiceFixture service, FusekiFixture _)
         var partlyChecked = await Post("rules/propose", new { projectPath = path, rule = DispatchRule, problem = "Run's handlers are hidden",
             sampleChecks = new[] { new { path = "app/Router.cs", line = 7, ok = true } } }, HttpStatusCode.UnprocessableEntity);
         Assert.Contains("app/Router.cs:8", partlyChecked.GetProperty("error").GetString());
-        var proposed = await Post("rules/propose", new { projectPath = path, rule = DispatchRule, problem = "Run's handlers are hidden",
+        var proposal = new { projectPath = path, rule = DispatchRule, problem = "Run's handlers are hidden",
             sampleChecks = new[] { new { path = "app/Router.cs", line = 7, ok = true }, new { path = "app/Router.cs", line = 8, ok = true } },
-            furtherAnalyses = new[] { new { title = "Who registers the handlers" } } });
-        var id = proposed.GetProperty("proposalId").GetString();
+            furtherAnalyses = new[] { new { title = "Who registers the handlers" } } };
+        var id = (await Post("rules/propose", proposal)).GetProperty("proposalId").GetString();
         Assert.Equal(id, (await Get("rules/proposals", path))[0].GetProperty("id").GetString());
+        Assert.Equal(2, (await Post("rules/proposals/preview", new { projectPath = path, proposalId = id })).GetProperty("resolved").GetInt32());
         Assert.Empty(await DispatchedFromRunAsync(path));
 
         await Post("rules/proposals/apply", new { projectPath = path, proposalId = id });
@@ -96,6 +108,12 @@ public class CodeRulesSeedsTests(ServiceFixture service, FusekiFixture _)
         Assert.True((await Post("rules/remove", new { projectPath = path, ruleId = "router-dispatch", reason = "test", removedBy = "test" })).GetProperty("removed").GetBoolean());
         Assert.Equal(0, (await Get("rules", path)).GetProperty("rules").GetArrayLength());
         Assert.Empty(await DispatchedFromRunAsync(path));
+
+        // A proposal the user turns down leaves no rule.
+        var declined = (await Post("rules/propose", proposal)).GetProperty("proposalId").GetString();
+        Assert.True((await Post("rules/proposals/discard", new { projectPath = path, proposalId = declined })).GetProperty("removed").GetBoolean());
+        Assert.Equal(0, (await Get("rules/proposals", path)).GetArrayLength());
+        Assert.Equal(0, (await Get("rules", path)).GetProperty("rules").GetArrayLength());
     }
 
     [Fact]
@@ -136,6 +154,18 @@ public class CodeRulesSeedsTests(ServiceFixture service, FusekiFixture _)
         var store = (await Get("symbols/resolve?q=IStore", path))[0].GetProperty("id").GetString();
         var resolved = (await Get($"neighbors?id={store}&relation=resolvesTo", path)).EnumerateArray().Single();
         Assert.Equal("Demo.DiskStore", resolved.GetProperty("symbol").GetProperty("qualifiedName").GetString());
+    }
+
+    [Fact]
+    public async Task TheAnalysisLinksACallToTheQueryItReadsFromAnXmlCatalog()
+    {
+        var path = await AnalysedAsync();
+
+        var one = (await Get("symbols/resolve?q=One", path))[0].GetProperty("id").GetString();
+        var query = (await Get($"neighbors?id={one}&relation=dispatches", path)).EnumerateArray().Single().GetProperty("symbol");
+        Assert.Equal(("query", "app/orders.sqlxml:byId"), (query.GetProperty("kind").GetString(), query.GetProperty("qualifiedName").GetString()));
+        // A name the catalog does not hold is told, not linked.
+        Assert.Contains(_catalogMisses.EnumerateArray(), w => w.ToString().Contains("app/Orders.cs:6: nope"));
     }
 
     [Fact]
