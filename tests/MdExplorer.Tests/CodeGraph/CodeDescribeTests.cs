@@ -11,7 +11,7 @@ namespace MdExplorer.Tests.CodeGraph;
 /// J14: a project whose engine is codex (the stand-in first on the service's PATH) has its analysed C# folders
 /// described through the running service and the Fuseki stand-in.
 [Collection("service")]
-public class CodeDescribeTests(ServiceFixture service, FusekiFixture _) : IClassFixture<FusekiFixture>
+public class CodeDescribeTests(ServiceFixture service, FusekiFixture _)
 {
     static readonly SemaphoreSlim Once = new(1, 1);
     static string? _project;
