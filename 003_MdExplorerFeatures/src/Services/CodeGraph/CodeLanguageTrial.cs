@@ -14,9 +14,18 @@ public static class CodeLanguageTrial
     public static LanguagePackage PackageOf(string projectPath, string definition)
     {
         var folder = DeclarativeLanguage.FolderOf(projectPath);
-        var id = DeclarativeLanguage.Parse(definition ?? string.Empty, Path.Combine(folder, LanguagePackage.DefinitionFile)).Id;
+        var id = IdOf(definition);
+        // Without a readable id the definition is parsed where it stands, to give its own reason.
+        if (id == null) DeclarativeLanguage.Parse(definition ?? string.Empty, Path.Combine(folder, LanguagePackage.DefinitionFile));
         return LanguagePackage.FromFiles(id, Path.Combine(folder, id ?? string.Empty),
             new Dictionary<string, string> { [LanguagePackage.DefinitionFile] = definition });
+    }
+
+    /// <summary>The <c>id:</c> of the definition text (the name of the folder it goes into), or null.</summary>
+    private static string? IdOf(string definition)
+    {
+        try { return new YamlDotNet.Serialization.DeserializerBuilder().Build().Deserialize<Dictionary<string, object?>>(definition ?? string.Empty)?.GetValueOrDefault("id") as string; }
+        catch (YamlDotNet.Core.YamlException) { return null; }
     }
 
     /// <summary>
