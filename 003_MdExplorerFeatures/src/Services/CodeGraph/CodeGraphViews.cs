@@ -331,8 +331,31 @@ public sealed class CodeLanguagePreview
     public int Files { get; set; }
     public List<CodeLanguageFolder> Folders { get; set; } = new();
     public List<CodeLanguageSample> Sample { get; set; } = new();
+    public Dictionary<string, int> SymbolsByKind { get; set; } = new(StringComparer.Ordinal);
+    public Dictionary<string, int> EdgesByRelation { get; set; } = new(StringComparer.Ordinal);
+    /// <summary>The pages' own counts; null for a language that is no page dialect.</summary>
+    public CodeLanguagePages? Pages { get; set; }
+    public List<string> Warnings { get; set; } = new();
     public bool Accepted { get; set; }
     public List<string> RejectReasons { get; set; } = new();
+}
+
+/// <summary>What a page dialect read in all its pages (<see cref="TemplatePage"/> summed).</summary>
+public sealed class CodeLanguagePages
+{
+    public int Controls { get; set; }
+    public int GuardedControls { get; set; }
+    public int Functions { get; set; }
+    public int CallSites { get; set; }
+    public int Includes { get; set; }
+    public int IncludesResolved { get; set; }
+    public int DynamicIncludes { get; set; }
+    /// <summary>"page: target" of each include that reaches no page.</summary>
+    public List<string> UnresolvedIncludes { get; set; } = new();
+    public Dictionary<string, int> Words { get; set; } = new(StringComparer.Ordinal);
+    public Dictionary<string, int> UnknownWords { get; set; } = new(StringComparer.Ordinal);
+    /// <summary>Unknown word -> one place it is used.</summary>
+    public Dictionary<string, string> UnknownWordExamples { get; set; } = new(StringComparer.Ordinal);
 }
 
 public sealed class CodeLanguageSample
