@@ -159,6 +159,10 @@ services.AddSingleton<CodeSeedStore>();
 services.AddSingleton<MdExplorer.Services.LlmSessions.OneShotReadOnlySession>();
 services.AddSingleton<ICodeDocJobService, CodeDocJobService>();
 
+// [addons] The add-on server the grammars and the C/C++ compiler download from: MdExplorer:GrammarApiUrl, the key the
+// downloaders name (appsettings.json points it at the stand-in, stubs/Addons).
+builder.Configuration.GetSection("MdExplorer").Bind(codeGraphOptions);
+
 var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();
 UiText.Language = app.Services.GetRequiredService<IUiLanguage>();

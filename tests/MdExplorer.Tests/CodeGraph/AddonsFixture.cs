@@ -11,7 +11,7 @@ public sealed class AddonsFixture : IDisposable
     static readonly int Port = StandInServer.FreePort();
     public static string BaseUrl { get; } = $"http://127.0.0.1:{Port}/api/addons";
     public HttpClient Http { get; } = new() { BaseAddress = new Uri(BaseUrl + "/") };
-    readonly Process _process = StandInServer.Start("Addons", Port);
+    readonly Process _process = StandInServer.Start("Addons", "--urls", $"http://127.0.0.1:{Port}");
 
     [ModuleInitializer]
     internal static void PointTheServiceAtIt() => ServiceFixture.Environment["MdExplorer__GrammarApiUrl"] = BaseUrl;

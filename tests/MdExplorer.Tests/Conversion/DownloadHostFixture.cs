@@ -9,7 +9,7 @@ namespace MdExplorer.Tests.Conversion;
 public sealed class DownloadHostFixture : IDisposable
 {
     static readonly int Port = StandInServer.FreePort();
-    readonly Process _process = StandInServer.Start("DownloadHost", Port);
+    readonly Process _process = StandInServer.Start("DownloadHost", "--urls", $"http://127.0.0.1:{Port}");
 
     [ModuleInitializer]
     internal static void PointTheServiceAtIt()

@@ -16,12 +16,12 @@ public static class StandInServer
         finally { listener.Stop(); }
     }
 
-    /// Starts stubs/{project} on the port and returns once it listens.
-    public static Process Start(string project, int port)
+    /// Starts stubs/{project} with its arguments (the port among them) and returns once it listens.
+    public static Process Start(string project, params string[] arguments)
     {
         var dll = Path.Combine(ServiceFixture.RepoRoot, "stubs", project, "bin", ServiceFixture.Configuration, "net10.0", project + ".dll");
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(dll)! };
-        foreach (var arg in new[] { dll, "--urls", $"http://127.0.0.1:{port}" }) start.ArgumentList.Add(arg);
+        foreach (var arg in arguments.Prepend(dll)) start.ArgumentList.Add(arg);
         var process = Process.Start(start)!;
         var listening = new TaskCompletionSource();
         process.OutputDataReceived += (_, e) => { if (e.Data?.Contains("Now listening on") == true) listening.TrySetResult(); };

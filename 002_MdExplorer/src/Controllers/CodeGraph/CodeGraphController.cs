@@ -505,12 +505,12 @@ public partial class CodeGraphController : ControllerBase, IAsyncActionFilter
         // Resolved from RequestServices on each call. The same store serves status and removal.
         var tc = HttpContext.RequestServices.GetRequiredService<ClangToolchainStore>();
         var installed = tc.Installed();
-        // The version reported is this fixed string, whatever the installed toolchain holds.
+        // The version reported is the pinned one, whatever the installed toolchain holds.
         // fromVariable is false when nothing is installed.
         return Ok(new
         {
             rid = tc.Rid,
-            version = "23.1.5",
+            version = ClangToolchain.Version,
             home = tc.Home,
             installed = installed is not null,
             installedAt = installed?.InstalledAt,
