@@ -40,8 +40,9 @@ if (headers != null && File.Exists(Path.Combine(native, "libclang.so")) && File.
 }
 app.Logger.LogInformation("Add-ons: {Ids}", string.Join(", ", catalogue.Keys));
 
-// Each zip is made once, at its first manifest or download, in a folder of this process.
-var zips = Path.Combine(Path.GetTempPath(), "mde-addons-" + Environment.ProcessId);
+// Each zip is made once, at its first manifest or download, in zips/ beside this program, emptied at each start.
+var zips = Path.Combine(AppContext.BaseDirectory, "zips");
+if (Directory.Exists(zips)) Directory.Delete(zips, true);
 var made = new ConcurrentDictionary<string, Lazy<Zip>>(StringComparer.OrdinalIgnoreCase);
 Zip ZipOf(string id) => made.GetOrAdd(id, _ => new Lazy<Zip>(() =>
 {
@@ -52,7 +53,6 @@ Zip ZipOf(string id) => made.GetOrAdd(id, _ => new Lazy<Zip>(() =>
     using var stream = File.OpenRead(path);
     return new Zip(path, stream.Length, Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant());
 })).Value;
-app.Lifetime.ApplicationStopped.Register(() => { try { Directory.Delete(zips, true); } catch (IOException) { } });
 
 var badChecksum = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 app.MapGet("/api/addons/{id}/manifest", (string id) =>
