@@ -70,6 +70,14 @@ public static class ProjectsManager
         return (engine, model);
     }
 
+    /// <summary>The project's engine and the model of its own tab (null: the engine's default). A project with no
+    /// engine is an <see cref="InvalidOperationException"/>.</summary>
+    public static (MarkAgentEngine Engine, string? Model) ProjectEngine(IUserSettingsDB db, string projectPath)
+    {
+        var (engine, _, tabModel) = CodeDescriptionChoice(db, projectPath);
+        return (engine, tabModel);
+    }
+
     /// <summary>Saves the model of the project's code descriptions; a blank one removes the choice.</summary>
     public static void SaveCodeDescriptionModel(IUserSettingsDB db, string projectPath, string? model)
     {

@@ -17,9 +17,10 @@ public sealed class OneShotReadOnlySession(ILogger<OneShotReadOnlySession> logge
     /// <summary>The engine's answer to <paramref name="prompt"/>, given after <paramref name="systemPrompt"/>'s
     /// rules. <paramref name="kind"/> names the caller in the log; <paramref name="onEvent"/> gets what the engine
     /// does meanwhile ("thinking" and its reasoning, "tool" and a command). A refused engine, a failed turn or an
-    /// empty answer is an <see cref="InvalidOperationException"/>.</summary>
+    /// empty answer is an <see cref="InvalidOperationException"/>. The session shows nothing in Mark's view, so
+    /// <paramref name="mirrorToMarkView"/> false asks for what it does anyway.</summary>
     public async Task<string> AskAsync(string projectPath, MarkAgentEngine engine, string? model, string prompt,
-        string kind, string systemPrompt, CancellationToken token, Action<string, string>? onEvent = null)
+        string kind, string systemPrompt, CancellationToken token, Action<string, string>? onEvent = null, bool mirrorToMarkView = true)
     {
         if (ReadOnlyEngineSessions.WhyNot(engine) is { } refusal) throw new InvalidOperationException(refusal);
         var arguments = new List<string> { "exec", "--json", "--skip-git-repo-check", "--ephemeral", "--sandbox", "read-only", "--cd", projectPath };
