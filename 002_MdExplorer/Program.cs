@@ -121,7 +121,9 @@ services.AddSingleton<MdExplorer.Features.Services.Redmine.IRedmineClient, MdExp
 
 // [codegraph] The code graph (api/codegraph): the extractors, the store over Fuseki (an external server when
 // Fuseki:Endpoint names one, else the bundled jar), the optional grammars and C/C++ toolchain, the analysis.
-var codeGraphOptions = builder.Configuration.GetSection("CodeGraph").Get<CodeGraphOptions>() ?? new CodeGraphOptions();
+// The options are read from the section MdExplorer (MdExplorer:GrammarApiUrl, the key the downloaders name; appsettings.json
+// points it at the add-on stand-in, stubs/Addons).
+var codeGraphOptions = builder.Configuration.GetSection("MdExplorer").Get<CodeGraphOptions>() ?? new CodeGraphOptions();
 var fusekiSettings = builder.Configuration.GetSection("Fuseki");
 services.AddSingleton(codeGraphOptions);
 services.AddSingleton(fusekiSettings.Get<ManagedFusekiOptions>() ?? new ManagedFusekiOptions());
@@ -158,10 +160,6 @@ services.AddSingleton<CodeSeedStore>();
 // description-model): one-shot questions on that engine, the description jobs.
 services.AddSingleton<MdExplorer.Services.LlmSessions.OneShotReadOnlySession>();
 services.AddSingleton<ICodeDocJobService, CodeDocJobService>();
-
-// [addons] The add-on server the grammars and the C/C++ compiler download from: MdExplorer:GrammarApiUrl, the key the
-// downloaders name (appsettings.json points it at the stand-in, stubs/Addons).
-builder.Configuration.GetSection("MdExplorer").Bind(codeGraphOptions);
 
 var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();
