@@ -163,29 +163,7 @@ public sealed partial class CodeAnalysisService
                 CrossLink(projectPath, lang, resolved.Select(p => (p.file.LogicalPath, p.script)).ToList(), [], written, outcome, new HashSet<string>(StringComparer.Ordinal));
             }
 
-            var version = CodeBodyHash.EmitterVersion(extractor.ExtractorVersion);
-            foreach (var (file, script, target, header) in resolved)
-            {
-                var text = sources.Read(file);
-                CodeBodyHash.Apply(script, text);
-                script.Header.SourceHash = CodeSourceText.Hash(text);
-                script.Header.ExtractorVersion = version;
-                script.Header.Project = extracted.Projects.TryGetValue(file.LogicalPath, out var project) ? project : CodeProjectFiles.Of(file, lang.Id, projectPath, diskPaths);
-                // Sorgente e versione uguali: lo script resta quello di prima, e non si conta.
-                if (header is not null && header.SourceHash == script.Header.SourceHash && header.ExtractorVersion == version)
-                {
-                    script.Header.GeneratedAt = header.GeneratedAt;
-                }
-                else
-                {
-                    outcome.Reparsed++;
-                }
-
-                if (CodeScriptWriter.WriteIfChanged(target, CodeScriptWriter.Serialize(script)))
-                {
-                    written.Add(target);
-                }
-            }
+            WriteScripts(projectPath, lang, extractor, extracted, sources, resolved, diskPaths, outcome, written);
         }
 
         // Gli script dei file usciti dal perimetro, che nessun altro contesto rivendica.

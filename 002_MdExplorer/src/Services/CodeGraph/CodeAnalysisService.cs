@@ -1150,6 +1150,42 @@ public sealed partial class CodeAnalysisService : ICodeAnalysisService
 
     /// <summary>Vero se lo script di «file» va riscritto: manca, è di un altro estrattore o versione,
     /// o il sorgente è cambiato.</summary>
+    /// <summary>
+    /// Stamps each resolved script with its source hash, emitter version and project, and writes the ones whose text
+    /// changed (their paths go to <paramref name="written"/>).
+    /// </summary>
+    private static void WriteScripts(string projectPath, CodeLanguage lang, ICodeExtractor extractor, CodeExtractionResult extracted,
+        ICodeSources sources, List<(CodeSourceFile file, CodeScript script, string path, CodeScriptHeader? old)> resolved,
+        Func<string, IReadOnlyList<string>> diskPaths, CodeFolderAnalysisOutcome outcome, List<string> written)
+    {
+        var version = CodeBodyHash.EmitterVersion(extractor.ExtractorVersion);
+        foreach (var (file, scriptText, target, header) in resolved)
+        {
+            var text = sources.Read(file);
+            CodeBodyHash.Apply(scriptText, text);
+            scriptText.Header.SourceHash = CodeSourceText.Hash(text);
+            scriptText.Header.ExtractorVersion = version;
+            scriptText.Header.Project = extracted.Projects.TryGetValue(file.LogicalPath, out var project) ? project : CodeProjectFiles.Of(file, lang.Id, projectPath, diskPaths);
+            // The previous GeneratedAt is kept only when both the source hash and the emitter
+            // version match. An unchanged file then serialises to the same text,
+            // WriteIfChanged leaves it alone, and it is neither counted as reparsed nor
+            // reloaded.
+            if (header is not null && header.SourceHash == scriptText.Header.SourceHash && header.ExtractorVersion == version)
+            {
+                scriptText.Header.GeneratedAt = header.GeneratedAt;
+            }
+            else
+            {
+                outcome.Reparsed++;
+            }
+
+            if (CodeScriptWriter.WriteIfChanged(target, CodeScriptWriter.Serialize(scriptText)))
+            {
+                written.Add(target);
+            }
+        }
+    }
+
     private static bool NeedsReparse(string projectPath, CodeSourceFile file, ICodeExtractor extractor, ICodeSources sources)
     {
         var header = CodeScriptTurtle.ReadHeaderLine(CodeScriptWriter.ScriptPathFor(projectPath, file.LogicalPath, CodeScriptKind.Ast));
@@ -1309,33 +1345,7 @@ public sealed partial class CodeAnalysisService : ICodeAnalysisService
                 CrossLink(projectPath, lang, resolved.Select(p => (p.file.LogicalPath, p.script)).ToList(), [], written, outcome, changedLogical);
             }
 
-            var version = CodeBodyHash.EmitterVersion(extractor.ExtractorVersion);
-            var diskPaths = CodeProjectFiles.CachedDisk();
-            foreach (var (file, scriptText, target, header) in resolved)
-            {
-                var text = sources.Read(file);
-                CodeBodyHash.Apply(scriptText, text);
-                scriptText.Header.SourceHash = CodeSourceText.Hash(text);
-                scriptText.Header.ExtractorVersion = version;
-                scriptText.Header.Project = extracted.Projects.TryGetValue(file.LogicalPath, out var project) ? project : CodeProjectFiles.Of(file, lang.Id, projectPath, diskPaths);
-                // The previous GeneratedAt is kept only when both the source hash and the emitter
-                // version match. An unchanged file then serialises to the same text,
-                // WriteIfChanged leaves it alone, and it is neither counted as reparsed nor
-                // reloaded.
-                if (header is not null && header.SourceHash == scriptText.Header.SourceHash && header.ExtractorVersion == version)
-                {
-                    scriptText.Header.GeneratedAt = header.GeneratedAt;
-                }
-                else
-                {
-                    outcome.Reparsed++;
-                }
-
-                if (CodeScriptWriter.WriteIfChanged(target, CodeScriptWriter.Serialize(scriptText)))
-                {
-                    written.Add(target);
-                }
-            }
+            WriteScripts(projectPath, lang, extractor, extracted, sources, resolved, CodeProjectFiles.CachedDisk(), outcome, written);
 
             // Orphan removals reach the graph before the written scripts are loaded. Distinct
             // avoids loading twice a path that both cross-linking and extraction wrote.
