@@ -92,6 +92,7 @@ public class RemoteCodeRootsTests(ServiceFixture service)
             var hosts = await CodeRootsTests.Send(service.Http, "/api/coderoots/ssh-hosts");
             Assert.Contains(hosts.Body.EnumerateArray(), h => h.GetProperty("alias").GetString() == alias);
 
+            Assert.Equal(HttpStatusCode.BadRequest, (await CodeRootsTests.Send(service.Http, "/api/coderoots/server-browse?host=%20")).Status);
             var refused = await CodeRootsTests.Send(service.Http, $"/api/coderoots/server-browse?host={alias}&path={server}");
             Assert.Equal(HttpStatusCode.Conflict, refused.Status);
             Assert.Equal(alias, refused.Body.GetProperty("consent").GetProperty("destination").GetString());

@@ -54,7 +54,7 @@ public sealed class RemoteSessions(IRemoteServerSettings settings, ILogger<Remot
 
     public async Task<RemoteBrowse> BrowseServerAsync(string host, string? path, CancellationToken ct)
     {
-        var (_, home) = await InstallAsync(RemoteLocation.Of(host.Trim(), "/"), ct);
+        var (_, home) = await InstallAsync(RemoteLocation.Of(host?.Trim(), "/"), ct);
         var here = RemoteLocation.Of(host.Trim(), string.IsNullOrWhiteSpace(path) ? home : path.Trim());
         // A look at one folder: its channel is not kept.
         using var channel = await StartAsync(here, ct);
