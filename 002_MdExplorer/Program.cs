@@ -165,6 +165,8 @@ var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();
 UiText.Language = app.Services.GetRequiredService<IUiLanguage>();
 
+// [graph-view] The code graph page's scripts and styles (wwwroot/javascripts).
+app.UseStaticFiles();
 app.MapControllers();
 app.MapHub<MonitorMDHub>("/monitormdhub");
 

@@ -123,6 +123,38 @@ public class CodeGraphServiceTests(ServiceFixture service, FusekiFixture _)
     }
 
     [Fact]
+    public async Task J8_ServesTheGraphPageAndItsFiles()
+    {
+        var (_, path) = await service.NewProjectAsync();
+
+        var page = await service.Http.GetStringAsync("/api/codegraph/view?projectPath=" + Uri.EscapeDataString(path));
+        var files = System.Text.RegularExpressions.Regex.Matches(page, "(?:href|src)=\"(/javascripts/[^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
+        Assert.Equal(4, files.Count);
+        foreach (var file in files)
+            Assert.True((await service.Http.GetAsync(file)).StatusCode == HttpStatusCode.OK, file);
+    }
+
+    /// The map of the program folders: a part's links are those of its own files only.
+    [Fact]
+    public async Task J8_MapsTheProgramFolders()
+    {
+        var (_, path) = await service.NewProjectAsync(fill: p =>
+        {
+            Directory.CreateDirectory(Path.Combine(p, "app"));
+            Directory.CreateDirectory(Path.Combine(p, "lib"));
+            File.WriteAllText(Path.Combine(p, "app", "Calc.cs"), "namespace A;\npublic class Calc\n{\n    public int Add(int a) => a;\n    public int Twice(int a) => Add(a) + Add(a);\n}\n");
+            File.WriteAllText(Path.Combine(p, "lib", "Unit.cs"), "namespace L;\npublic class Unit { }\n");
+        });
+        foreach (var folder in new[] { "app", "lib" })
+            await Post("languages", new { projectPath = path, folderPath = Path.Combine(path, folder), languages = new[] { "csharp" } });
+        await Post("analyze", new { projectPath = path });
+
+        var map = await Get("map", path);
+        Assert.Equal(["app", "lib"], map.GetProperty("groups").EnumerateArray().Select(g => g.GetProperty("folder").GetString()));
+        Assert.Equal(0, (await Get("map-links?part=lib", path)).GetProperty("links").GetArrayLength());
+    }
+
+    [Fact]
     public async Task J9_TellsAndCompactsTheStorage()
     {
         var (path, _) = await AnalysedAsync();

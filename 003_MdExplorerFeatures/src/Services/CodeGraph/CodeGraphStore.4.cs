@@ -27,7 +27,7 @@ public sealed partial class CodeGraphStore : ICodeGraphStore
                     $"SELECT ?p WHERE {{ GRAPH {g.DataIri} {{ ?f a code:File ; code:path ?p }} }}",
                     CodeGraphTimeouts.Broad, ct))
                 .Select(r => SparqlResults.Str(r, "p"))
-                .Where(p => byLength.Any(prog => p.StartsWith(prog + "/", StringComparison.Ordinal)))
+                .Where(p => byLength.FirstOrDefault(prog => p.StartsWith(prog + "/", StringComparison.Ordinal)) == part)
                 .Distinct(StringComparer.Ordinal)
                 .ToList();
             // A path under no program classifies to "", and idOf turns that into null so the link
