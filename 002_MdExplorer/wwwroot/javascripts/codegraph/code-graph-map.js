@@ -21,16 +21,15 @@ window.CodeGraphMap = (() => {
         title: Object.entries(l.byRelation).map(([relation, n]) => relation + ' × ' + n).join(', '),
         width: Math.min(1 + Math.log2(l.count), 6),
       }));
+      const italian = view.italian();
+      const counts = (files, symbols) => (italian ? `${files} file · ${symbols} simboli` : `${files} files · ${symbols} symbols`);
       const nodes = map.groups.map((g) => ({
         ...g,
         label: g.label || g.id,
-        title: `${g.label || g.id}: ${g.files} files · ${g.symbols} symbols`,
+        title: `${g.label || g.id}: ${counts(g.files, g.symbols)}`,
         val: 1 + Math.log2(1 + g.files),
       }));
-      const italian = document.documentElement.lang === 'it';
-      view.status(italian
-        ? `${nodes.length} cartelle di programma · ${map.files} file · ${map.symbols} simboli`
-        : `${nodes.length} program folders · ${map.files} files · ${map.symbols} symbols`);
+      view.status(`${nodes.length} ${italian ? 'cartelle di programma' : 'program folders'} · ${counts(map.files, map.symbols)}`);
       view.legend(nodes.map((n) => n.kind), [...links.values()].map((l) => l.relation));
       view.draw(nodes, [...links.values()], (node) => node.folder != null && view.openFolder(node.folder));
     } catch (error) {

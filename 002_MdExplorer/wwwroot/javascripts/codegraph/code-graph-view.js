@@ -175,5 +175,5 @@ window.CodeGraphView = (() => {
     else window.CodeGraphMap.show();
   });
 
-  return { state, api, banner, status, legend, draw, openFolder };
+  return { state, italian, api, banner, status, legend, draw, openFolder };
 })();
