@@ -289,7 +289,7 @@ public sealed class RemoteWorkspace
         var limit = maxHits > 0 ? maxHits : DefaultMaxHits;
         // Exclude names compare case-sensitively here, whereas find and tree compare them ignoring
         // case.
-        var skip = new HashSet<string> (exclude ?? [], StringComparer.Ordinal);
+        var skip = new HashSet<string> (exclude ?? [], StringComparer.Ordinal) { ".git" };
         // Path.GetExtension includes the dot, so ".md" matches "a.MD". A file without an extension
         // gives "" and is skipped unless "" is listed.
         var only = extensions is null ? null : new HashSet<string> (extensions, StringComparer.OrdinalIgnoreCase);

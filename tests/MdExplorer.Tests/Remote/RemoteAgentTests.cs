@@ -27,6 +27,8 @@ public class RemoteAgentTests
     {
         var root = Directory.CreateTempSubdirectory("mde-agent").FullName;
         File.WriteAllText(Path.Combine(root, "a.txt"), "hello\n");
+        Directory.CreateDirectory(Path.Combine(root, ".git"));
+        File.WriteAllText(Path.Combine(root, ".git", "config"), "hello\n");
         using var agent = Start(root);
 
         var hello = JsonSerializer.Deserialize(agent.StandardOutput.ReadLine()!, RemoteJson.Default.RemoteResponse)!;
@@ -39,6 +41,9 @@ public class RemoteAgentTests
 
         var read = Ask(agent, new RemoteRequest { Id = 2, Op = "read", Path = "a.txt" });
         Assert.Equal("hello\n", read.Text);
+        // The search, like every other walk, leaves the repository's own folder out.
+        var found = Ask(agent, new RemoteRequest { Id = 7, Op = "grep", Path = "", Pattern = "hello" });
+        Assert.Equal("a.txt", Assert.Single(found.Hits!).Path);
 
         var stale = Ask(agent, new RemoteRequest { Id = 3, Op = "write", Path = "a.txt", Text = "x", Stamp = "1-1" });
         Assert.False(stale.Ok);
