@@ -46,8 +46,11 @@ public sealed class RecordingClientProxy : IClientProxy
             _blockApplied = true;
             var tail = _filter.Flush();
             if (tail.Length > 0)
-                await SendCoreAsync("ReceiveStreamChunk", new object?[] { tail, _channel },
-                    cancellationToken);
+            {
+                var tailArgs = new object?[] { tail, _channel };
+                await _inner.SendCoreAsync("ReceiveStreamChunk", tailArgs, cancellationToken);
+                _recording.OnClientEvent("ReceiveStreamChunk", tailArgs);
+            }
 
             var problem = _recording.ApplyThreadBlock(_filter.Block, _filter.Unclosed);
             if (problem is not null)
