@@ -269,7 +269,7 @@ public sealed class TemplateShowcase(INativeGitRunner git, Microsoft.Extensions.
     private async Task<(string branch, string head)> DefaultBranchAsync(string url, CancellationToken ct)
     {
         // The timeout is 300,000 ms, five minutes, which leaves room for slow remotes.
-        var r = await git.RunAsync(CacheRootReady(), ["ls-remote", "--symref", url, "HEAD"], ct, timeoutMs: 300_000);
+        var r = await git.RunAsync(CacheRootReady(), ["ls-remote", "--symref", "--", url, "HEAD"], ct, timeoutMs: 300_000);
         if (!r.Ok) throw Unreachable(url, r);
         string? branch = null, head = null;
         // The expected output has two lines, "ref: refs/heads/main<TAB>HEAD" and "<40-hex
@@ -292,7 +292,7 @@ public sealed class TemplateShowcase(INativeGitRunner git, Microsoft.Extensions.
 
     private async Task<string> TipAsync(string url, string branch, CancellationToken ct)
     {
-        var r = await git.RunAsync(CacheRootReady(), ["ls-remote", url, "refs/heads/" + branch], ct, timeoutMs: 300_000);
+        var r = await git.RunAsync(CacheRootReady(), ["ls-remote", "--", url, "refs/heads/" + branch], ct, timeoutMs: 300_000);
         if (!r.Ok) throw Unreachable(url, r);
         // The output is "<commit><TAB>refs/heads/<branch>". Empty output means the branch does not
         // exist on the remote.
@@ -329,7 +329,7 @@ public sealed class TemplateShowcase(INativeGitRunner git, Microsoft.Extensions.
             // Sparso: si scarica soltanto la cartella del manifesto. Il filtro
             // blob:none lascia scendere gli alberi e scarica solo i blob che servono.
             var clone = await git.RunAsync(CacheRootReady(),
-                ["clone", "-q", "--depth", "1", "--filter=blob:none", "--sparse", "--branch", branch, url, target], ct, timeoutMs: 300_000);
+                ["clone", "-q", "--depth", "1", "--filter=blob:none", "--sparse", "--branch", branch, "--", url, target], ct, timeoutMs: 300_000);
             // A failed clone leaves no marker and its partial tree is removed, so the next request
             // starts clean.
             if (!clone.Ok) { DeleteTree(target); throw Unreachable(url, clone); }
