@@ -72,7 +72,7 @@ public static class StalledSteps
                     && WorkflowScheduler.TriggerSatisfied(wf, round, views, step)
                     => LastNews(wf, round, step),
 
-                StepStatus.Approved or StepStatus.Done or StepStatus.Asked
+                StepStatus.Asked
                     => view.Last?.At,
 
                 _ => null
