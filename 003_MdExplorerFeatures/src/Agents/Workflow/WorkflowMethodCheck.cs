@@ -84,9 +84,9 @@ namespace MdExplorer.Features.Agents.Workflow
 				// Bound has just confirmed that the card and the skill exist, so neither the
 				// indexer nor Skill() comes back empty here.
 				var skill = wf.Cards.Agents[step.Agent].Skill(step.Skill);
-				// Values already claimed in Computes are left out, and a skill with null Values
-				// gives no warnings.
-				foreach (var value in (skill.Values ?? new List<AgentCardValue>()).Where(v => !step.Computes.ContainsKey(v.Id)))
+				// Values already claimed in Computes or Values are left out, and a skill with null
+				// Values gives no warnings.
+				foreach (var value in (skill.Values ?? new List<AgentCardValue>()).Where(v => !step.Computes.ContainsKey(v.Id) && !step.Values.ContainsKey(v.Id)))
 				{
 					issues.Add(Warning($"steps[{i}].values",
 						UiText.Say($"il lavoro '{skill.Id}' calcola '{value.Id}' ({value.Description}), ma nessuna variabile del giro lo riceve: l'agente lo calcolerebbe per niente.", $"job '{skill.Id}' computes '{value.Id}' ({value.Description}), but no round variable receives it: the agent would compute it for nothing."),
