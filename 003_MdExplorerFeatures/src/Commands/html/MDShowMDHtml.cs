@@ -44,7 +44,7 @@ public class MDShowMDHtml(string ServerAddress, ILogger<MDShowMDHtml> logger, IH
             matchesDone++;
             string url = match.Groups[1].Value;
 
-            string precedent = markdown.Substring(0, match.Index);
+            string precedent = markdown.Substring(0, match.Index + offset);
             int lastIndexOfCode = precedent.LastIndexOf("<code", StringComparison.OrdinalIgnoreCase);
             int lastIndexOfEndCode = precedent.LastIndexOf("</code>", StringComparison.OrdinalIgnoreCase);
             int lastIndexOfPre = precedent.LastIndexOf("<pre", StringComparison.OrdinalIgnoreCase);
