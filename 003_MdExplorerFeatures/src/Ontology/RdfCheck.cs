@@ -36,7 +36,7 @@ namespace MdExplorer.Features.Ontology
                     $"The project folder '{projectRoot}' does not exist."));
 
             // Normalised once, so Expand's prefix check compares full paths built the same way.
-            var root = Path.GetFullPath(projectRoot);
+            var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(projectRoot));
             var shapeFiles = Expand(root, shapes, "*.ttl", "shapes");
             // A file named both as data and as shapes is read only as a shape. The match is on
             // exact full paths.

@@ -17,7 +17,7 @@ public class RdfCheckTests(ServiceFixture service)
             sh:property [ sh:path ex:age ; sh:datatype xsd:integer ] .
         """;
 
-    async Task<JsonElement> CheckAsync(string data)
+    async Task<JsonElement> CheckAsync(string data, string trailing = "")
     {
         var project = await service.NewProjectAsync(fill: p =>
         {
@@ -28,7 +28,7 @@ public class RdfCheckTests(ServiceFixture service)
                 "PREFIX ex: <http://example.org/> SELECT ?name WHERE { ?p ex:name ?name } ORDER BY ?name");
         });
         var response = await service.Http.PostAsJsonAsync("/api/ontology/check",
-            new { projectPath = project.Path, data = new[] { "rdf" }, shapes = new[] { "rdf/people.shapes.ttl" }, queries = new[] { "names.rq" } });
+            new { projectPath = project.Path + trailing, data = new[] { "rdf" }, shapes = new[] { "rdf/people.shapes.ttl" }, queries = new[] { "names.rq" } });
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
@@ -43,6 +43,14 @@ public class RdfCheckTests(ServiceFixture service)
         var query = report.GetProperty("queries")[0];
         Assert.Equal(2, query.GetProperty("rowCount").GetInt32());
         Assert.Equal(["Ann", "Bob"], query.GetProperty("rows").EnumerateArray().Select(r => r.GetProperty("name").GetString()!.Trim('"')));
+    }
+
+    [Fact]
+    public async Task AProjectPathEndingInASeparatorHoldsItsFiles()
+    {
+        var report = await CheckAsync("ex:ann a ex:Person ; ex:name \"Ann\" .", "/");
+
+        Assert.True(report.GetProperty("ok").GetBoolean(), report.ToString());
     }
 
     [Fact]
