@@ -440,7 +440,7 @@ public sealed class CodexAppServer : IAsyncDisposable
 
         // Shutdown is graceful first: closing stdin, then waiting 3 seconds, then killing the
         // whole process tree.
-        if (_process is { HasExited: false })
+        if (_readerTask != null && _process is { HasExited: false })
         {
             try
             {
