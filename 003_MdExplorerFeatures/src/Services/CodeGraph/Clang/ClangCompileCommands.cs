@@ -164,6 +164,8 @@ public sealed class ClangCompileCommands
             }
             if (arg.StartsWith("-x", StringComparison.Ordinal) && arg.Length > 2) { kept.Add(arg); continue; }
             if (Switches.Contains(arg)) { kept.Add(arg); continue; }
+            // Outside Windows an argument starting with "/" is an absolute path, not an MSVC option.
+            if (!OperatingSystem.IsWindows() && arg.StartsWith("/", StringComparison.Ordinal) && !arg.StartsWith("/std:", StringComparison.Ordinal)) continue;
             if (arg.StartsWith("/I", StringComparison.Ordinal) || arg.StartsWith("/external:I", StringComparison.Ordinal))
             {
                 var flag = arg.StartsWith("/I", StringComparison.Ordinal) ? "/I" : "/external:I";
