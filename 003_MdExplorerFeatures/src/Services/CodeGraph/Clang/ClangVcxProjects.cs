@@ -262,7 +262,7 @@ public sealed class ClangVcxProjects
                             {
                                 // Come MSBuild: `CompileAs` del file prevale, altrimenti decide l'estensione.
                                 bool asC = (settings.TryGetValue("CompileAs", out var as_) && as_!.Trim().Equals("CompileAsC", StringComparison.OrdinalIgnoreCase))
-                                           || (!as_?.Trim().Equals("CompileAsCpp", StringComparison.OrdinalIgnoreCase) == true
+                                           || (as_?.Trim().Equals("CompileAsCpp", StringComparison.OrdinalIgnoreCase) != true
                                                && path.EndsWith(".c", StringComparison.OrdinalIgnoreCase));
                                 // A second ClCompile for the same path replaces the first.
                                 project.Sources[path] = Options(ev, settings, project, dir, asC);
