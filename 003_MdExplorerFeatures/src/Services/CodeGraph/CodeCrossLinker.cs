@@ -517,8 +517,8 @@ public static class CodeCrossLinker
     /// </summary>
     public static string? MergeArguments(string? first, string? second)
     {
-        // Identical tokens, or a missing second, return the first as it is.
-        if (second == null || first == second)
+        // Identical tokens, or a missing token on either side, return the first as it is.
+        if (first == null || second == null || first == second)
         {
             return first;
         }
