@@ -113,7 +113,7 @@ public sealed class CodeRootResolver
         // project-relative. For example, project /p and file /p/src/a.cs give "src/a.cs".
         string? rel = MdExplorer.Features.Utilities.PathContainment.RelativeOrNull(ProjectPath, absolutePath);
         if (rel != null)
-            return rel == "." ? string.Empty : rel;
+            return rel == "." ? string.Empty : rel.Replace(Path.DirectorySeparatorChar, '/');
         // Only usable on-disk roots are tried, in declaration order. The first root that contains
         // the path wins.
         foreach (CodeRootState r in Linked)
