@@ -219,7 +219,8 @@ public static class CodeRuleEngine
 
         // A qualified-name match wins. The short name is consulted only when no owner has that
         // qualified name.
-        var candidates = byQualified.TryGetValue(r.OwnerKey, out var qualified) ? qualified
+        var candidates = r.OwnerKey == null ? null
+            : byQualified.TryGetValue(r.OwnerKey, out var qualified) ? qualified
             : byName.TryGetValue(r.OwnerKey, out var named) ? named
             : null;
         var classes = candidates?.Select(o => o.OwnerId).Distinct(StringComparer.Ordinal).Count() ?? 0;
