@@ -152,7 +152,7 @@ public static class CodeSparql
             else if (ch == '<')                                    // l'IRI: uno <...> senza spazi
             {
                 var j = i + 1;
-                while (j < c.Length && c[j] != '>' && !char.IsWhiteSpace(c[j]) && c[j] != '<') j++;
+                while (j < c.Length && c[j] != '>' && !char.IsWhiteSpace(c[j]) && "<\"{}|^`\\".IndexOf(c[j]) < 0) j++;
                 if (j < c.Length && c[j] == '>') { for (var k = i; k <= j; k++) c[k] = ' '; i = j; }
             }
         }
