@@ -90,7 +90,7 @@ public sealed class LocalCodeWorkspace : ICodeWorkspace
             foreach (var raw in Read(file).Split('\n'))
             {
                 line++;
-                if (pattern.IsMatch(raw)) yield return (file, line, raw.TrimEnd('\r'));
+                if (pattern.IsMatch(raw.TrimEnd('\r'))) yield return (file, line, raw.TrimEnd('\r'));
             }
         }
     }
@@ -107,7 +107,7 @@ public sealed class LocalCodeWorkspace : ICodeWorkspace
                 var text = raw.TrimEnd('\r');
                 // A line matching several patterns is yielded once per pattern, in pattern order.
                 for (var p = 0; p < patterns.Count; p++)
-                    if (patterns[p].IsMatch(raw)) yield return (p, file, line, text);
+                    if (patterns[p].IsMatch(text)) yield return (p, file, line, text);
             }
         }
     }
