@@ -125,7 +125,7 @@ public sealed class RoslynCSharpExtractor : RoslynExtractorBase
         {
             // This is the last simple name outside any type argument list. new
             // System.Collections.Generic.List<Foo>() gives "List", not "Foo".
-            typeName = explicitCreation.Type.DescendantNodesAndSelf()
+            typeName = explicitCreation.Type.DescendantNodesAndSelf(n => n is not TypeArgumentListSyntax)
                 .OfType<SimpleNameSyntax>()
                 .Where(n => n.Parent is not TypeArgumentListSyntax).LastOrDefault()?.Identifier.ValueText;
         }
