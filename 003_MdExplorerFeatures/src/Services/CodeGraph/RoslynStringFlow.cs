@@ -432,6 +432,11 @@ public sealed class RoslynStringFlow
                     when deconstruct.Target.DescendantsAndSelf().Any(t => IsReferenceTo(t, variable)):
                     yield return new Definition { Unknown = "written by a deconstruction" };
                     break;
+
+                case IDeclarationPatternOperation pattern
+                    when SymbolEqualityComparer.Default.Equals(pattern.DeclaredSymbol, variable):
+                    yield return new Definition { Unknown = "written by a type pattern" };
+                    break;
             }
         }
     }
@@ -575,6 +580,11 @@ public sealed class RoslynStringFlow
                     if (op is ISimpleAssignmentOperation assign && assign.Target is IFieldReferenceOperation to && Is(to.Field))
                     {
                         result.Add(Of(assign.Value, visiting, 0));
+                        break;
+                    }
+                    if (op is ICoalesceAssignmentOperation lazy && lazy.Target is IFieldReferenceOperation lazyTo && Is(lazyTo.Field))
+                    {
+                        result.Add(Of(lazy.Value, visiting, 0));
                         break;
                     }
                     if (op is ICompoundAssignmentOperation s && s.Target is IFieldReferenceOperation target && Is(target.Field))
