@@ -197,11 +197,11 @@ public sealed class RoslynVisualBasicExtractor : RoslynExtractorBase
             return false;
         }
 
-        // Walks every simple name in document order and keeps the last one not directly inside a
-        // type argument list. For New System.Collections.Generic.List(Of T) that is List. A
+        // Walks the simple names in document order, without descending into type argument lists,
+        // and keeps the last one. For New System.Collections.Generic.List(Of T) that is List. A
         // predefined type such as New String(...) has no simple name, so typeName stays null while
         // the method still returns true.
-        var name = creation.Type.DescendantNodesAndSelf()
+        var name = creation.Type.DescendantNodesAndSelf(n => n is not TypeArgumentListSyntax)
             .OfType<SimpleNameSyntax>()
             .LastOrDefault(n => n.Parent is not TypeArgumentListSyntax);
         typeName = name?.Identifier.ValueText;
