@@ -809,7 +809,8 @@ public abstract class TreeSitterEcmaScriptExtractor : ICodeExtractor
             var id = Declare(m, kind, name, qualified, Signature(m), isCtor ? null : returnType?.Text.TrimStart(':').Trim(),
                 visibility: Visibility(m), parentId: classId,
                 isAsync: m.Text[..Math.Max(0, (m.NamedChildren.FirstOrDefault(c => c.Type == "property_identifier")?.StartIndex ?? m.StartIndex) - m.StartIndex)].Contains("async"),
-                isStatic: m.Text.StartsWith("static ", StringComparison.Ordinal));
+                isStatic: m.Text[..Math.Max(0, (m.NamedChildren.FirstOrDefault(c => c.Type is "property_identifier" or "private_property_identifier")?.StartIndex ?? m.StartIndex) - m.StartIndex)]
+                    .Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Contains("static"));
             Edge(classId, id, "contains", "extracted", Line(m));
 
             foreach (var t in TypeNames(returnType))
