@@ -846,10 +846,13 @@ public sealed partial class TreeSitterJavaExtractor : ICodeExtractor
         /// Gli argomenti generici con cui <c>from</c> estende (anche indirettamente) <c>target</c>:
         /// `class A extends J&lt;Cane&gt;` → `Cane` per i parametri di J, con il contesto per risolverli.
         /// </summary>
-        public (IReadOnlyList<string> Args, FileContext Ctx, IReadOnlyCollection<string> TypeParams)? ArgsFor(string from, string target)
+        public (IReadOnlyList<string> Args, FileContext Ctx, IReadOnlyCollection<string> TypeParams)? ArgsFor(string from, string target) =>
+            ArgsFor(from, target, new HashSet<string>(StringComparer.Ordinal));
+
+        private (IReadOnlyList<string> Args, FileContext Ctx, IReadOnlyCollection<string> TypeParams)? ArgsFor(string from, string target, HashSet<string> seen)
         {
-            // A type is never its own ancestor here, and a type outside the index gives null.
-            if (from == target || !Types.TryGetValue(from, out var info)) return null;
+            // A type is never its own ancestor here, a type already visited or outside the index gives null.
+            if (from == target || !seen.Add(from) || !Types.TryGetValue(from, out var info)) return null;
             foreach (var sup in info.Supers.Where(r => r.Kind == TypeRefKind.Project))
                 foreach (var fqn in sup.Fqns)
                 {
@@ -857,7 +860,7 @@ public sealed partial class TreeSitterJavaExtractor : ICodeExtractor
                     // result is null; the search does not go on to other supertypes.
                     if (fqn == target)
                         return sup.Args is { Count: > 0 } ? (sup.Args, sup.ArgsCtx!, info.TypeParams) : null;
-                    if (ArgsFor(fqn, target) is not { } chain || !Types.TryGetValue(fqn, out var mid)) continue;
+                    if (ArgsFor(fqn, target, seen) is not { } chain || !Types.TryGetValue(fqn, out var mid)) continue;
                     // i parametri del tipo intermedio si sostituiscono con gli argomenti scritti qui
                     var mapped = chain.Args.Select(a =>
                     {
