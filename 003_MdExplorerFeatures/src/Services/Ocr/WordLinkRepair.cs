@@ -172,7 +172,7 @@ public sealed class WordLinkRepair
         var pipeline = SourceMapping.DocumentViewPipeline.Build(null);
         // One entry per heading in document order: the token found in its source text, or null.
         var tokensBefore = Markdig.Markdown.Parse(markdown, pipeline).Descendants<HeadingBlock>()
-            .Select(heading => HeadingToken.Match(
+            .Select(heading => HeadingTokenAsText.Match(
                 markdown.Substring(heading.Span.Start, heading.Span.Length)))
             .Select(match => match.Success ? match.Value : null).ToList();
         // Heading ids are assigned from the text without the token, so the ids read below are the
@@ -271,10 +271,15 @@ public sealed class WordLinkRepair
                 // Empty entries are skipped here, but they are still removed with the run below.
                 if (string.IsNullOrWhiteSpace(entry.InnerText)) continue;
                 var level = int.Parse(entry.GetAttributeValue("class", string.Empty)[TocClass.Length..]);
-                while (levels.Count > 0 && levels.Peek() > level)
+                while (levels.Count > 1 && levels.Peek() > level)
                 {
                     list.Append("</li></ul>");
                     levels.Pop();
+                }
+                if (levels.Count == 1 && levels.Peek() > level)
+                {
+                    levels.Pop();
+                    levels.Push(level);
                 }
                 if (levels.Count > 0 && levels.Peek() == level)
                     list.Append("</li><li>");
