@@ -49,7 +49,7 @@ services.AddSingleton<INativeGitRunner, NativeGitRunner>();
 services.AddSingleton<ResourceMonitor>();
 services.AddHostedService(sp => sp.GetRequiredService<ResourceMonitor>());
 
-// [coderoots] Code roots, local and over ssh, the review of what agents changed in them, and the
+// Code roots, local and over ssh, the review of what agents changed in them, and the
 // auto-commit of the repository files MDE writes.
 services.AddSingleton<INativeGitTransport, NativeGitTransport>();
 services.AddSingleton<ICodeRootBindingStore, UserDbCodeRootBindingStore>();
@@ -63,7 +63,7 @@ services.AddSingleton<RootChangeReview>();
 services.AddSingleton<MdeAutoCommit>();
 services.AddHostedService(sp => sp.GetRequiredService<MdeAutoCommit>());
 
-// [codex-setup] Codex status and models, the setup guide, the Java check at start.
+// Codex status and models, the setup guide, the Java check at start.
 services.AddSingleton<CodexModelSource>();
 services.AddSingleton<IAiProvider, CodexProvider>();
 services.AddSingleton<IModelDiscoveryProvider, CodexModelDiscovery>();
@@ -76,7 +76,7 @@ services.AddSingleton<StartupNotices>();
 services.AddSingleton<JavaHealthService>();
 services.AddHostedService(sp => sp.GetRequiredService<JavaHealthService>());
 
-// [conversion] Document conversion: the OCR engine and models, pdf, Word and Excel into markdown.
+// Document conversion: the OCR engine and models, pdf, Word and Excel into markdown.
 services.Configure<LocalModelOptions>(builder.Configuration.GetSection(LocalModelOptions.Section));
 services.AddSingleton<IModelDownloadService, ModelDownloadService>();
 services.AddSingleton<ILlamaBackendService, LlamaBackendService>();
@@ -84,7 +84,7 @@ services.AddSingleton<IOcrEngine, OcrEngine>();
 services.AddSingleton<IPdfOcrService, PdfOcrService>();
 services.AddSingleton<IDocumentConversionJobs, DocumentConversionJobs>();
 
-// [chat] Chat history (api/chats, recorded through the hub), skill learning (api/skills/learn), agent activity (api/A2A/activity).
+// Chat history (api/chats, recorded through the hub), skill learning (api/skills/learn), agent activity (api/A2A/activity).
 services.AddSingleton<MdExplorer.Features.Services.AI.ChatHistory.IChatFileStore>(_ =>
     new MdExplorer.Features.Services.AI.ChatHistory.ChatFileStore(Path.Combine(CrossPlatformPath.GetAppDataPath(), "chats")));
 services.AddSingleton<MdExplorer.Services.Git.Interfaces.IModernGitService, ModernGitService>();
@@ -95,7 +95,7 @@ services.AddSingleton<MdExplorer.Services.AgentRun.IAgentTurnDiary>(sp => sp.Get
 services.AddSingleton<MdExplorer.Services.AgentRun.IAgentActivityBoard>(sp => sp.GetRequiredService<MdExplorer.Services.AgentRun.AgentTurnDiary>());
 services.AddHostedService<MdExplorer.Services.AgentRun.AgentTurnDiaryBroadcaster>();
 
-// [telegram] Remote control and the project bot (J25, J26). The Bot API's and GitHub's hosts that the code names
+// Remote control and the project bot. The Bot API's and GitHub's hosts that the code names
 // reach the base address of the setting OutsideHosts:<host> where one is given (the stand-in, README).
 services.AddTransient<MdExplorer.Services.Telegram.OutsideHostHandler>();
 services.AddHttpClient(MdExplorer.Services.Telegram.TelegramBotApi.HttpClientName).AddHttpMessageHandler<MdExplorer.Services.Telegram.OutsideHostHandler>();
@@ -107,7 +107,7 @@ services.AddHostedService(sp => sp.GetRequiredService<MdExplorer.Services.Telegr
 services.AddSingleton<MdExplorer.Services.Telegram.ProjectBotService>();
 services.AddSingleton<MdExplorer.Services.Telegram.TelegramPairingService>();
 
-// [templates] The template showcase (api/templateshowcase); projects from template repositories, their
+// The template showcase (api/templateshowcase); projects from template repositories, their
 // methods, theory, updates and agent city (api/MdProjects/template..., agent-city): one creator for all four.
 services.AddSingleton<ITemplateShowcase, TemplateShowcase>();
 services.AddSingleton<ProjectTemplateCreator>();
@@ -116,10 +116,10 @@ services.AddSingleton<IProjectTemplateTheory>(sp => sp.GetRequiredService<Projec
 services.AddSingleton<IProjectTemplateUpdates>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
 services.AddSingleton<IProjectAgentCity>(sp => sp.GetRequiredService<ProjectTemplateCreator>());
 
-// [redmine] Redmine per project (api/redmine): the client over the default HttpClient of the factory.
+// Redmine per project (api/redmine): the client over the default HttpClient of the factory.
 services.AddSingleton<MdExplorer.Features.Services.Redmine.IRedmineClient, MdExplorer.Features.Services.Redmine.RedmineClient>();
 
-// [codegraph] The code graph (api/codegraph): the extractors, the store over Fuseki (an external server when
+// The code graph (api/codegraph): the extractors, the store over Fuseki (an external server when
 // Fuseki:Endpoint names one, else the bundled jar), the optional grammars and C/C++ toolchain, the analysis.
 // The options are read from the section MdExplorer (MdExplorer:GrammarApiUrl, the key the downloaders name; appsettings.json
 // points it at the add-on stand-in, stubs/Addons).
@@ -156,7 +156,7 @@ services.AddSingleton<CodeRulePending>();
 services.AddSingleton<CodeSeedService>();
 services.AddSingleton<CodeSeedStore>();
 
-// [describe] Code described with the engine the project picked (api/codegraph/describe*, set-description,
+// Code described with the engine the project picked (api/codegraph/describe*, set-description,
 // description-model): one-shot questions on that engine, the description jobs.
 services.AddSingleton<MdExplorer.Services.LlmSessions.OneShotReadOnlySession>();
 services.AddSingleton<ICodeDocJobService, CodeDocJobService>();
@@ -165,7 +165,7 @@ var app = builder.Build();
 app.Services.GetRequiredService<UserSettingsDatabase>();
 UiText.Language = app.Services.GetRequiredService<IUiLanguage>();
 
-// [graph-view] The code graph page's scripts and styles (wwwroot/javascripts).
+// The code graph page's scripts and styles (wwwroot/javascripts).
 app.UseStaticFiles();
 app.MapControllers();
 app.MapHub<MonitorMDHub>("/monitormdhub");
@@ -178,13 +178,13 @@ app.Lifetime.ApplicationStarted.Register(() =>
         Environment.SetEnvironmentVariable("MDEXPLORER_PORT", new Uri(address.Replace("*", "localhost").Replace("+", "localhost")).Port.ToString());
 });
 
-// [codex-setup] The UI language, kept after its first read, is read before the Java check opens its
+// The UI language, kept after its first read, is read before the Java check opens its
 // transaction: read from inside it, a second session would wait on the first until SQLite gives up.
 _ = UiText.Language.Current;
 // The MCP server in the user's Codex configuration, for the terminals the program embeds.
 CodexMcp.RegisterInstallationForUser(string.Empty);
 
-// [conversion] A llama-server left by a session that was not closed goes.
+// A llama-server left by a session that was not closed goes.
 app.Services.GetRequiredService<IOcrEngine>().KillOrphan();
 
 app.Run();

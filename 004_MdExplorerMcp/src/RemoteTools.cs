@@ -11,7 +11,7 @@ using ModelContextProtocol.Server;
 namespace MdExplorer.Mcp;
 
 /// <summary>
-/// Tools that act on the code roots of a project (docs/plan_code_roots.md §fase 2): a local
+/// Tools that act on the code roots of a project: a local
 /// folder when the root is on this machine, an SSH server when it is remote ('@alias' case).
 /// Every path is a logical '@alias/…' path of MDE, the same the user sees; they all travel to
 /// the embedded MDE as JSON over HTTP, the same path the app uses.

@@ -6,7 +6,7 @@ namespace MdExplorer.Features.Agents
 {
     /// <summary>
     /// The name of a tool and its argument read the way the agent's
-    /// UI shows them (issue #23).
+    /// UI shows them.
     /// </summary>
     public static class AgentToolLine
     {

@@ -10,7 +10,7 @@ namespace MdExplorer.Features.Agents
 {
     /// <summary>
     /// A tool as the chat shows it: what the agent is doing and which path it touches
-    /// (issue #23). It reads the tools of every engine, by family, and keeps the ones it does
+    /// It reads the tools of every engine, by family, and keeps the ones it does
     /// not know as "tool name + argument": nothing is hidden. The JSON is never the text the
     /// chat writes.
     /// </summary>

@@ -5,7 +5,7 @@ using System.Linq;
 namespace MdExplorer.Features.Agents
 {
     /// <summary>
-    /// The topics an agent covers, read off the card (issue #25 sub-issue 1): kept readable
+    /// The topics an agent covers, read off the card: kept readable
     /// as a plain list, stored as the single line a nullable database column takes.
     /// <para>Topics are joined one per line, so a line is never free text with a separator
     /// inside it.</para>

@@ -8,7 +8,7 @@ using YamlDotNet.Serialization.NamingConventions;
 
 namespace MdExplorer.Features.Agents
 {
-    /// <summary>Issue #24 sub-issue 1 — deterministic agent hash. Same input, same hash, on every OS.</summary>
+    /// <summary>Deterministic agent hash. Same input, same hash, on every OS.</summary>
     public static class AgentTrustHasher
     {
         /// <summary>

@@ -3,7 +3,7 @@ using System;
 namespace MdExplorer.Features.Agents
 {
     /// <summary>
-    /// One record of a turn, as the diary keeps it (issue #25 sub-issue 2). It is an event,
+    /// One record of a turn, as the diary keeps it. It is an event,
     /// not a content chunk, and uses the kinds of <see cref="AgentTurnEvent"/>.
     /// </summary>
     public sealed class AgentTurnDiaryEntry

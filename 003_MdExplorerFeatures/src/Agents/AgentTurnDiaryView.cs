@@ -5,7 +5,7 @@ namespace MdExplorer.Features.Agents
 {
     /// <summary>
     /// A turn as the diary gives it back: the finished turns of an agent and the one still
-    /// running, in one call (issue #25 sub-issue 2). Entries come in the order they
+    /// running, in one call. Entries come in the order they
     /// happened, messages and tools alike, so no client has to merge a transcript with a
     /// catalogue again.
     /// <para>A turn whose host could not keep a diary carries no entries and says so: that is

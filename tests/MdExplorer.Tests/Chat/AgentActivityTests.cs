@@ -5,7 +5,7 @@ using MdExplorer.Tests.Service;
 
 namespace MdExplorer.Tests.Chat;
 
-/// J16: the agent activity routes answer from the program's diary and board; nothing in the program
+/// The agent activity routes answer from the program's diary and board; nothing in the program
 /// starts an agent turn yet, so they show none.
 [Collection("service")]
 public class AgentActivityTests(ServiceFixture service)

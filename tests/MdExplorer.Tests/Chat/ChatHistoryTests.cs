@@ -5,7 +5,7 @@ using MdExplorer.Tests.Service;
 
 namespace MdExplorer.Tests.Chat;
 
-/// J17: a chat recorded through the hub is listed with its points, paged, and deleted.
+/// A chat recorded through the hub is listed with its points, paged, and deleted.
 [Collection("service")]
 public class ChatHistoryTests(ServiceFixture service)
 {

@@ -5,7 +5,7 @@ using MdExplorer.Tests.Service;
 
 namespace MdExplorer.Tests.Chat;
 
-/// J18: a recorded chat gives the learning prompt; the answer's proposals are reviewed, approved
+/// A recorded chat gives the learning prompt; the answer's proposals are reviewed, approved
 /// (the skill file is written) or rejected.
 [Collection("service")]
 public class SkillLearningTests(ServiceFixture service)

@@ -8,7 +8,7 @@ using ModelContextProtocol.Protocol;
 
 namespace MdExplorer.Tests.CodeGraph;
 
-/// J14: a project whose engine is codex (the stand-in first on the service's PATH) has its analysed C# folders
+/// A project whose engine is codex (the stand-in first on the service's PATH) has its analysed C# folders
 /// described through the running service and the Fuseki stand-in.
 [Collection("service")]
 public class CodeDescribeTests(ServiceFixture service, FusekiFixture _)
@@ -22,30 +22,35 @@ public class CodeDescribeTests(ServiceFixture service, FusekiFixture _)
         await Once.WaitAsync();
         try
         {
-            if (_project is { } done) return done;
-            var (_, path) = await service.NewProjectAsync(fill: p =>
-            {
-                File.WriteAllText(Path.Combine(p, ".development.yml"), "harness:\n  target: codex\n");
-                Directory.CreateDirectory(Path.Combine(p, "app"));
-                File.WriteAllText(Path.Combine(p, "app", "Calc.cs"),
-                    "namespace Demo;\npublic class Calculator\n{\n    public int Add(int a, int b) => a + b;\n    public int Twice(int a) => Add(a, a);\n}\n");
-                File.WriteAllText(Path.Combine(p, "app", "Program.cs"),
-                    "namespace Demo;\npublic static class Program\n{\n    public static void Main() => System.Console.WriteLine(new Calculator().Twice(2));\n}\n");
-                Directory.CreateDirectory(Path.Combine(p, "many"));
-                for (var i = 0; i < 8; i++)
-                    File.WriteAllText(Path.Combine(p, "many", $"Part{i}.cs"), $"namespace Many;\npublic class Part{i}\n{{\n    public int Get(int x) => x + {i};\n}}\n");
-            });
-            foreach (var folder in new[] { "app", "many" })
-            {
-                await Post("languages", new { projectPath = path, folderPath = Path.Combine(path, folder), languages = new[] { "csharp" } });
-                await Post("analyze", new { projectPath = path, folderPath = Path.Combine(path, folder) });
-            }
-            return _project = path;
+            return _project ??= await AnalysedProjectAsync();
         }
         finally
         {
             Once.Release();
         }
+    }
+
+    /// A new project like the shared one, for a test that counts what is still to describe.
+    async Task<string> AnalysedProjectAsync()
+    {
+        var (_, path) = await service.NewProjectAsync(fill: p =>
+        {
+            File.WriteAllText(Path.Combine(p, ".development.yml"), "harness:\n  target: codex\n");
+            Directory.CreateDirectory(Path.Combine(p, "app"));
+            File.WriteAllText(Path.Combine(p, "app", "Calc.cs"),
+                "namespace Demo;\npublic class Calculator\n{\n    public int Add(int a, int b) => a + b;\n    public int Twice(int a) => Add(a, a);\n}\n");
+            File.WriteAllText(Path.Combine(p, "app", "Program.cs"),
+                "namespace Demo;\npublic static class Program\n{\n    public static void Main() => System.Console.WriteLine(new Calculator().Twice(2));\n}\n");
+            Directory.CreateDirectory(Path.Combine(p, "many"));
+            for (var i = 0; i < 8; i++)
+                File.WriteAllText(Path.Combine(p, "many", $"Part{i}.cs"), $"namespace Many;\npublic class Part{i}\n{{\n    public int Get(int x) => x + {i};\n}}\n");
+        });
+        foreach (var folder in new[] { "app", "many" })
+        {
+            await Post("languages", new { projectPath = path, folderPath = Path.Combine(path, folder), languages = new[] { "csharp" } });
+            await Post("analyze", new { projectPath = path, folderPath = Path.Combine(path, folder) });
+        }
+        return path;
     }
 
     async Task<JsonElement> Post(string route, object body, HttpStatusCode expected = HttpStatusCode.OK)
@@ -103,9 +108,9 @@ public class CodeDescribeTests(ServiceFixture service, FusekiFixture _)
     }
 
     [Fact]
-    public async Task J14_DescribesAFolderWithTheEngineAndShowsTheSummaries()
+    public async Task DescribesAFolderWithTheEngineAndShowsTheSummaries()
     {
-        var path = await ProjectAsync();
+        var path = await AnalysedProjectAsync();
         var app = Path.Combine(path, "app");
 
         var preview = await Get("describe/preview?folderPath=" + Uri.EscapeDataString(app), path);
@@ -131,7 +136,7 @@ public class CodeDescribeTests(ServiceFixture service, FusekiFixture _)
     }
 
     [Fact]
-    public async Task J14_DescribesOneSymbolAndOneFile()
+    public async Task DescribesOneSymbolAndOneFile()
     {
         var path = await ProjectAsync();
         var main = await IdAsync(path, "Demo.Program.Main()");
@@ -147,7 +152,7 @@ public class CodeDescribeTests(ServiceFixture service, FusekiFixture _)
     }
 
     [Fact]
-    public async Task J14_SetsADescriptionByHandAndThroughTheMcpServer()
+    public async Task SetsADescriptionByHandAndThroughTheMcpServer()
     {
         var path = await ProjectAsync();
         var add = await IdAsync(path, "Demo.Calculator.Add(int, int)");
@@ -160,7 +165,7 @@ public class CodeDescribeTests(ServiceFixture service, FusekiFixture _)
 
         await using var client = await McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
         {
-            Command = Path.Combine(ServiceFixture.RepoRoot, "002_MdExplorer", "bin", ServiceFixture.Configuration, "net10.0", "mcp", "MdExplorer.Mcp"),
+            Command = Path.Combine(ServiceFixture.RepoRoot, "MdExplorer.Service", "bin", ServiceFixture.Configuration, "net10.0", "mcp", "MdExplorer.Mcp"),
             Arguments = ["--groups", "code"],
             EnvironmentVariables = new Dictionary<string, string?> { ["MDEXPLORER_PORT"] = new Uri(service.BaseUrl).Port.ToString() },
         }));
@@ -171,7 +176,7 @@ public class CodeDescribeTests(ServiceFixture service, FusekiFixture _)
     }
 
     [Fact]
-    public async Task J14_StopsARunningDescriptionAndResumesIt()
+    public async Task StopsARunningDescriptionAndResumesIt()
     {
         var path = await ProjectAsync();
         var many = Path.Combine(path, "many");
@@ -198,7 +203,7 @@ public class CodeDescribeTests(ServiceFixture service, FusekiFixture _)
     }
 
     [Fact]
-    public async Task J14_ChoosesTheDescriptionModel()
+    public async Task ChoosesTheDescriptionModel()
     {
         var path = await ProjectAsync();
         var twice = await IdAsync(path, "Demo.Calculator.Twice(int)");
@@ -224,7 +229,7 @@ public class CodeDescribeTests(ServiceFixture service, FusekiFixture _)
     }
 
     [Fact]
-    public async Task J14_ADescriptionOfAFolderNotAnalysedAnswersWithItsError()
+    public async Task ADescriptionOfAFolderNotAnalysedAnswersWithItsError()
     {
         var path = await ProjectAsync();
         var gone = Path.Combine(path, "gone");

@@ -4,7 +4,7 @@ using MdExplorer.Tests.Service;
 
 namespace MdExplorer.Tests.CodeGraph;
 
-/// J13: the tree-sitter grammars and the C/C++ compiler installed from the add-on server stand-in by the running
+/// The tree-sitter grammars and the C/C++ compiler installed from the add-on server stand-in by the running
 /// service, then the languages they bring analysed into the Fuseki stand-in.
 [Collection("service")]
 public class CodeGraphAddonsTests(ServiceFixture service, FusekiFixture _, AddonsFixture addons) : IClassFixture<AddonsFixture>
@@ -37,7 +37,7 @@ public class CodeGraphAddonsTests(ServiceFixture service, FusekiFixture _, Addon
     async Task DeleteAsync(string route) => (await service.Http.DeleteAsync("/api/codegraph/" + route)).EnsureSuccessStatusCode();
 
     [Fact]
-    public async Task J13_AddOnsInstallAndTheirLanguagesAreAnalysed()
+    public async Task AddOnsInstallAndTheirLanguagesAreAnalysed()
     {
         var grammars = await service.CodeGraphGetAsync("grammars", "");
         Assert.All(grammars.GetProperty("grammars").EnumerateArray(), g => Assert.False(g.GetProperty("installed").GetBoolean()));

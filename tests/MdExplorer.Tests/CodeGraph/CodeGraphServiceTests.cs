@@ -6,7 +6,7 @@ using ModelContextProtocol.Protocol;
 
 namespace MdExplorer.Tests.CodeGraph;
 
-/// J7, J8, J9 and the MCP code tools: a project's C# program folder analysed by the running service into the
+/// The code graph and the MCP code tools: a project's C# program folder analysed by the running service into the
 /// Fuseki stand-in, then queried and its storage looked at.
 [Collection("service")]
 public class CodeGraphServiceTests(ServiceFixture service, FusekiFixture _)
@@ -49,7 +49,7 @@ public class CodeGraphServiceTests(ServiceFixture service, FusekiFixture _)
         symbols.EnumerateArray().Single(s => s.GetProperty("qualifiedName").GetString() == qualifiedName).GetProperty("id").GetString()!;
 
     [Fact]
-    public async Task J7_AnalysesAProgramFolderIntoTheGraph()
+    public async Task AnalysesAProgramFolderIntoTheGraph()
     {
         var (path, analysis) = await AnalysedAsync();
 
@@ -90,7 +90,7 @@ public class CodeGraphServiceTests(ServiceFixture service, FusekiFixture _)
     }
 
     [Fact]
-    public async Task J8_AnswersQuestionsOnTheGraph()
+    public async Task AnswersQuestionsOnTheGraph()
     {
         var (path, _) = await AnalysedAsync();
 
@@ -123,7 +123,7 @@ public class CodeGraphServiceTests(ServiceFixture service, FusekiFixture _)
     }
 
     [Fact]
-    public async Task J8_ServesTheGraphPageAndItsFiles()
+    public async Task ServesTheGraphPageAndItsFiles()
     {
         var (_, path) = await service.NewProjectAsync();
 
@@ -136,7 +136,7 @@ public class CodeGraphServiceTests(ServiceFixture service, FusekiFixture _)
 
     /// The map of the program folders: a part's links are those of its own files only.
     [Fact]
-    public async Task J8_MapsTheProgramFolders()
+    public async Task MapsTheProgramFolders()
     {
         var (_, path) = await service.NewProjectAsync(fill: p =>
         {
@@ -155,7 +155,7 @@ public class CodeGraphServiceTests(ServiceFixture service, FusekiFixture _)
     }
 
     [Fact]
-    public async Task J9_TellsAndCompactsTheStorage()
+    public async Task TellsAndCompactsTheStorage()
     {
         var (path, _) = await AnalysedAsync();
 
@@ -171,7 +171,7 @@ public class CodeGraphServiceTests(ServiceFixture service, FusekiFixture _)
     }
 
     [Fact]
-    public async Task J28_CodeToolsAnswerThroughTheMcpServer()
+    public async Task CodeToolsAnswerThroughTheMcpServer()
     {
         var (path, _) = await AnalysedAsync();
         var name = Path.GetFileName(path);

@@ -6,7 +6,7 @@ using ModelContextProtocol.Protocol;
 
 namespace MdExplorer.Tests.CodeGraph;
 
-/// J10 and J11 through the running service and the Fuseki stand-in: enrichment rules on an analysed C# program
+/// Enrichment rules and seeds through the running service and the Fuseki stand-in: enrichment rules on an analysed C# program
 /// (a call whose string names a method), and seeds over a rule-based language of the project.
 [Collection("service")]
 public class CodeRulesSeedsTests(ServiceFixture service, FusekiFixture _)
@@ -77,7 +77,7 @@ public class CodeRulesSeedsTests(ServiceFixture service, FusekiFixture _)
     }
 
     [Fact]
-    public async Task J10_ARuleLinksTheMethodsNamedByStringsUntilItIsWithdrawn()
+    public async Task ARuleLinksTheMethodsNamedByStringsUntilItIsWithdrawn()
     {
         var path = await AnalysedAsync();
 
@@ -169,7 +169,7 @@ public class CodeRulesSeedsTests(ServiceFixture service, FusekiFixture _)
     }
 
     [Fact]
-    public async Task J28_CodeRuleTryThroughTheMcpServer()
+    public async Task CodeRuleTryThroughTheMcpServer()
     {
         var path = await AnalysedAsync();
         await using var client = await McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
@@ -185,7 +185,7 @@ public class CodeRulesSeedsTests(ServiceFixture service, FusekiFixture _)
     }
 
     [Fact]
-    public async Task J11_ASeedAnalysesTheClosureOfItsFile()
+    public async Task ASeedAnalysesTheClosureOfItsFile()
     {
         // A rule-based language of the project: "use <file>" imports another file.
         var (_, path) = await service.NewProjectAsync(fill: p =>

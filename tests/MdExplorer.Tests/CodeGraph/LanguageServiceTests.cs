@@ -5,7 +5,7 @@ using MdExplorer.Tests.Service;
 
 namespace MdExplorer.Tests.CodeGraph;
 
-/// J12 and J15: a page dialect tried, proposed, applied, analysed into the Fuseki stand-in and undone; its
+/// A page dialect tried, proposed, applied, analysed into the Fuseki stand-in and undone; its
 /// package exported and imported; the machine-wide library taking it to another project.
 [Collection("service")]
 public class LanguageServiceTests(ServiceFixture service, FusekiFixture _)
@@ -57,7 +57,7 @@ public class LanguageServiceTests(ServiceFixture service, FusekiFixture _)
     static string Languages(string path) => File.ReadAllText(Path.Combine(path, ".development.yml"));
 
     [Fact]
-    public async Task J12_ADialectIsTriedProposedAppliedAnalysedUndoneExportedAndImported()
+    public async Task ADialectIsTriedProposedAppliedAnalysedUndoneExportedAndImported()
     {
         var path = await PagesProjectAsync();
 
@@ -97,7 +97,7 @@ public class LanguageServiceTests(ServiceFixture service, FusekiFixture _)
     }
 
     [Fact]
-    public async Task J12_DefinitionsAndProposalsThatDoNotHoldAreRefusedWithTheirReason()
+    public async Task DefinitionsAndProposalsThatDoNotHoldAreRefusedWithTheirReason()
     {
         var path = await PagesProjectAsync(("web/broken.template", "$include[gone.template]$\n$include[lost.template]$\n"), ("web/notes.txt", "Only words.\n"));
 
@@ -119,7 +119,7 @@ public class LanguageServiceTests(ServiceFixture service, FusekiFixture _)
     }
 
     [Fact]
-    public async Task J15_TheLibraryTakesAPackageToAProjectAndBack()
+    public async Task TheLibraryTakesAPackageToAProjectAndBack()
     {
         var package = Path.Combine(Directory.CreateTempSubdirectory("mde-package").FullName, "lib-pages");
         Directory.CreateDirectory(Path.Combine(package, "skills", "lib-pages-read"));

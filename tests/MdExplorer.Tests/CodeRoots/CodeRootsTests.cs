@@ -6,7 +6,7 @@ using MdExplorer.Tests.Service;
 
 namespace MdExplorer.Tests.CodeRoots;
 
-/// J4 (roots, program marks, changes, reminder), J5 and J27 through the running service: code roots on this disk, their files and the review
+/// The running service's code roots (roots, program marks, changes, reminder): code roots on this disk, their files and the review
 /// of an agent's edits, and the commit of the .development.yml the service writes.
 [Collection("service")]
 public class CodeRootsTests(ServiceFixture service)

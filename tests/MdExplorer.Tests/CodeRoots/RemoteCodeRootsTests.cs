@@ -5,7 +5,7 @@ using MdExplorer.Tests.Service;
 
 namespace MdExplorer.Tests.CodeRoots;
 
-/// J6 through the running service: a code root on an ssh server (Debian's sshd on 127.0.0.1 with a
+/// The running service: a code root on an ssh server (Debian's sshd on 127.0.0.1 with a
 /// key made here, reached by a host alias of the service's ~/.ssh/config), served by the uploaded
 /// mde-remote.
 [Collection("service")]

@@ -5,7 +5,7 @@ using MdExplorer.Tests.Service;
 
 namespace MdExplorer.Tests.Conversion;
 
-/// J20: the OCR engine and model installed from the download host stand-in, pdfs read through the
+/// The OCR engine and model installed from the download host stand-in, pdfs read through the
 /// llama-server stand-in (tesseract), Word and Excel files into markdown, the attached pdfs of a Word file.
 [Collection("service")]
 public class DocumentConversionTests(ServiceFixture service) : IClassFixture<DownloadHostFixture>

@@ -5,7 +5,7 @@ using ModelContextProtocol.Protocol;
 
 namespace MdExplorer.Tests.Mcp;
 
-/// J28: the built MCP server, started over stdio by the SDK's client, lists its tools and answers from the service.
+/// The built MCP server, started over stdio by the SDK's client, lists its tools and answers from the service.
 [Collection("service")]
 public class McpServerTests(ServiceFixture service)
 {

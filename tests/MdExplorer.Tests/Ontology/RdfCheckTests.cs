@@ -4,7 +4,7 @@ using MdExplorer.Tests.Service;
 
 namespace MdExplorer.Tests.Ontology;
 
-/// J21: POST api/ontology/check reads a project's Turtle files, validates them with SHACL and runs its queries.
+/// POST api/ontology/check reads a project's Turtle files, validates them with SHACL and runs its queries.
 [Collection("service")]
 public class RdfCheckTests(ServiceFixture service)
 {

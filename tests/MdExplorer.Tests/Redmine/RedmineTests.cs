@@ -8,7 +8,7 @@ using ModelContextProtocol.Protocol;
 
 namespace MdExplorer.Tests.Redmine;
 
-/// J24 and the MCP redmine_* tools (J28) through the running service, against Debian's Redmine started
+/// Redmine and the MCP redmine_* tools through the running service, against Debian's Redmine started
 /// by tests/redmine/start-redmine.sh (its project "mde-test" and the API key of its user "mde").
 [Collection("service")]
 public class RedmineTests(ServiceFixture service)

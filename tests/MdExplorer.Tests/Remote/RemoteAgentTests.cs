@@ -4,7 +4,7 @@ using MdExplorer.RemoteProtocol;
 
 namespace MdExplorer.Tests.Remote;
 
-/// J1: the built mde-remote serves a folder over its stdin/stdout.
+/// The built mde-remote serves a folder over its stdin/stdout.
 public class RemoteAgentTests
 {
     static Process Start(params string[] args)

@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace MdExplorer.Tests.Service;
 
-/// J2: the service starts, creates its DB and accepts SignalR; J3 (first part): projects.
+/// The service starts, creates its DB and accepts SignalR; projects.
 [Collection("service")]
 public class ServiceStartTests(ServiceFixture service)
 {

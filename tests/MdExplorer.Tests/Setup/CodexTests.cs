@@ -6,7 +6,7 @@ using MdExplorer.Tests.Service;
 
 namespace MdExplorer.Tests.Setup;
 
-/// J19: Codex status and models, and the MCP server in Codex's configuration after start.
+/// Codex status and models, and the MCP server in Codex's configuration after start.
 [Collection("service")]
 public class CodexTests(ServiceFixture service, InProcessService inProcess) : IClassFixture<InProcessService>
 {

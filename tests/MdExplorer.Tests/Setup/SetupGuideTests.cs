@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace MdExplorer.Tests.Setup;
 
-/// J22: the setup guide (shown once, status of the tools, winget installs) and the Java check at start.
+/// The setup guide (shown once, status of the tools, winget installs) and the Java check at start.
 [Collection("service")]
 public class SetupGuideTests(ServiceFixture service, InProcessService inProcess) : IClassFixture<InProcessService>
 {

@@ -7,7 +7,7 @@ using static MdExplorer.Tests.Telegram.TelegramStandInHost;
 
 namespace MdExplorer.Tests.Telegram;
 
-/// J26: the project bot (api/telegram/project*, ProjectBotService) and the QR images of api/telegram.
+/// The project bot (api/telegram/project*, ProjectBotService) and the QR images of api/telegram.
 [Collection("service")]
 public class TelegramProjectBotTests(ServiceFixture service)
 {

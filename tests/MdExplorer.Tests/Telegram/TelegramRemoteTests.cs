@@ -8,7 +8,7 @@ using static MdExplorer.Tests.Telegram.TelegramStandInHost;
 
 namespace MdExplorer.Tests.Telegram;
 
-/// J25: api/telegram pairs a personal bot through the pairing manager and answers its owner from TelegramRemoteService.
+/// Api/telegram pairs a personal bot through the pairing manager and answers its owner from TelegramRemoteService.
 [Collection("service")]
 public class TelegramRemoteTests(ServiceFixture service)
 {

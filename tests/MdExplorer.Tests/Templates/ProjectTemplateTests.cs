@@ -5,7 +5,7 @@ using MdExplorer.Tests.Service;
 
 namespace MdExplorer.Tests.Templates;
 
-/// J3 (second part): api/MdProjects makes a project from a template repository, adds a method and the theory,
+/// api/MdProjects makes a project from a template repository, adds a method and the theory,
 /// applies the template's new versions and turns the agent city on.
 [Collection("service")]
 public class ProjectTemplateTests

@@ -5,7 +5,7 @@ using MdExplorer.Tests.Service;
 
 namespace MdExplorer.Tests.Templates;
 
-/// J23: api/templateshowcase describes a template repository and renders its decks as slides.
+/// api/templateshowcase describes a template repository and renders its decks as slides.
 [Collection("service")]
 public class TemplateShowcaseTests(ServiceFixture service)
 {

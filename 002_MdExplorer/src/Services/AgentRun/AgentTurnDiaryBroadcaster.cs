@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging;
 namespace MdExplorer.Services.AgentRun;
 
 /// <summary>
-/// Fase 3 — push del diario de un turno.
+/// Push del diario de un turno.
 ///
 /// Enlaza <see cref="IAgentTurnDiary.Changed"/> a un broadcast por SignalR. El broadcast va
 /// debounceado 300 ms para juntar las ráfagas en un único mensaje, y lleva la VERSIÓN vigente

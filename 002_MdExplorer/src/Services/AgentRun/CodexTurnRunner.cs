@@ -17,7 +17,7 @@ using Microsoft.Extensions.Logging;
 /// <c>CodexSession</c> per turno — copre anche la sospensione (il <c>ct</c> del turno) — collegata al
 /// server MCP di <b>questo</b> progetto (costruito come nella chat, con i gruppi di strumenti), approvazione
 /// <b>per-turno filtrata dalla scheda</b>: il lavoro non dichiarato risponde <c>No</c> e la shell non copia
-/// file remoti (#1238).
+/// file remoti.
 /// </summary>
 public sealed class CodexTurnRunner
 {
@@ -31,7 +31,7 @@ public sealed class CodexTurnRunner
       _loggerFactory = loggerFactory;
    }
 
-   /// <summary>L'approvazione per-turno (#1238): indagini e «promozioni» passano, lavoro non dichiarato no.</summary>
+   /// <summary>L'approvazione per-turno: indagini e «promozioni» passano, lavoro non dichiarato no.</summary>
    public static System.Func<CodexApprovalRequest, CodexApprovalDecision> ApproveFor(AgentTurnRequest request)
    {
       // A null request or null DeclaredTools is passed through as it is, and the result is treated
@@ -63,14 +63,14 @@ public sealed class CodexTurnRunner
    public static CodexSessionOptions AgentOptions(CodexMcpServer mdexplorer, AgentTurnRequest request) =>
       new CodexSessionOptions
       {
-         // FULL ACCESS (G/#753): SISTEMA della card, niente recinto né MCP-scoping. L'approvazione resta per-turno
+         // FULL ACCESS: SISTEMA della card, niente recinto né MCP-scoping. L'approvazione resta per-turno
          // dalla scheda (ApproveFor).
          Sandbox = CodexSandbox.FullAccess,
          Approve = ApproveFor(request),
          McpServers = new[] { mdexplorer },
          WebSearch = true,
          Environment = request.Environment,
-         // profilo pagata-a-token (#1178): il key aggiunge, nell'owner, l'escape della config.toml personale
+         // profilo pagata-a-token: il key aggiunge, nell'owner, l'escape della config.toml personale
          ProfileKey = "agent"
       };
 
@@ -97,7 +97,7 @@ public sealed class CodexTurnRunner
 
       // A blank or whitespace model becomes null, and the session then runs on Codex's default
       // model.
-      model = string.IsNullOrWhiteSpace(request.RequestedModel) ? null : request.RequestedModel; // #1205: richiesto (Surface/Persona) o predefinito di Codex
+      model = string.IsNullOrWhiteSpace(request.RequestedModel) ? null : request.RequestedModel; // richiesto (Surface/Persona) o predefinito di Codex
       var session = new CodexSession(_loggerFactory.CreateLogger<CodexSession>(),
          request.WorkingDirectory ?? request.ProjectPath, model, AgentOptions(mdexplorer, request));
       // l'output visibile = SOLO i messaggi dell'agente
@@ -106,7 +106,7 @@ public sealed class CodexTurnRunner
       // catch, and a rethrown cancellation.
       await using (session.ConfigureAwait(false))
       {
-         // #260: lo spazio di lavoro dell'AGENTE prevale sul cwd (plan/agent = project = cwd; audit = worktree sovrascritto)
+         // lo spazio di lavoro dell'AGENTE prevale sul cwd (plan/agent = project = cwd; audit = worktree sovrascritto)
          using (var scope = _scopeFactory.CreateScope())
          {
             // The diagram verifier is optional. If no PlantumlServer is registered, the session
@@ -124,10 +124,10 @@ public sealed class CodexTurnRunner
                // caller only through OnEvent.
                if (chunk.Kind == "message")
                   esito.Append(chunk.Text);
-               // la riga del diario come strato vivo (#58/#66): acquisizione solo di quelle riconosciute (rollout)
+               // la riga del diario come strato vivo: acquisizione solo di quelle riconosciute (rollout)
                var evento = AgentToolPhrase.EventOf(chunk.Record, request.WorkingDirectory);
                // testo PER L'ANTEPRIMA: un messaggio Codex lo è (agent_message); per i tool è l'azione dal
-               // diario, MAI la chiamata grezza/JSON (#862); per gli altri tipi nessun testo. Vale anche senza evento (#299)
+               // diario, MAI la chiamata grezza/JSON; per gli altri tipi nessun testo. Vale anche senza evento
                var testo = chunk.Kind == "tool" ? chunk.Diary : chunk.Text;
                // Chunks with neither a recognised event nor any text are not forwarded. A chunk
                // without an event is still sent as a plain kind/text event.
@@ -141,7 +141,7 @@ public sealed class CodexTurnRunner
          }
          catch (OperationCanceledException) when (ct.IsCancellationRequested)
          {
-            throw; // interruzione dello Strato 2 (#55/#60): l'ExecutionRunner interpreta il segnale come sempre
+            throw; // interruzione dello Strato 2: l'ExecutionRunner interpreta il segnale come sempre
          }
          catch (Exception ex)
          {
@@ -152,7 +152,7 @@ public sealed class CodexTurnRunner
       }
 
       // A null LastTurnUsage counts as a completed turn.
-      return session.LastTurnUsage?.Status == "interrupted" // stop dall'utente (#55)
+      return session.LastTurnUsage?.Status == "interrupted" // stop dall'utente
          ? AgentTurnResult.Failed(AgentTurnOutcome.Interrupted, UiText.Say($"Agente '{request.AgentName}': Codex ha interrotto il turno.", $"Agent '{request.AgentName}': Codex interrupted the turn."), esito.ToString())
          : AgentTurnResult.Completed(esito.ToString());
    }

@@ -4,7 +4,7 @@ using MdExplorer.Services.Models;
 
 namespace MdExplorer.Services.TeamChat;
 
-/// <summary>Chiave di una stanza TeamChat cifrata (Fase 4 §8).</summary>
+/// <summary>Chiave di una stanza TeamChat cifrata.</summary>
 public sealed class ChatRoomKey
 {
     public string RoomId { get; init; } = null!;

@@ -6,7 +6,7 @@ using MdExplorer.Utilities;
 namespace MdExplorer.Services.Templates;
 
 /// <summary>
-/// P4 — template skills placed by promise in every harness folder (§4.3.2, §4.3.3). A
+/// Template skills placed by promise in every harness folder (§4.3.2, §4.3.3). A
 /// format-2 template declares its skills in its manifest and the base skill set follows
 /// consensus; a format-1 template has no skill list, so every <c>{id}-</c> folder present
 /// in any harness counts as declared (§4.7.1).

@@ -4,7 +4,7 @@ using Microsoft.CodeAnalysis;
 namespace MdExplorer.Features.Services.CodeGraph;
 
 /// <summary>
-/// Extracts the code graph of a .NET solution (issue #55 F3). Load through Roslyn's MSBuild workspace
+/// Extracts the code graph of a .NET solution. Load through Roslyn's MSBuild workspace
 /// (which registers the MSBuild SDKs, via <see cref="RoslynMsBuild"/>), then walk every project's
 /// compilation: `calls` edges are the invocations resolved by the semantic model — to the method they
 /// actually target (overrides included); `inherits` edges are the base classes and implemented
@@ -20,7 +20,7 @@ namespace MdExplorer.Features.Services.CodeGraph;
 /// the documentation comment's `&lt;see cref&gt;`/`&lt;seealso cref&gt;` are the `documents` edges; both leave the file
 /// so hot+type can load it.
 /// <para>An abstract <see cref="ICodeExtractor"/>: <see cref="RoslynCSharpExtractor"/> (`csharp`,
-/// `*.csproj`) and, from F5 #88, <see cref="RoslynVisualBasicExtractor"/> (`vbnet`, `*.vbproj`) load
+/// `*.csproj`) and <see cref="RoslynVisualBasicExtractor"/> (`vbnet`, `*.vbproj`) load
 /// with this one's project loop and differ only in the Roslyn-object -> model mapping they inject.
 /// Both languages' graph is on the same vocabulary (a 3rd language is a new adapter; a reader is none).</para></summary>
 public abstract partial class RoslynExtractorBase : ICodeExtractor

@@ -7,7 +7,7 @@ using System.Text; using System.Text.RegularExpressions;
 namespace MdExplorer.Features.Services.Ocr;
 
 /// <summary>
-/// #119 — porta un .xlsx da <c>File</c> a Markdown (#120). La struttura è di #63: un titolo,
+/// Porta un .xlsx da <c>File</c> a Markdown. La struttura: un titolo,
 /// un <c>## Foglio</c> per ogni foglio visibile, e una tabella Markdown per quelli che hanno
 /// come minimo una cella. Le formule sono il risultato, non la formula; le date sono tornate
 /// date.

@@ -3,9 +3,9 @@ using System.Diagnostics; using System.Runtime.InteropServices; using System.Run
 namespace MdExplorer.Features.Services.Ocr;
 
 /// <summary>
-/// #119 — disegna un EMF/WMF su un PNG, per farlo leggere all'OCR. .NET mette <c>Metafile</c> in
+/// Disegna un EMF/WMF su un PNG, per farlo leggere all'OCR. .NET mette <c>Metafile</c> in
 /// Drawing.Common anche oggi (che su LINUX/MAC è solo uno stub, da qui il CA1416), quindi lassù
-/// si passa per LibreOffice — lo stesso binario che #109 usa per i documenti. Su Windows si usa
+/// si passa per LibreOffice — lo stesso binario usato per i documenti. Su Windows si usa
 /// Drawing: niente dipendenza da installare dove c'è già tutto.
 /// </summary>
 public static class MetafileToPng

@@ -6,7 +6,7 @@ namespace MdExplorer.Features.Agents.Workflow.Scheduler;
 
 /// <summary>
 /// Round-scoped execution state derived from one instance's event
-/// ledger (story 009 §B.3).
+/// ledger.
 ///
 /// A RETURN (review reject, operator same-round REOPEN) raises the
 /// ROUND FLOOR of every reopened step: an event of the round with

@@ -6,7 +6,7 @@ namespace MdExplorer.Features.Agents.Workflow.Scheduler;
 
 /// <summary>
 /// A step that has been pending past the threshold with another owner,
-/// that this agent has a hand in (story 009 phase 7.6).
+/// that this agent has a hand in.
 /// Status alone is enough — a step need not have written anything, so
 /// the mtime sweep cannot see it.
 /// </summary>

@@ -7,8 +7,8 @@ using System.Text.Json;
 namespace MdExplorer.Features.Services.AI.ChatHistory;
 
 /// <summary>
-/// Il Diario (F-4 fase 2b, ADR-0014 §10) trasformato in TESTO da dare in pasto al raffinatore
-/// delle chat AUTOMATICHE (F-11 §19.4): senza questo la raffinatura leggerebbe una domanda a una
+/// Il Diario (ADR-0014 §10) trasformato in TESTO da dare in pasto al raffinatore
+/// delle chat AUTOMATICHE: senza questo la raffinatura leggerebbe una domanda a una
 /// domanda e riempirebbe la memoria di chiacchiere del modello (ADR-0014 §1).
 ///
 /// Da una finestra sola il deposito ha già netto dove finisce «il farsi chiaro» (§19.7), ma NON

@@ -75,7 +75,7 @@ public sealed class ChatRecordEvent
     public JsonElement? Json { get; set; }
 
     /// <summary>
-    /// Il canale della storia (F-4 fase 3a, ADR-0014 §11): «default» SOLO quando il thread non ne ha
+    /// Il canale della storia (ADR-0014 §11): «default» SOLO quando il thread non ne ha
     /// altri. Sta qui e non in <see cref="Kind"/> (§8) perché «mostrami una domanda vecchia» deve potersi
     /// leggere di fila senza scorrere gli eventi del presente saltandone metà — e perché un evento senza
     /// canale riletto da questa versione non deve passare per il default di un lettore più vecchio.

@@ -4,29 +4,28 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 
 /// <summary>
-/// Which MCP servers exist on this machine / in this working directory (#57565, Phase 2
-/// #57566). The ACP runner's permission prompt can show the server id an ACP-native
-/// agent attaches to a tool call (Phase 1 #57564) — this lets the Settings UI present a
+/// Which MCP servers exist on this machine / in this working directory. The ACP runner's permission prompt can show the server id an ACP-native
+/// agent attaches to a tool call — this lets the Settings UI present a
 /// selectable list instead of making the admin retype a name. Also feeds the SDK
 /// runner's read-only tool allow-set.
 ///
 /// - <b>Names this process observed</b> — recorded by <see cref="LearnMcpPermissionService"/>
 ///   every time a permission request for a tool from a named server arrives. The only
-///   source that sees servers the host didn't configure itself (plugin-bundled ones,
-///   #57572): the SDK's disk-config merge makes the agent spawn those silently, so the
+///   source that sees servers the host didn't configure itself (plugin-bundled
+///   ones): the SDK's disk-config merge makes the agent spawn those silently, so the
 ///   host can't enumerate them without guessing Copilot CLI's plugin layout.
 /// - <b><c>~/.copilot/mcp-config.json</c></b> — user/global config (explicitly
 ///   host-specific, unlike project-level config).
 /// - <b><c>&lt;workingDirectory&gt;/.vscode/mcp.json</c></b> — project config.
 ///
 /// <c>github-mcp-server</c> is always listed (Copilot CLI's built-in GitHub MCP server —
-/// read-only fan-out #58330, proposal-first writes #58332).
+/// read-only fan-out, proposal-first writes).
 /// </summary>
 public static class CopilotMcpNames
 {
     /// <summary>
-    /// Copilot CLI's built-in GitHub MCP server (read-only fan-out #58330, proposal-first
-    /// writes #58332) — always listed in the Settings allowlist autocomplete even when
+    /// Copilot CLI's built-in GitHub MCP server (read-only fan-out, proposal-first
+    /// writes) — always listed in the Settings allowlist autocomplete even when
     /// no config file enumerates it (it's a built-in, not a configured server).
     /// </summary>
     public const string BuiltInGitHub = "github-mcp-server";
@@ -41,7 +40,7 @@ public static class CopilotMcpNames
     /// <summary>
     /// Record an MCP server name this process observed in a permission request (Copilot
     /// CLI asserts an MCP server owns a tool being called, e.g. plugin-bundled ones that
-    /// no config file in this workspace enumerates — #57572). Empty or whitespace-only
+    /// no config file in this workspace enumerates). Empty or whitespace-only
     /// names are ignored.
     /// </summary>
     public static void Learn(string name)
