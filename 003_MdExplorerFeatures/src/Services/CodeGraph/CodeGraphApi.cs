@@ -52,7 +52,7 @@ namespace MdExplorer.Features.Services.CodeGraph
         string ExtractorVersion { get; }
 
         /// <summary>
-        /// Non null quando l'estrattore non e' disponibile questa volta
+        /// "ready" quando l'estrattore e' disponibile, altrimenti il perche' non lo e' questa volta
         /// </summary>
         string Availability { get; }
 
@@ -74,7 +74,7 @@ namespace MdExplorer.Features.Services.CodeGraph
 
         /// <summary>
         /// Spiegazione del perche' l'estrattore di un linguaggio non e' disponibile questa volta
-        /// (null se lo e')
+        /// ("ready" se lo e')
         /// </summary>
         string Availability(string languageId);
 

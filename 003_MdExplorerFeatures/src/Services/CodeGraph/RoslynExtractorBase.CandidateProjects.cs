@@ -19,9 +19,9 @@ public abstract partial class RoslynExtractorBase
         FilesUnder(projectPath, "*.dll").OrderBy(p => p, StringComparer.OrdinalIgnoreCase).ToList();
 
     /// <summary>Every solution under the project, with the projects it names: GUID, resolved path, path as written.</summary>
-    private static List<(string Key, List<(string Type, string Path, string Origin)> Links)> CandidateProjects(string projectPath)
+    private static List<(string Key, List<(string Guid, string Path, string Origin)> Links)> CandidateProjects(string projectPath)
     {
-        var solutions = new List<(string Key, List<(string Type, string Path, string Origin)> Links)>();
+        var solutions = new List<(string Key, List<(string Guid, string Path, string Origin)> Links)>();
         foreach (var solution in FilesUnder(projectPath, "*.sln").OrderBy(p => p, StringComparer.OrdinalIgnoreCase))
         {
             try { solutions.Add((solution, VisualStudioSolution.Entries(solution))); }
@@ -50,7 +50,7 @@ public abstract partial class RoslynExtractorBase
 }
 
 /// <summary>The tests that pick a compiled library to borrow for a reference.</summary>
-internal static class TreeSitterSemanticIntelligence
+internal static class LibraryBorrowing
 {
     /// <summary>Whether the library file is the assembly: its name without .dll/.exe is the assembly name, in any case.</summary>
     public static bool IsLibrarySimilar(string fileName, string assemblyName) =>

@@ -99,7 +99,7 @@ public abstract partial class RoslynExtractorBase : ICodeExtractor
         // Lazy, so the disk is scanned for libraries and projects only when some reference has to
         // be looked for elsewhere.
         var librariesOnDisk = local ? new Lazy<List<string>>(() => LibrariesOnDisk(request.ProjectPath)) : null;
-        var projectsOnDisk = local ? new Lazy<List<(string Key, List<(string Type, string Path, string Origin)> Links)>>(() => CandidateProjects(request.ProjectPath)) : null;
+        var projectsOnDisk = local ? new Lazy<List<(string Key, List<(string Guid, string Path, string Origin)> Links)>>(() => CandidateProjects(request.ProjectPath)) : null;
         if (local)
             AddForeignGroups(groups, groupByFile, request, result.Warnings, ct);
 

@@ -33,8 +33,8 @@ namespace MdExplorer.Features.Services.CodeGraph
             var candidates = groups.Where(o => o != g)
                 .SelectMany(o => o.Project.Libraries.Select(l => (o.Project.File, Path: l, Name: AssemblyNameOf(l))))
                 .Where(x => x.Name != null
-                            && TreeSitterSemanticIntelligence.IsLibrarySimilar(Path.GetFileName(x.Path), assemblyName)
-                            && TreeSitterSemanticIntelligence.IsReferenceLocation(g.Project.File, x.Path))
+                            && LibraryBorrowing.IsLibrarySimilar(Path.GetFileName(x.Path), assemblyName)
+                            && LibraryBorrowing.IsReferenceLocation(g.Project.File, x.Path))
                 .OrderBy(x => x.Path, StringComparer.OrdinalIgnoreCase)
                 .ToList();
             // Libraries on disk are searched only when no other project group supplies the
@@ -43,8 +43,8 @@ namespace MdExplorer.Features.Services.CodeGraph
                 candidates = librariesOnDisk.Value
                     .Select(l => (File: (string)null, Path: l, Name: AssemblyNameOf(l)))
                     .Where(x => x.Name != null
-                                && TreeSitterSemanticIntelligence.IsLibrarySimilar(Path.GetFileName(x.Path), assemblyName)
-                                && TreeSitterSemanticIntelligence.IsReferenceLocation(g.Project.File, x.Path))
+                                && LibraryBorrowing.IsLibrarySimilar(Path.GetFileName(x.Path), assemblyName)
+                                && LibraryBorrowing.IsReferenceLocation(g.Project.File, x.Path))
                     .OrderBy(x => x.Path, StringComparer.OrdinalIgnoreCase)
                     .ToList();
             if (candidates.Count == 0)
@@ -65,7 +65,7 @@ namespace MdExplorer.Features.Services.CodeGraph
                         .Where(l => IsDirectoryMatch(l, bin))
                         .Select(l => (Path: l, Name: AssemblyNameOf(l)))
                         .Where(x => x.Name != null
-                                    && TreeSitterSemanticIntelligence.IsLibrarySimilar(Path.GetFileName(x.Path), assemblyName))
+                                    && LibraryBorrowing.IsLibrarySimilar(Path.GetFileName(x.Path), assemblyName))
                         .OrderBy(x => x.Path, StringComparer.OrdinalIgnoreCase)
                         .ToList();
                     // An empty ours counts as zero distinct names, not one, so ours[0] is read

@@ -22,17 +22,17 @@ namespace MdExplorer.Features.Services.CodeGraph
             RegexOptions.Multiline | RegexOptions.CultureInvariant);
 
         /// <summary>GUID and path of every project the solution names.</summary>
-        public static List<(string TypeGuid, string File)> Read(string solutionFile)
-            => Entries(solutionFile).Select(e => (e.TypeGuid, e.File)).ToList();
+        public static List<(string Guid, string File)> Read(string solutionFile)
+            => Entries(solutionFile).Select(e => (e.Guid, e.File)).ToList();
 
         /// <summary>
         /// Every project line with the path also exactly as the solution wrote it, so a caller that
         /// rewrites the file keeps paths it does not resolve.
         /// </summary>
-        public static List<(string TypeGuid, string File, string As)> Entries(string solutionFile)
+        public static List<(string Guid, string File, string As)> Entries(string solutionFile)
         {
             var solutionDir = Path.GetDirectoryName(Path.GetFullPath(solutionFile));
-            var projects = new List<(string TypeGuid, string File, string As)>();
+            var projects = new List<(string Guid, string File, string As)>();
 
             foreach (Match m in ProjectLine.Matches(File.ReadAllText(solutionFile)))
             {
