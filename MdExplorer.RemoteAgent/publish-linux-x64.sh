@@ -4,6 +4,6 @@
 # Usage: publish-linux-x64.sh [service output folder]   (default: the service's Debug output)
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-out=${1:-$here/../002_MdExplorer/bin/Debug/net10.0}
+out=${1:-$here/../MdExplorer.Service/bin/Debug/net10.0}
 dotnet publish "$here/MdExplorer.RemoteAgent.csproj" -c Release -r linux-x64 --self-contained \
   -p:PublishSingleFile=true -p:PublishTrimmed=true -o "$out/Binaries/remote/linux-x64"

@@ -177,7 +177,7 @@ public class CodeGraphServiceTests(ServiceFixture service, FusekiFixture _)
         var name = Path.GetFileName(path);
         await using var client = await McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
         {
-            Command = Path.Combine(ServiceFixture.RepoRoot, "002_MdExplorer", "bin", ServiceFixture.Configuration, "net10.0", "mcp", "MdExplorer.Mcp"),
+            Command = Path.Combine(ServiceFixture.RepoRoot, "MdExplorer.Service", "bin", ServiceFixture.Configuration, "net10.0", "mcp", "MdExplorer.Mcp"),
             Arguments = ["--groups", "code"],
             EnvironmentVariables = new Dictionary<string, string?> { ["MDEXPLORER_PORT"] = new Uri(service.BaseUrl).Port.ToString() },
         }));

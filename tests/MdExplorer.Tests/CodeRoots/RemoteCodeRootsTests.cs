@@ -25,7 +25,7 @@ public class RemoteCodeRootsTests(ServiceFixture service)
     /// The agent where the service looks for it, published by the project's script when missing.
     static void PublishAgent()
     {
-        var output = Path.Combine(ServiceFixture.RepoRoot, "002_MdExplorer", "bin", ServiceFixture.Configuration, "net10.0");
+        var output = Path.Combine(ServiceFixture.RepoRoot, "MdExplorer.Service", "bin", ServiceFixture.Configuration, "net10.0");
         if (!File.Exists(Path.Combine(output, "Binaries", "remote", "linux-x64", "mde-remote")))
             Run("bash", Path.Combine(ServiceFixture.RepoRoot, "MdExplorer.RemoteAgent", "publish-linux-x64.sh"), output);
     }

@@ -9,7 +9,7 @@ namespace MdExplorer.Tests.Mcp;
 [Collection("service")]
 public class McpServerTests(ServiceFixture service)
 {
-    static string Executable => Path.Combine(ServiceFixture.RepoRoot, "002_MdExplorer", "bin", ServiceFixture.Configuration, "net10.0", "mcp", "MdExplorer.Mcp");
+    static string Executable => Path.Combine(ServiceFixture.RepoRoot, "MdExplorer.Service", "bin", ServiceFixture.Configuration, "net10.0", "mcp", "MdExplorer.Mcp");
 
     static string Text(CallToolResult result) => Assert.IsType<TextContentBlock>(Assert.Single(result.Content)).Text;
 

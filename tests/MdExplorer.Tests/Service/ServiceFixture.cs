@@ -17,7 +17,7 @@ public sealed class ServiceFixture : IDisposable
 
     public ServiceFixture()
     {
-        var dll = Path.Combine(RepoRoot, "002_MdExplorer", "bin", Configuration, "net10.0", "MdExplorer.Service.dll");
+        var dll = Path.Combine(RepoRoot, "MdExplorer.Service", "bin", Configuration, "net10.0", "MdExplorer.Service.dll");
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(dll)! };
         psi.ArgumentList.Add(dll);
         psi.ArgumentList.Add("--urls");

@@ -31,7 +31,7 @@ public class CodexTests(ServiceFixture service, InProcessService inProcess) : IC
     [Fact]
     public void RegistersTheMcpServerInCodexConfigurationAtStart()
     {
-        var mcp = Path.Combine(ServiceFixture.RepoRoot, "002_MdExplorer", "bin", ServiceFixture.Configuration, "net10.0", "mcp", "MdExplorer.Mcp");
+        var mcp = Path.Combine(ServiceFixture.RepoRoot, "MdExplorer.Service", "bin", ServiceFixture.Configuration, "net10.0", "mcp", "MdExplorer.Mcp");
         var config = File.ReadAllText(Path.Combine(service.DataHome, ".codex", "config.toml"));
         Assert.Contains("[mcp_servers.mdexplorer]", config);
         Assert.Contains($"command = \"{mcp}\"", config);
