@@ -1,6 +1,9 @@
 using System.Net;
 using System.Text.Json;
+using MdExplorer.Features.Services.CodeGraph;
+using MdExplorer.Features.Services.Fuseki;
 using MdExplorer.Tests.Service;
+using Microsoft.Extensions.Logging.Abstractions;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 
@@ -120,6 +123,19 @@ public class CodeGraphServiceTests(ServiceFixture service, FusekiFixture _)
         var entries = await Post("query", new { projectPath = path, name = "entry-points", parameters = new { folder = "app" } });
         Assert.Equal("Demo.Program.Main()", entries[0].GetProperty("symbol").GetProperty("qualifiedName").GetString());
         await Post("query", new { projectPath = path, name = "flow-from" }, HttpStatusCode.BadRequest);
+    }
+
+    /// An agent's navigation load that failed (the store could not be reached) is run again by the next agent
+    /// caller on the same graph version, not answered with the same failure.
+    [Fact]
+    public async Task AFailedNavigationLoadRunsAgain()
+    {
+        var (path, _) = await AnalysedAsync();
+        static CodeGraphStore Store(string endpoint) => new(new FusekiProcessManager(null, endpoint, NullLogger<FusekiProcessManager>.Instance),
+            new FusekiClient(new HttpClient()), NullLogger<CodeGraphStore>.Instance);
+        using var budget = CodeQueryBudget.Begin(CodeQueryBudget.ForAgent);
+        await Assert.ThrowsAnyAsync<Exception>(() => Store($"http://127.0.0.1:{StandInServer.FreePort()}").NavigationEdgesAsync(path));
+        Assert.Contains(await Store(ServiceFixture.Environment["Fuseki__Endpoint"]).NavigationEdgesAsync(path), e => e.Relation == "calls");
     }
 
     [Fact]

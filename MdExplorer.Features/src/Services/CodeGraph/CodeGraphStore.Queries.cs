@@ -248,11 +248,11 @@ public sealed partial class CodeGraphStore : ICodeGraphStore
         }
         var version = NavigationVersion(g.Data);
         // AddOrUpdate keeps the current entry while the graph version is unchanged and replaces it
-        // once the version moves. The Lazy wrapper means only the stored entry's load ever starts,
-        // even if concurrent callers run the factory more than once.
+        // once the version moves or its load has failed. The Lazy wrapper means only the stored
+        // entry's load ever starts, even if concurrent callers run the factory more than once.
         var entry = _navigationInFlight.AddOrUpdate(g.Data,
             _ => (version, new Lazy<Task<IReadOnlyList<CodeNavEdge>>>(() => LoadNavigationEdgesAsync(projectPath, CancellationToken.None))),
-            (_, current) => current.Item1 == version
+            (_, current) => current.Item1 == version && current.Item2 is not { IsValueCreated: true, Value: { IsCompleted: true, IsCompletedSuccessfully: false } }
                 ? current
                 : (version, new Lazy<Task<IReadOnlyList<CodeNavEdge>>>(() => LoadNavigationEdgesAsync(projectPath, CancellationToken.None))));
         var task = entry.Item2.Value;
